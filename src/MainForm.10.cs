@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using Windows.Devices.Enumeration;
-using Windows.Media.Control;
 
 namespace PixelShow;
 

@@ -1,9 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Text.Json;
-using PixelShow.Graphics;
-using PixelShow.Network;
-using PixelShow.UI;
 
 namespace PixelShow;
 

@@ -1,5 +1,4 @@
 using System.Drawing.Drawing2D;
-using NAudio.Wave;
 using FontStyle = System.Drawing.FontStyle;
 
 namespace PixelShow;

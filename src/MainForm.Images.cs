@@ -1,8 +1,5 @@
 using System.Globalization;
 using System.Reflection;
-using PixelShow.Assets;
-using PixelShow.Services;
-using static PixelShow.Assets.ImageTools;
 using Timer = System.Windows.Forms.Timer;
 
 namespace PixelShow;

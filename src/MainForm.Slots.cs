@@ -1,6 +1,4 @@
 using System.Globalization;
-using PixelShow.Assets;
-using PixelShow.Services;
 
 namespace PixelShow;
 

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using PixelShow.Maintenance;
 
 namespace PixelShow;
 
@@ -511,7 +510,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         // covers responses without it.
         if (response.Content.Headers.ContentLength > maxBytes) throw new InvalidOperationException("Het antwoord is te groot.");
 
-        await using var stream = await response.Content.ReadAsStreamAsync();
+        using var stream = await response.Content.ReadAsStreamAsync();
         using var ms = new MemoryStream();
         var buffer = new byte[16 * 1024];
         int read;

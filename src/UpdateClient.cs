@@ -34,7 +34,7 @@ internal static class UpdateClient
     {
         var handler = new HttpClientHandler
         {
-            AutomaticDecompression = DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
         };
         var http = new HttpClient(handler)
         {
@@ -230,8 +230,8 @@ internal static class UpdateClient
             string target = Path.Combine(dir, fileName);
 
             long total = resp.Content.Headers.ContentLength ?? -1;
-            await using (Stream src = await resp.Content.ReadAsStreamAsync(ct))
-            await using (FileStream dst = File.Create(target))
+            using (Stream src = await resp.Content.ReadAsStreamAsync(ct))
+            using (FileStream dst = File.Create(target))
             {
                 var buffer = new byte[81920];
                 long done = 0;
