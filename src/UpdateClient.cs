@@ -197,7 +197,7 @@ internal static class UpdateClient
         IProgress<(long read, long total)> progress, CancellationToken ct)
     {
         // Alleen http- of https-links.
-        if (!Uri.TryCreate(new Uri("https://www.update-site.example/notemplate.php?p=11"), url, out Uri? uri) ||
+        if (!Uri.TryCreate(new Uri(UpdateSettings.BaseUrl), url, out Uri? uri) ||
             (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
             throw new UpdateException("De downloadlink is ongeldig.");
 

@@ -3,7 +3,8 @@ namespace PixelShow;
 // Backend coordinates for PixelShow update checks.
 internal static class UpdateSettings
 {
-    public const string BaseUrl = "https://www.updates.example/notemplate.php?p=11";
+    /// <summary>De updatepagina; de omgevingsvariabele PIXELSHOW_UPDATE_URL vervangt hem (bijv. een stand-in op deze pc).</summary>
+    public static string BaseUrl => Environment.GetEnvironmentVariable("PIXELSHOW_UPDATE_URL") ?? "https://www.updates.example/notemplate.php?p=11";
     public const int ProgId = 5;
     public const int VersionId = 15;
     /// <summary>
