@@ -261,7 +261,7 @@ internal sealed class ApiServer : IDisposable
         var route = r.Path.Length > 1 ? r.Path.TrimEnd('/') : r.Path;
 
         if (r.Method == "GET" && (route == "/" || route == "/index.html"))
-            return (200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(WebUi.IndexHtml));
+            return (200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(WebPage.Html));
 
         // The control page needs no key; every /api/ route is authorized before the controller is
         // touched.
@@ -423,7 +423,7 @@ internal sealed class ApiServer : IDisposable
     /// <summary>Komma-gescheiden slots, bv. "1,3" — volgorde blijft zoals opgegeven.</summary>
     private static List<int> ParseSlotList(string s)
     {
-        var slots = s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+        var slots = s.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
             .Select(x => ParseSlot(x, allowZero: false)).Distinct().ToList();
         if (slots.Count == 0) throw new ApiException(400, "Geef minstens één geheugenslot op.");
         // The count is checked after Distinct, so the limit applies to distinct slots.

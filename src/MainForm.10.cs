@@ -21,7 +21,7 @@ internal sealed partial class MainForm : Form, IDisplayController
             {
                 Animation = r.Animation ?? 1,
                 Speed = r.Speed ?? 80,
-                Rainbow = r.Rainbow ?? false,
+                Rainbow = r.Rainbow ?? 0,
                 Color = opt.Fore,
                 Background = string.IsNullOrWhiteSpace(r.Background)
                     ? null :
@@ -136,7 +136,7 @@ internal sealed partial class MainForm : Form, IDisplayController
             {
                 // Every display gets its own tile cut from the shared frames, and those tiles are
                 // disposed below; the shared frames stay with the caller.
-                tileFrames = frames.Select(f => CutTile(g, f, member, tile)).ToList();
+                tileFrames = frames.Select(f => CutTile(g, f, member, (tile.Width, tile.Height))).ToList();
                 tileDelays = delays;
             }
             else

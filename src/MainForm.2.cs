@@ -24,6 +24,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         // Only one connect attempt runs at a time across all displays; every path below releases
         // the gate in the finally block.
         await _connectGate.WaitAsync();
+        _connMgr.ActiveGroup = ctx.Entry;
         // Scanning is stopped only for Bluetooth badges, and restarted in the finally block under
         // the same condition; a USB badge leaves the scanner alone.
         if (ble) await Task.Run(_scanner.StopScan);
@@ -83,6 +84,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         }
         finally
         {
+            _connMgr.ActiveGroup = null;
             _connectGate.Release();
             if (ble) StartScan();
             _list.Invalidate();
@@ -358,7 +360,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 // only Off goes on to connect.
                 if (ctx.State == LinkState.On)
                 {
-                    DisconnectCtx(ctx);
+                    DisconnectCtx(ctx, manual: true);
                     RefreshHeaderAndState();
                     return;
                 }
@@ -397,7 +399,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 {
                     g.Released = true;
                     g.AutoConnect = false;
-                    foreach (var m in members) DisconnectCtx(m); // iedereen los, dan is de groep weg
+                    foreach (var m in members) DisconnectCtx(m, manual: true); // iedereen los, dan is de groep weg
                     LogGroup(g, "Groep verbroken: de displays zijn weer los te bedienen.");
                 }
                 else
@@ -405,7 +407,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                     if (g.Released)
                     {
                         var live = members.Where(m => m.State == LinkState.On).ToList();
-                        foreach (var m in live) DisconnectCtx(m, manualOff: false);
+                        foreach (var m in live) DisconnectCtx(m, manual: false);
                         // Members still connected from when the group was released are dropped and
                         // given 1.5 s before the group connects as a whole. manualOff is false so
                         // they can reconnect.
@@ -496,6 +498,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         DebugLog.Step("verbinden: wachten op de wachtrij");
         await _connectGate.WaitAsync();
         DebugLog.Step("verbinden: aan de beurt");
+        _connMgr.ActiveGroup = ctx.Entry;
         DebugLog.Step("verbinden: zoeken stoppen");
         await Task.Run(_scanner.StopScan);
         var connected = false;
@@ -547,6 +550,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         finally
         {
             DebugLog.Step("verbinden: afronden");
+            _connMgr.ActiveGroup = null;
             _connectGate.Release();
             StartScan();
             _list.Invalidate();
@@ -596,8 +600,8 @@ internal sealed partial class MainForm : Form, IDisplayController
         if (ctx == null) return;
         _status.Text = "Apparaatinformatie van " + ctx.Title + " opvragen...";
         var typeReply = await RequestAsync(ctx, LedProtocol.SyncTimeAndQueryType(DateTime.Now, 0),
-                                           d => LedProtocol.TryParseDeviceInfo(d, out _), MaxPngBytes);
-        var hardwareReply = await RequestAsync(ctx, LedProtocol.HardwareInfo(), _ => true, MaxPngBytes);
+                                           d => LedProtocol.TryParseDeviceInfo(d, out _));
+        var hardwareReply = await RequestAsync(ctx, LedProtocol.HardwareInfo(), _ => true);
         _status.Text = "";
         var rows = new List<(string Label, string Value)>
         {

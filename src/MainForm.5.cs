@@ -607,7 +607,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         DebugLog.Write((string.IsNullOrEmpty(label) ? "" : (label + ": ")) + text);
         // When the cap is passed, the oldest 1000 entries are removed in a single step rather than
         // one at a time.
-        if (_logEntries.Count > MaxPngBytes)
+        if (_logEntries.Count > MaxLogEntries)
         {
             _logEntries.RemoveRange(0, 1000);
         }

@@ -358,15 +358,15 @@ internal sealed partial class MainForm : Form, IDisplayController
 
         // Tekst
         _textDebounce.Tick += (_, _) => { _textDebounce.Stop(); UpdateTextPreview(); };
-        _textBox.TextChanged += StartTextPreview;
-        _fontBox.SelectedIndexChanged += StartTextPreview;
-        _sizeNum.ValueChanged += StartTextPreview;
-        _offsetNum.ValueChanged += StartTextPreview;
-        _stepNum.ValueChanged += StartTextPreview;
-        _speedNum.ValueChanged += StartTextPreview;
-        _boldChk.CheckedChanged += StartTextPreview;
-        _smoothText.CheckedChanged += StartTextPreview;
-        _scrollChk.CheckedChanged += StartTextPreview;
+        _textBox.TextChanged += TextInputChanged;
+        _fontBox.SelectedIndexChanged += TextInputChanged;
+        _sizeNum.ValueChanged += TextInputChanged;
+        _offsetNum.ValueChanged += TextInputChanged;
+        _stepNum.ValueChanged += TextInputChanged;
+        _speedNum.ValueChanged += TextInputChanged;
+        _boldChk.CheckedChanged += TextInputChanged;
+        _smoothText.CheckedChanged += TextInputChanged;
+        _scrollChk.CheckedChanged += TextInputChanged;
         _foreBtn.Click += (_, _) => PickColor(_foreBtn);
         _backBtn.Click += (_, _) => PickColor(_backBtn);
         _textSend.Click += async (_, _) => await SendTextTabAsync();

@@ -28,7 +28,7 @@ internal sealed partial class MainForm
         var px = (int)Math.Round(16f * DeviceDpi / 96f);
         _menu = new MenuStrip { ImageScalingSize = new Size(px, px) };
         var mFile = new ToolStripMenuItem("&Bestand");
-        var miZettingen = Mi("&Instellingen...", "\uE713", (Keys.Control | Keys.Oemcomma), () => { SettingsForm.Show(this, _settings); SaveSettingsNow(); }, "Ctrl+,");
+        var miZettingen = Mi("&Instellingen...", "\uE713", (Keys.Control | Keys.Oemcomma), () => { OpenSettings(0); SaveSettingsNow(); }, "Ctrl+,");
         var miExit = Mi("&Afsluiten", "\uE7E8", Keys.None, Close, "Alt+F4");
         mFile.DropDownItems.AddRange(new ToolStripItem[] { miZettingen, new ToolStripSeparator(), miExit });
 
@@ -54,9 +54,9 @@ internal sealed partial class MainForm
         mBeeld.DropDownItems.Add(Mi("&Bluetooth-communicatie...", "\uE8BD", Keys.Control | Keys.L, ShowLogWindow));
 
         var mHelp = new ToolStripMenuItem("&Help");
-        mHelp.DropDownItems.Add(Mi("&Controleren op updates...", "\uE946", Keys.None, () => _ = UpdateChecker.CheckAsync(this, _settings, this)));
+        mHelp.DropDownItems.Add(Mi("&Controleren op updates...", "\uE946", Keys.None, () => ShowUpdateWindow(null)));
         mHelp.DropDownItems.Add(new ToolStripSeparator());
-        mHelp.DropDownItems.Add(Mi("&Over PixelShow...", "\uE946", Keys.None, () => UpdateChecker.ShowAbout(this)));
+        mHelp.DropDownItems.Add(Mi("&Over PixelShow...", "\uE946", Keys.None, () => { using var about = new AboutForm(); about.ShowDialog(this); }));
 
         _menu.Items.AddRange([mFile, mScreen, mBeeld, mHelp]);
         MainMenuStrip = _menu;
@@ -68,7 +68,7 @@ internal sealed partial class MainForm
         var cmDevice = new ToolStripMenuItem("&Apparaat") { Image = Icons.MenuIcon("\uE772", px) };
         var cmOn = Mi("Scherm &aan", "\uE7E8", Keys.None, () => _ = RunConnectAsync(TurnOnCurrent));
         var cmOff = Mi("Scherm &uit", "\uE7E8", Keys.None, TurnOffCurrent);
-        var cmInfo = Mi("Apparaat&informatie...", "\uE946", Keys.None, ShowCurrentDeviceInfo);
+        var cmInfo = Mi("Apparaat&informatie...", "\uE946", Keys.None, () => RunUi(ShowDeviceInfoAsync));
         cmDevice.DropDownItems.AddRange(new ToolStripItem[] { cmOn, cmOff, new ToolStripSeparator(), cmInfo });
         _listMenu.Items.AddRange(new ToolStripItem[] { miRename2, miRemove2, cmDevice });
         _listMenu.Opening += (_, _) =>
@@ -80,15 +80,15 @@ internal sealed partial class MainForm
             miRename2.Enabled = miRemove2.Enabled;
 
             var c = _selCtx;
-            // The device submenu only applies to badges. For anything else all of its entries are
-            // disabled.
-            if (c?.Entry.IsBadge == true)
+            // The device submenu only applies to displays (power command and device information).
+            // For a badge or group all of its entries are disabled.
+            if (c is { Entry.IsBadge: false })
             {
                 cmDevice.Enabled = grp || _selGroup == null;
-                cmOn.Enabled = c.State == LinkState.Disconnected;
+                cmOn.Enabled = c.State == LinkState.Off;
                 // Off is offered only once a link exists, that is, not while disconnected and not
                 // during a connect attempt.
-                cmOff.Enabled = c.State != LinkState.Disconnected && c.State != LinkState.Connecting;
+                cmOff.Enabled = c.State != LinkState.Off && c.State != LinkState.Connecting;
                 cmInfo.Enabled = true;
             }
             else

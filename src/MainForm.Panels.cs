@@ -19,16 +19,16 @@ internal sealed partial class MainForm : Form, IDisplayController
     private readonly Button _rssColorBtn = Ui.ColorButton(Color.White);
     private readonly TextBox _rssExtra = new() { Width = 80, PlaceholderText = "bijv. 4" };
     private readonly TextBox _rssSep = new() { Width = 110, PlaceholderText = " " };
-    private readonly CheckBox _rssOn = new() { Text = "", AutoSize = true };
-    private readonly Button _rssNowBtn = new() { AutoSize = true };
+    private readonly CheckBox _rssOn = new() { Text = "Ticker actief", AutoSize = true };
+    private readonly Button _rssNowBtn = new() { Text = "Nu verversen", AutoSize = true };
     private readonly Label _rssInfo = new() { AutoSize = true, Padding = new Padding(0, 6, 0, 6) };
 
     private readonly TextBox _phpUrl = new() { Width = 420, PlaceholderText = "https://.../php/poll.php" };
     private readonly NumericUpDown _phpInterval = new() { Minimum = 1, Maximum = 1440, Width = 80 };
     private readonly ComboBox _phpFit = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 210 };
     private readonly CheckBox _phpSmooth = new() { Text = "Gladstrijken", AutoSize = true };
-    private readonly CheckBox _phpOn = new() { Text = "", AutoSize = true };
-    private readonly Button _phpNowBtn = new() { AutoSize = true };
+    private readonly CheckBox _phpOn = new() { Text = "Script actief", AutoSize = true };
+    private readonly Button _phpNowBtn = new() { Text = "Nu verversen", AutoSize = true };
     private readonly Label _phpInfo = new() { AutoSize = true, Padding = new Padding(0, 6, 0, 6) };
 
     private readonly Dictionary<string, FeedRuntime> _groupScripts = new();

@@ -1,0 +1,221 @@
+using System.Runtime.InteropServices;
+
+namespace PixelShow;
+
+// De webbediening (IDisplayController) en wat het hoofdscherm verder aanroept: menu-items, het
+// verbinden vanuit het contextmenu, de voedingen na het verbinden en het tonen van plaatjes en tekst.
+internal sealed partial class MainForm
+{
+    /// <summary>Het display toont geen PNG groter dan één inhoudsvenster; groter gaat als GIF.</summary>
+    private const int MaxPngBytes = ContentPackets.WindowSize;
+    /// <summary>Zoveel logregels blijven bewaard; daarboven gaan de oudste 1000 weg.</summary>
+    private const int MaxLogEntries = 5000;
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, IntPtr lParam);
+
+    /// <summary>Mono kent Control.DeviceDpi niet; de DPI van het scherm komt dan uit GDI+.</summary>
+    private new int DeviceDpi
+    {
+        get
+        {
+            using var g = CreateGraphics();
+            return (int)Math.Round(g.DpiX);
+        }
+    }
+
+    private static HttpClient CreateHttp()
+    {
+        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("PixelShow/" + AppInfo.Version);
+        return http;
+    }
+
+    private ToolStripMenuItem Mi(string text, string glyph, Keys keys, Action onClick, string? shortcutText = null)
+    {
+        var px = (int)Math.Round(16f * DeviceDpi / 96f);
+        var item = new ToolStripMenuItem(text, Icons.MenuIcon(glyph, px));
+        if (keys != Keys.None) item.ShortcutKeys = keys;
+        if (shortcutText != null) item.ShortcutKeyDisplayString = shortcutText;
+        item.Click += (_, _) => onClick();
+        return item;
+    }
+
+    /// <summary>Een groep is te wijzigen zolang er geen opdracht loopt.</summary>
+    private bool IsEditableGroup(GroupEntry g) => !_sending && _settings.Groups.Contains(g);
+
+    /// <summary>Verbindt het gekozen display en voert daarna <paramref name="then"/> erop uit.</summary>
+    private async Task RunConnectAsync(Func<Task> then)
+    {
+        if (_selCtx is not { } ctx) return;
+        try
+        {
+            ctx.ManualOff = false;
+            await ConnectAsync(ctx, true);
+            if (ctx.IsConnected) await InCtxAsync(ctx, then);
+        }
+        catch (Exception ex)
+        {
+            AddLogFor(ctx, "Fout: " + ex.Message);
+            _status.Text = ex.Message;
+        }
+    }
+
+    private Task TurnOnCurrent() => SendAsync(LedProtocol.Power(true));
+
+    private void TurnOffCurrent() => Send(LedProtocol.Power(false));
+
+    private bool RssReady(DisplayContext? ctx, GroupEntry? group) => RssCallbacks(ctx, group).ready();
+
+    private bool ScriptReady(DisplayContext? ctx, GroupEntry? group)
+        => ScriptCallbacks(ctx, group, (ctx?.Entry.Script ?? group?.Script)!).ready();
+
+    /// <summary>Start de ticker en het script van een display dat net verbonden is, en van zijn groep zodra die compleet is.</summary>
+    private async void FeedsOnConnectedAsync(DisplayContext ctx)
+    {
+        await RunRssAsync(ctx, null);
+        await RunScriptAsync(ctx, null);
+        if (ctx.Group is { } g && GroupReady(g))
+        {
+            await RunRssAsync(null, g);
+            await RunScriptAsync(null, g);
+        }
+    }
+
+    /// <summary>
+    /// Speelt de zojuist gevulde tickerslots af, samen met de slots bij "Ook meespelen", en geeft
+    /// die extra slots terug.
+    /// </summary>
+    private List<int> ApplySlotPlaylist(DisplayContext ctx, int first, List<int> slots)
+    {
+        var cfg = ctx.InActiveGroup ? ctx.Group!.Ticker : ctx.Entry.Ticker;
+        var extras = cfg.ExtraSlots.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+            .Select(x => int.TryParse(x, out int n) ? n : 0)
+            .Where(n => n >= 1 && n <= 4 && !slots.Contains(n))
+            .Distinct()
+            .ToList();
+        if (slots.Count == 0) return extras;
+        foreach (var slot in slots) RegisterSlotFor(ctx.Entry.Address, slot, "RSS-ticker", "Tekst (display)", null);
+        Send(LedProtocol.PlaySlots(slots.Concat(extras).Select(s => (byte)s).ToList()));
+        ctx.DirectMode = false;
+        ctx.LastSlot = first;
+        return extras;
+    }
+
+    /// <summary>De tekstopmaak van een webopdracht; wat de opdracht weglaat, komt van het tabblad Tekst.</summary>
+    private TextOptions ApiTextOptions(ApiTextRequest r)
+    {
+        var ui = CurrentTextOptions();
+        return new TextOptions
+        {
+            Text = r.Text ?? "",
+            FontFamily = string.IsNullOrWhiteSpace(r.Font) ? ui.FontFamily : r.Font!.Trim(),
+            SizePx = Math.Clamp(r.Size ?? ui.SizePx, 4, 200),
+            Bold = r.Bold ?? ui.Bold,
+            Smooth = r.Smooth ?? ui.Smooth,
+            Fore = ApiColor(r.Color, ui.Fore),
+            Back = ApiColor(r.Background, ui.Back),
+            OffsetY = r.Offset ?? ui.OffsetY,
+            Scroll = r.Scroll ?? ui.Scroll,
+            StepPx = Math.Clamp(r.Step ?? ui.StepPx, 1, 16),
+            FrameDelayMs = Math.Clamp(r.Delay ?? ui.FrameDelayMs, 20, 1000),
+        };
+    }
+
+    private static Color ApiColor(string? text, Color fallback)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return fallback;
+        try { return ColorTranslator.FromHtml(text!.Trim()); }
+        catch (Exception) { throw new ApiException(400, "Ongeldige kleur: " + text); }
+    }
+
+    /// <summary>Tekent de tekst op één regel en stuurt hem als plaatje of animatie.</summary>
+    private async Task SendTextAsync(TextOptions options, int slot, string what)
+    {
+        EnsureReady();
+        var result = TextRenderer.Render(options, _dispW, _dispH);
+        try { await SendFramesAsync(result.Frames, result.Delays, what, "Tekst", ShortName(options.Text), slot); }
+        finally { ImageTools.DisposeAll(result.Frames); }
+    }
+
+    /// <summary>Een plaatje (png, jpg, gif of bmp) op de maat van het display zetten en sturen.</summary>
+    private async Task ShowImageCoreAsync(byte[] data, FitMode mode, bool smooth, int slot, string what, string name)
+    {
+        EnsureReady();
+        List<Bitmap> source;
+        List<int> delays;
+        try
+        {
+            using var ms = new MemoryStream(data);
+            (source, delays) = ImageTools.Load(ms);
+        }
+        catch (Exception) { throw new ApiException(400, "Dit is geen geldig plaatje (png, jpg, gif of bmp)."); }
+        List<Bitmap> frames;
+        try
+        {
+            if (source.Count > MaxApiFrames) throw new ApiException(400, $"Te veel beelden in de animatie (maximaal {MaxApiFrames}).");
+            frames = source.Select(f => ImageTools.Prepare(f, _dispW, _dispH, mode, smooth)).ToList();
+        }
+        finally { ImageTools.DisposeAll(source); }
+        try { await SendFramesAsync(frames, delays, what, null!, name, slot); }
+        finally { ImageTools.DisposeAll(frames); }
+    }
+
+    // ---- IDisplayController: elk lid via OnTarget naar de bestaande code ----
+
+    public Task SetBrightnessAsync(string? target, int percent) => OnTarget(target,
+        async c =>
+        {
+            EnsureReady();
+            c.Entry.Brightness = percent;
+            _settings.Save();
+            await SendAsync(LedProtocol.Brightness(percent));
+            if (c == _selCtx) { _updatingUi = true; try { LoadScreenControls(); } finally { _updatingUi = false; } }
+        },
+        async g =>
+        {
+            CheckGroupReady(g);
+            foreach (var c in GroupContexts(g))
+            {
+                c.Entry.Brightness = percent;
+                await WriteToAsync(c, LedProtocol.Brightness(percent));
+            }
+            _settings.Save();
+        });
+
+    public Task ShowTextAsync(string? target, ApiTextRequest request) => OnTarget(target,
+        c => ApplyFromApiAsync(c, request),
+        async g =>
+        {
+            if (request.Native == true)
+                throw new ApiException(400, "De eigen tekstopdracht van het display kan niet voor een groep; laat native weg.");
+            CheckGroupReady(g);
+            var options = ApiTextOptions(request);
+            var canvas = GroupCanvasSize(g, GroupTileSize(g));
+            var result = string.IsNullOrWhiteSpace(request.Text2)
+                ? TextRenderer.Render(options, canvas.w, canvas.h)
+                : TextRenderer.RenderLines(options,
+                    [new(options.Text, ParseAlign(request.Align), options.Scroll),
+                     new(request.Text2!, ParseAlign(request.Align2), request.Scroll2 ?? options.Scroll)], canvas.w, canvas.h);
+            try { await SendGroupAsync(g, result.Frames, result.Delays, "tekst (web)"); }
+            finally { ImageTools.DisposeAll(result.Frames); }
+        });
+
+    public Task ShowImageAsync(string? target, byte[] data, FitMode fit, bool smooth, int slot) => OnTarget(target,
+        _ => ShowImageCoreAsync(data, fit, smooth, slot, "plaatje (web)", "Web-plaatje"),
+        g => ShowGroupImageBytesAsync(g, data, fit, smooth, "plaatje (web)"));
+
+    public Task DeleteAllAsync(string? target) => OnTarget(target,
+        _ => DeleteAllCoreAsync(),
+        async g =>
+        {
+            CheckGroupReady(g);
+            foreach (var c in GroupContexts(g)) await InCtxAsync(c, DeleteAllCoreAsync);
+        });
+
+    public Task PlaySlotsAsync(string? target, IReadOnlyList<int> slots) => OnTarget(target, _ => PlaySlotsCoreAsync(slots));
+
+    public Task PlayPlaylistAsync(string? target) => OnTarget(target, _ => PlaySlotsCoreAsync(PlaylistSlots()));
+
+    public Task DeleteSlotsAsync(string? target, IReadOnlyList<int> slots) => OnTarget(target, _ => DeleteSlotsCoreAsync(slots));
+}

@@ -1,0 +1,13 @@
+namespace PixelShow;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main()
+    {
+        ApplicationConfiguration.Initialize();
+        // The page builders translate with Loc, so the language is set before the window is made.
+        Loc.Init(AppSettings.Load().Language!);
+        Application.Run(new MainForm());
+    }
+}
