@@ -40,6 +40,8 @@ internal sealed class DisplayContext : IDisposable
     public DateTime LastDisconnect { get; set; } = DateTime.MinValue;
     public bool DirectMode { get; set; }
     public int LastSlot { get; set; }
+    /// <summary>Het scorebord volgt live op dit scherm.</summary>
+    public bool SbLive { get; set; }
     /// <summary>Lid van een groep, anders null.</summary>
     public GroupEntry? Group { get; set; }
     /// <summary>

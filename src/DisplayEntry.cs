@@ -27,6 +27,9 @@ internal sealed class DisplayEntry
 
     public bool PlayAfterSave { get; set; }
 
+    /// <summary>Subwachtwoord van het display; 0 = geen.</summary>
+    public int SubPassword { get; set; }
+
     /// <summary>LedMatrix of een badge.</summary>
     public ScreenKind Kind { get; set; }
 
