@@ -1,3 +1,5 @@
+// Part of the stand-in for the Windows Runtime Bluetooth API and the devices; see Devices.cs.
+
 using System.Runtime.CompilerServices;
 using Windows.Foundation;
 
