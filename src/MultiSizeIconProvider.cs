@@ -26,6 +26,55 @@ internal static class NativeText
     public static List<byte[]> Windows(TextOptions text, NativeTextOptions o, int displayHeight, byte slot,
         out int chunkCount)
     {
+        Check(displayHeight, o);
+        using var bitmap = TextRenderer.RenderStrip(text, displayHeight, out _);
+        return ContentPackets.TextWindows(Transfer(bitmap, o, displayHeight, out chunkCount), slot);
+    }
+
+    /// <summary>
+    /// Controleert wat Windows zou weigeren: de instellingen en de breedte van elk deel, getekend
+    /// zoals <see cref="LedProtocol.Text"/> het doet. Geeft de reden in <paramref name="error"/>.
+    /// </summary>
+    public static bool Validate(int height, NativeTextOptions o, List<string> parts, out string error)
+    {
+        try
+        {
+            Check(height, o);
+            foreach (var part in parts)
+            {
+                using var strip = LedStrip(part, height);
+                Transfer(strip, o, height, out _);
+            }
+            error = "";
+            return true;
+        }
+        catch (ApiException ex)
+        {
+            error = ex.Message;
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// De tekst in het LED-lettertype als strook van <paramref name="height"/> (16 of 32) hoog,
+    /// wit op zwart; de letters worden per 16 pixels hoogte één keer zo groot.
+    /// </summary>
+    internal static Bitmap LedStrip(string text, int height)
+    {
+        var scale = Math.Max(1, height / 16);
+        var mask = LedFont.Mask(text);
+        var strip = new Bitmap(Math.Max(1, mask.GetLength(0) * scale), height);
+        using (var g = Graphics.FromImage(strip)) g.Clear(Color.Black);
+        var top = (height - LedFont.Height * scale) / 2;
+        for (var x = 0; x < mask.GetLength(0); x++)
+            for (var y = 0; y < LedFont.Height; y++)
+                if (mask[x, y]) Dots.Rect(strip, x * scale, top + y * scale, scale, scale, Color.White);
+        return strip;
+    }
+
+    /// <summary>De instellingen die het display niet aankan; gooit een ApiException met de reden.</summary>
+    internal static void Check(int displayHeight, NativeTextOptions o)
+    {
         // Only heights 16 and 32 have a known chunk layout; anything else is turned away before
         // any rendering.
         if (displayHeight is not (16 or 32))
@@ -38,10 +87,13 @@ internal static class NativeText
             throw new ApiException(400, "De snelheid moet 0 tot en met 100 zijn.");
         if (o.Rainbow is < 0 or > 9)
             throw new ApiException(400, "De regenboogstand moet 0 tot en met 9 zijn.");
+    }
 
+    /// <summary>De overdracht voor een strook: kop en blokjes, zonder de vensters eromheen.</summary>
+    internal static byte[] Transfer(Bitmap bitmap, NativeTextOptions o, int displayHeight, out int chunkCount)
+    {
         var chunk = displayHeight == 16 ? 8 : 16;
         var bytesPerRow = chunk / 8;
-        using var bitmap = TextRenderer.RenderStrip(text, displayHeight, out _);
         // Rounds up so a partial last chunk is still sent; a 20-pixel strip in 8-pixel chunks
         // gives 3.
         var count = (bitmap.Width + chunk - 1) / chunk;
@@ -78,6 +130,6 @@ internal static class NativeText
                     transfer.Add(value);
                 }
         }
-        return ContentPackets.TextWindows([.. transfer], slot);
+        return [.. transfer];
     }
 }
