@@ -141,11 +141,8 @@ internal static class TextRenderer
         FontFamily family;
         try { family = new FontFamily(o.FontFamily); }
         catch (ArgumentException) { family = new FontFamily(GenericFontFamilies.SansSerif); }
-        using (family)
-        {
-            var style = o.Bold && family.IsStyleAvailable(FontStyle.Bold) ? FontStyle.Bold : FontStyle.Regular;
-            return new Font(family, Math.Max(1f, o.SizePx), style, GraphicsUnit.Pixel);
-        }
+        var style = o.Bold && family.IsStyleAvailable(FontStyle.Bold) ? FontStyle.Bold : FontStyle.Regular;
+        return new Font(family, Math.Max(1f, o.SizePx), style, GraphicsUnit.Pixel);
     }
 
     /// <summary>
@@ -201,7 +198,9 @@ internal static class TextRenderer
                 // Coverage is the brightest channel of the white-on-black drawing.
                 var c = pixels[i];
                 var cover = Math.Max(c & 0xFF, Math.Max((c >> 8) & 0xFF, (c >> 16) & 0xFF));
-                if (!smooth) cover = cover >= 128 ? 255 : 0;
+                // Where the hint is not honoured (libgdiplus draws smoothed anyway), a pixel counts
+                // as lit from about 40% coverage, which keeps thin strokes of small fonts.
+                if (!smooth) cover = cover >= 96 ? 255 : 0;
                 pixels[i] = Mix(back, fore, cover).ToArgb();
             }
             Marshal.Copy(pixels, 0, data.Scan0, pixels.Length);
