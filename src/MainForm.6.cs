@@ -497,7 +497,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 int col = g.MemberCol(m), row = g.MemberRow(m);
                 List<DisplayContext> displays = [disp];
                 var (dframes, ddelays) = perDisplay is null
-                    ? (frames, delays)
+                    ? (frames.Select(f => CutTile(g, f, m, tile)).ToList(), delays)
                     : perDisplay(m, disp);
                 try
                 {
@@ -506,7 +506,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 using TransferMode lifted = disp.Client.HoldUploadLane();
                 return disp.Client.SendSequenceAsync(dframes, dframes.Select(_ => tile.w).ToList(),
                     dframes.Select(_ => tile.h).ToList(), ddelays, (byte)slot,
-                    (b, t) => SetStatusFor(disp, (t == 0 ? "Overzetten" : "Opslaan") + " " + (t == 0 ? "begonnen" : "klaar") + $": {dframes[b]}/{dframes.Count}"));}));
+                    (b, t) => SetStatusFor(disp, (t == 0 ? "Overzetten" : "Opslaan") + " " + (t == 0 ? "begonnen" : "klaar") + $": {b + 1}/{dframes.Count}"));}));
                 var live = displays.Where(d => d.IsConnected).ToList();
                 // A failure here is only logged, so the remaining members still receive their
                 // content.
@@ -523,9 +523,9 @@ internal sealed partial class MainForm : Form, IDisplayController
                 }
                 finally
                 {
-                    // Frames from perDisplay are created per member and are disposed here. The
-                    // shared frames belong to the caller, which disposes them itself.
-                    if (perDisplay is not null) foreach (var f in dframes) f.Dispose();
+                    // Each member's frames (its tile of the shared frames, or those from
+                    // perDisplay) are created per member and are disposed here.
+                    foreach (var f in dframes) f.Dispose();
                 }
             }
             if (what == "scorebord")

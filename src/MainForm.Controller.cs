@@ -161,6 +161,47 @@ internal sealed partial class MainForm
         finally { ImageTools.DisposeAll(frames); }
     }
 
+    /// <summary>Zet een plaatje van het script direct op het display (of, met <paramref name="save"/>, in het gekozen slot) en geeft het vrij.</summary>
+    private async Task ShowImageAsync(Bitmap prepared, string name, bool save)
+    {
+        try { await SendFramesAsync([prepared], [1000], "plaatje (script)", null!, name, save ? (int)_imgSlotNum.Value : 0); }
+        finally { prepared.Dispose(); }
+    }
+
+    // ---- groepen ----
+
+    /// <summary>Zo lang mag de upload naar één display duren voor hij als vastgelopen geldt.</summary>
+    private static readonly TimeSpan TransferWatchdog = TimeSpan.FromSeconds(30);
+
+    /// <summary>Voortgang van één display in de statusregel; mag van een andere draad komen.</summary>
+    private void SetStatusFor(DisplayContext ctx, string text) => SafeInvoke(() => _status.Text = ctx.Title + ": " + text);
+
+    /// <summary>
+    /// Legt het subwachtwoord van de displays vast (0 = geen) en wacht tot elk weer antwoordt, zodat
+    /// de volgende opdracht een display treft dat klaar is met opslaan.
+    /// </summary>
+    private async Task ApplySubWaitAsync(List<DisplayContext> displays, int subPassword)
+    {
+        foreach (var c in displays)
+        {
+            c.Entry.SubPassword = subPassword;
+            if (await RequestAsync(c, LedProtocol.HardwareInfo(), d => d.Length >= 4 && d[2] == 0x05 && d[3] == 0x80) is null)
+                throw new TimeoutException(c.Title + " antwoordt niet.");
+        }
+        _settings.Save();
+    }
+
+    /// <summary>
+    /// Wacht hoogstens <paramref name="limit"/> tot elk display van een actieve groep dat vanzelf hoort
+    /// te verbinden weer verbonden is: na een lange upload valt een lid soms even weg.
+    /// </summary>
+    private async Task PacePresenceAsync(TimeSpan limit)
+    {
+        var end = DateTime.Now + limit;
+        while (DateTime.Now < end && _displays.Any(d => d.InActiveGroup && !d.ManualOff && !d.IsConnected && WantsAutoConnect(d)))
+            await Task.Delay(500);
+    }
+
     // ---- IDisplayController: elk lid via OnTarget naar de bestaande code ----
 
     public Task SetBrightnessAsync(string? target, int percent) => OnTarget(target,

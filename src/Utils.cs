@@ -176,17 +176,17 @@ internal sealed class AppSettings
     public int PhpFit { get; set; }                  // 0 = vullen (bijsnijden), 1 = passend, 2 = uitrekken
     public bool PhpSmooth { get; set; }              // true = gladde pixels; false = harde pixel art
 
-    // scoreboard — kleuren in COLORREF-volgorde (0x00BBGGRR).
+    // scoreboard — kleuren als 0x00RRGGBB (MainForm.RgbColor); standaard rood, blauw en wit.
     public int ScoreA { get; set; }
     public int ScoreB { get; set; }
     public string ScoreNameA { get; set; } = "";
     public string ScoreNameB { get; set; } = "";
     public string ScoreSeparator { get; set; } = "-";
-    public int ScoreColorA { get; set; }
-    public int ScoreColorB { get; set; }
-    public int ScoreSeparatorColor { get; set; }
-    public int ScoreNameColorA { get; set; }
-    public int ScoreNameColorB { get; set; }
+    public int ScoreColorA { get; set; } = 0xFF4040;
+    public int ScoreColorB { get; set; } = 0x40A0FF;
+    public int ScoreSeparatorColor { get; set; } = 0xFFFFFF;
+    public int ScoreNameColorA { get; set; } = 0xFFFFFF;
+    public int ScoreNameColorB { get; set; } = 0xFFFFFF;
     public bool ScoreShowNames { get; set; }
     public bool ScoreNamesBelow { get; set; }
     public int ScoreLongNames { get; set; }              // 0 = overlopen, 1 = in-/uitfaden, 2 = verspringen
