@@ -355,6 +355,7 @@ internal static class Loc
         ("Alleen passende apparaten tonen", "Only show matching devices"),
         ("Type", "Type"),
         ("Funscreen", "Funscreen"),
+        ("LED-badge", "LED badge"),
         ("onbekend", "unknown"),
         ("Gevonden Bluetooth-apparaten (die nog niet in de lijst staan). Zet het display aan en houd het in de buurt van de pc.", "Found Bluetooth devices (not yet in the list). Turn the display on and keep it near the PC."),
         ("Gevonden Bluetooth-apparaten (die nog niet in de lijst staan). Kies de badge; zijn naam verschilt per fabrikant. PixelShow herkent het type aan de diensten die het apparaat zelf meldt.", "Found Bluetooth devices (not yet in the list). Pick the badge; its name differs per manufacturer. PixelShow recognises the type from the services the device advertises."),

@@ -233,7 +233,7 @@ public sealed class SettingsForm : Form
                 UpdateBeta = upBeta.Checked,
                 UpdateAlpha = upAlpha.Checked
             };
-            using var f = new UpdateForm(tmp);
+            using var f = new UpdateForm(tmp, null, null);
             f.ShowDialog(this);
         };
 
