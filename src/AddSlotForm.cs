@@ -16,7 +16,9 @@ internal sealed class AddSlotForm : Form
     {
         Ui.Dialog(this, "Slot toevoegen", 400, 176);
         var note = Ui.Note("Voeg een slot toe dat al in het display staat, zodat je het kunt afspelen. PixelShow heeft daar geen kopie van.", 376);
-        note.Location = new Point(9, 10);
+        // A fixed two-line box: Mono does not grow an auto-sized label placed by hand when it wraps.
+        note.AutoSize = false;
+        note.Bounds = new Rectangle(9, 10, 380, 40);
         var slotLabel = new Label { Text = "Slotnummer:", AutoSize = true, Location = new Point(12, 66) };
         _slot = new NumericUpDown
         {
