@@ -20,7 +20,7 @@ internal sealed class DrawEditorForm : Form
     private readonly int _h;
     private readonly List<Bitmap> _frames = [];
     private readonly List<int> _delays = [];
-    private readonly PixelCanvas _canvas = new() { Size = new Size(720, 330) };
+    private readonly PixelCanvas _canvas = new() { Size = new Size(700, 300) };
     private readonly Label _frameLabel = new() { AutoSize = true, Margin = new Padding(8, 7, 8, 0) };
     private readonly NumericUpDown _delay = new() { Minimum = 20, Maximum = 10000, Increment = 10, Value = 100, Width = 70 };
     private readonly Button _color = Ui.ColorButton(Color.White);

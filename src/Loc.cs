@@ -791,6 +791,7 @@ internal static class Loc
         ("Er is ffmpeg nodig om de video te lezen. Stel het in bij Instellingen > Algemeen, onder \"ffmpeg (voor video importeren)\".",
             "ffmpeg is needed to read the video. Set it up in Settings > General, under \"ffmpeg (for importing video)\"."),
         ("ffmpeg staat niet in het gedownloade archief.", "ffmpeg is not in the downloaded archive."), ("Uitpakken mislukt: ", "Extracting failed: "),
+        ("geen antwoord binnen 30 seconden.", "no answer within 30 seconds."),
         ("Menu", "Menu"), ("Instellingen...", "Settings..."), ("Afsluiten", "Exit"),
         ("Scherm toevoegen...", "Add screen..."), ("Groep toevoegen...", "Add group..."), ("Hernoemen", "Rename"),
         ("Beeld", "View"), ("Bluetooth-communicatie...", "Bluetooth communication..."),

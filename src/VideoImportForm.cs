@@ -42,7 +42,12 @@ internal sealed class VideoImportForm : Form
             Ui.Hint("Hoogte 0 houdt de verhouding van de video aan.", 500),
             _info, _preview);
         if (_ffmpeg is null)
-            page.Controls.Add(Ui.Note("Er is ffmpeg nodig om de video te lezen. Stel het in bij Instellingen > Algemeen, onder \"ffmpeg (voor video importeren)\".", 500));
+        {
+            var where = Ui.Note("Er is ffmpeg nodig om de video te lezen. Stel het in bij Instellingen > Algemeen, onder \"ffmpeg (voor video importeren)\".", 500);
+            where.ForeColor = Color.DarkRed;
+            page.Controls.Add(where);
+            page.Controls.SetChildIndex(where, 0);
+        }
         var cancel = Ui.DlgBtn("Annuleren", DialogResult.Cancel);
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 44 };
         _ok.Location = new Point(540 - 2 * 104, 8);

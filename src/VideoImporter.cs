@@ -66,11 +66,20 @@ internal static class VideoImporter
             {
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("PixelShow/" + AppInfo.Version);
                 HttpResponseMessage response;
-                try { response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token); }
+                // A site that never answers would keep the download waiting; the answer's headers
+                // get 30 seconds, the archive itself as long as it takes.
+                using var wait = CancellationTokenSource.CreateLinkedTokenSource(token);
+                wait.CancelAfter(TimeSpan.FromSeconds(30));
+                try { response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, wait.Token); }
                 catch (HttpRequestException ex) when (ex.InnerException is not null)
                 {
                     // The outer message says only that the request failed; the reason is inside.
                     throw new HttpRequestException($"{new Uri(url).Host}: {ex.InnerException.Message}", ex);
+                }
+                catch (OperationCanceledException) when (!token.IsCancellationRequested)
+                {
+                    // Not the user's cancel, so it must reach the caller as an error.
+                    throw new TimeoutException($"{new Uri(url).Host}: geen antwoord binnen 30 seconden.");
                 }
                 using (response)
                 {
