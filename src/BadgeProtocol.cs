@@ -100,10 +100,11 @@ internal static class BadgeProtocol
         return px;
     }
 
-    /// <summary>Tekst in het lettertype van de badge; leeg is het ingebouwde schreefloze.</summary>
+    /// <summary>Tekst in het lettertype van de badge; leeg is het ingebouwde pixelfont (LedFont).</summary>
     private static bool[,] FromText(DisplayEntry entry, string text, int height)
     {
-        var family = string.IsNullOrEmpty(entry.BadgeFont) ? FontFamily.GenericSansSerif : new FontFamily(entry.BadgeFont);
+        if (string.IsNullOrEmpty(entry.BadgeFont)) return LedFont.Mask(text);
+        var family = new FontFamily(entry.BadgeFont);
         using var font = new Font(family, entry.BadgeFontPx, entry.BadgeBold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
         using var format = (StringFormat)StringFormat.GenericTypographic.Clone();
         format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;

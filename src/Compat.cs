@@ -65,11 +65,6 @@ internal static class Net48Compat
         public void AddRange(params TabPage[] items) => pages.AddRange(items);
     }
 
-    extension(Control control)
-    {
-        public IAsyncResult BeginInvoke(Action action) => control.BeginInvoke((Delegate)action);
-    }
-
     extension(string text)
     {
         public string Replace(string oldValue, string newValue, StringComparison comparison)

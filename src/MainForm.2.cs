@@ -42,9 +42,9 @@ internal sealed partial class MainForm : Form, IDisplayController
             if (ble)
             {
                 // Keeps at least 2000 ms between the last disconnect and a new attempt; for
-                // example, a disconnect 500 ms ago gives a 1500 ms wait. A negative value means
-                // the gap has already passed.
-                var left = 2000 - (int)(DateTime.Now - ctx.LastDisconnect).TotalMilliseconds;
+                // example, a disconnect 500 ms ago gives a 1500 ms wait. The elapsed time is capped
+                // before the cast, so a first attempt (LastDisconnect unset) waits 0 ms.
+                var left = 2000 - (int)Math.Min(2000, (DateTime.Now - ctx.LastDisconnect).TotalMilliseconds);
                 if (left > 0) await Task.Delay(left);
             }
             try
@@ -510,7 +510,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 return;
             }
             // The same 2000 ms gap after a disconnect as for badges.
-            var left = 2000 - (int)(DateTime.Now - ctx.LastDisconnect).TotalMilliseconds;
+            var left = 2000 - (int)Math.Min(2000, (DateTime.Now - ctx.LastDisconnect).TotalMilliseconds);
             if (left > 0) await Task.Delay(left);
             try
             {

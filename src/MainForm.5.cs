@@ -152,6 +152,8 @@ internal sealed partial class MainForm : Form, IDisplayController
         string previous = _tabs.SelectedTab?.Text;
         // The tab pages are rebuilt for every selection. The previously chosen tab is then
         // restored by its caption, if that caption exists in the new set.
+        // Mono's TabControl fails when the page that holds the focus is removed, so the focus moves first.
+        if (_tabs.ContainsFocus) _list.Focus();
         _tabs.TabPages.Clear();
         if (_selCtx?.Entry is { IsBadge: not false })
         {
@@ -823,7 +825,7 @@ internal sealed partial class MainForm : Form, IDisplayController
             catch (Exception ex) when (frameNo <= 3)
             {
                 Exception ex2 = ex;
-                BeginInvoke(delegate
+                BeginInvoke((Action)delegate
                 {
                     AddLog($"LET OP: het display neemt het ritme niet aan ({ex2.Message}). Waarschijnlijk is {ctx.Title} van groep wisselen verbinding verbroken; verbind het opnieuw en start het ritme opnieuw.");
                 });

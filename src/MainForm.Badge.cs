@@ -141,7 +141,13 @@ internal sealed partial class MainForm
         change(slot);
         UpdateBadgeKind();
         _bdLoading = true;
-        try { _bdList.Items[_bdList.SelectedIndex] = BadgeSlotText(slot); }
+        try
+        {
+            _bdList.Items[_bdList.SelectedIndex] = BadgeSlotText(slot);
+            // Replacing an item moves the check marks under Mono; they are set again from the slots.
+            var slots = _selCtx!.Entry.BadgeSlots;
+            for (int i = 0; i < slots.Count; i++) _bdList.SetItemChecked(i, slots[i].Enabled);
+        }
         finally { _bdLoading = false; }
         BadgeChanged();
     }

@@ -79,7 +79,7 @@ internal sealed partial class MainForm
     private readonly StatusStrip _strip = new();
     private readonly ToolStripStatusLabel _status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly ToolStripStatusLabel _stripType = new(), _stripMac = new(), _stripLink = new(), _stripSignal = new();
-    private readonly ToolStripProgressBar _progress = new() { Width = 140 };
+    private readonly ToolStripProgressBar _progress = new() { Width = 140, Visible = false };
     private GroupBox _stripImg = null!, _stripTxt = null!, _stripScore = null!, _stripStyle = null!, _stripLast = null!, _stripBadge = null!;
     private readonly PreviewBox _imgPreview = new(), _textPreview = new(), _lastPreview = new(), _stylePreview = new(),
         _slotPreview = new(), _scPreview = new(), _bdPreview = new();

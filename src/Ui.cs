@@ -21,16 +21,14 @@ internal static class Ui
     /// <summary>Een kader met titel; de inhoud staat onder elkaar.</summary>
     public static GroupBox Card(string title, params Control[] children)
     {
-        var box = new GroupBox
-        {
-            Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            Padding = new Padding(10, 6, 10, 8), Margin = new Padding(0, 0, 0, 10),
-        };
+        var box = new GroupBox { Text = title, Padding = new Padding(10, 6, 10, 8), Margin = new Padding(0, 0, 0, 10) };
         var flow = new FlowLayoutPanel
         {
-            Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-            FlowDirection = FlowDirection.TopDown, WrapContents = false,
+            Location = new Point(box.Padding.Left, box.Padding.Top + box.Font.Height), AutoSize = true,
+            AutoSizeMode = AutoSizeMode.GrowAndShrink, FlowDirection = FlowDirection.TopDown, WrapContents = false,
         };
+        // The box follows its content: GroupBox.AutoSize leaves out the caption under Mono.
+        flow.SizeChanged += (_, _) => box.Size = new Size(flow.Right + box.Padding.Right, flow.Bottom + box.Padding.Bottom);
         flow.Controls.AddRange(children);
         box.Controls.Add(flow);
         return box;
@@ -61,11 +59,24 @@ internal static class Ui
 
     /// <summary>Grijze uitleg die binnen <paramref name="width"/> pixels afbreekt.</summary>
     public static Label Hint(string text, int width = 600)
-        => new() { Text = text, AutoSize = true, MaximumSize = new Size(width, 0), ForeColor = SystemColors.GrayText, Margin = new Padding(3, 4, 3, 4) };
+        => Wrapped(new Label { Text = text, ForeColor = SystemColors.GrayText, Margin = new Padding(3, 4, 3, 4) }, width);
 
     /// <summary>Gewone tekst die binnen <paramref name="width"/> pixels afbreekt.</summary>
     public static Label Note(string text, int width = 600)
-        => new() { Text = text, AutoSize = true, MaximumSize = new Size(width, 0), Margin = new Padding(3, 4, 3, 4) };
+        => Wrapped(new Label { Text = text, Margin = new Padding(3, 4, 3, 4) }, width);
+
+    /// <summary>
+    /// Geeft het label de maat van zijn afgebroken tekst, ook na vertalen; een AutoSize-label met
+    /// MaximumSize meldt onder Mono de hoogte van één regel aan zijn lay-out.
+    /// </summary>
+    private static Label Wrapped(Label label, int width)
+    {
+        void Fit() => label.Size = System.Windows.Forms.TextRenderer.MeasureText(label.Text, label.Font,
+            new Size(width, 0), TextFormatFlags.WordBreak);
+        label.TextChanged += (_, _) => Fit();
+        Fit();
+        return label;
+    }
 
     /// <summary>Een knop onderaan een dialoog die het dialoogresultaat zet.</summary>
     public static Button DlgBtn(string text, DialogResult result, int x = 0, int y = 0, int width = 96)
