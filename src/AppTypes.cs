@@ -11,7 +11,7 @@ internal sealed class TickerSettings
     public int MaxItems { get; set; } = 10;         // 0 = geen grens
     public int SlotFirst { get; set; } = 1;
     public int SlotCount { get; set; } = 1;
-    public int Anim { get; set; }                   // 0 = uit, 1..5 = tekst-effect van het display
+    public int Anim { get; set; } = 1;              // 0 = stilstaand, 1..5 = tekst-effect van het display
     public int Speed { get; set; } = 50;            // 0 = traag … 100 = snel
     public int Rainbow { get; set; }                // 0..8 = vaste kleur, 9 = regenboog
     public int Color { get; set; } = 0x00FFFFFF;    // COLORREF 0x00BBGGRR

@@ -1,0 +1,239 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+
+namespace PixelShow.Tests;
+
+/// <summary>
+/// The program as it runs: MainForm on its own UI thread with two stand-in displays in a group and a
+/// stand-in badge, connected by its own auto-connect, and its web API switched on in the settings.
+/// </summary>
+public sealed class RunningApp : IDisposable
+{
+    public const ulong A = 0xAABBCC000031, B = 0xAABBCC000032, Badge = 0xAABBCC000033;
+    public const string Key = "testsleutel";
+    public readonly string Log = Path.Combine(Path.GetTempPath(), "pixelshow-app-test.log");
+    public readonly HttpClient Http;
+    public readonly string BaseUrl;
+    internal MainForm Form = null!;
+    private readonly Thread _ui;
+
+    public RunningApp()
+    {
+        Environment.SetEnvironmentVariable("PIXELSHOW_BLE_DEVICES",
+            "AA:BB:CC:00:00:31=display:TEST-A:129;AA:BB:CC:00:00:32=display:TEST-B:129;AA:BB:CC:00:00:33=badge:LSLED");
+        Environment.SetEnvironmentVariable("PIXELSHOW_BLE_LOG", Log);
+        File.Delete(Log);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+
+        var s = new AppSettings { SettingsVersion = 3, ApiEnabled = true, ApiPort = port, ApiKey = Key, UpdateCheckOnStartup = false };
+        var a = new DisplayEntry { Address = A, DeviceName = "TEST-A" };
+        var b = new DisplayEntry { Address = B, DeviceName = "TEST-B" };
+        s.Displays.AddRange([a, b, new DisplayEntry { Address = Badge, DeviceName = "LSLED", Kind = ScreenKind.Badge }]);
+        s.Groups.Add(new GroupEntry { Name = "Duo", Members = [new() { Column = 0, DisplayId = a.Id }, new() { Column = 1, DisplayId = b.Id }] });
+        s.Save();
+
+        Loc.Init("nl");
+        var shown = new ManualResetEventSlim();
+        _ui = new Thread(() =>
+        {
+            Form = new MainForm();
+            Form.Shown += (_, _) => shown.Set();
+            Application.Run(Form);
+        });
+        _ui.SetApartmentState(ApartmentState.STA);
+        _ui.Start();
+        Assert.True(shown.Wait(TimeSpan.FromSeconds(60)), "the main window did not open");
+
+        BaseUrl = $"http://127.0.0.1:{port}/";
+        Http = new HttpClient { BaseAddress = new Uri(BaseUrl) };
+        Http.DefaultRequestHeaders.Add("X-Api-Key", Key);
+        for (int i = 0; i < 120 && !AllConnected(); i++) Thread.Sleep(500);
+        Assert.True(AllConnected(), "the displays, the badge and the group did not all connect");
+    }
+
+    private bool AllConnected()
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(Http.GetStringAsync("api/targets").Result);
+            var targets = doc.RootElement.GetProperty("targets").EnumerateArray().ToList();
+            return targets.Count == 4 && targets.All(t => t.GetProperty("connected").GetBoolean());
+        }
+        catch (Exception) { return false; }
+    }
+
+    /// <summary>Calls one of MainForm's own methods on its UI thread, as the button or timer that calls it does.</summary>
+    public Task Call(string method, params object?[] args) => (Task)Form.Invoke(new Func<object?>(() =>
+        typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Form, args)))!;
+
+    internal DisplayContext Context(ulong address) =>
+        ((List<DisplayContext>)typeof(MainForm).GetField("_displays", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form)!)
+            .Single(c => c.Entry.Address == address);
+
+    /// <summary>The lines of the stand-in's log so far, to read only what an action adds.</summary>
+    public int Mark() => File.Exists(Log) ? File.ReadAllLines(Log).Length : 0;
+
+    /// <summary>The packets an address received after <paramref name="mark"/>, split by their length field.</summary>
+    public List<byte[]> Packets(ulong address, int mark)
+    {
+        var bytes = File.ReadAllLines(Log).Skip(mark).Where(l => l.StartsWith(BleAddress.Format(address) + " "))
+            .SelectMany(l => l.Split(' ').Skip(1).Select(h => Convert.ToByte(h, 16))).ToArray();
+        var packets = new List<byte[]>();
+        for (int at = 0; at + 2 <= bytes.Length;)
+        {
+            int len = bytes[at] | bytes[at + 1] << 8;
+            packets.Add(bytes.Skip(at).Take(len).ToArray());
+            at += Math.Max(len, 1);
+        }
+        return packets;
+    }
+
+    public void Dispose()
+    {
+        Form.Invoke(new Action(Form.Close));
+        _ui.Join(TimeSpan.FromSeconds(20));
+        Http.Dispose();
+    }
+}
+
+public class MainFormTests : IClassFixture<RunningApp>
+{
+    private readonly RunningApp _app;
+    public MainFormTests(RunningApp app) => _app = app;
+
+    private async Task<JsonElement> Api(string method, string path, HttpContent? body = null, int status = 200)
+    {
+        var response = await _app.Http.SendAsync(new HttpRequestMessage(new HttpMethod(method), path) { Content = body });
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(status == (int)response.StatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+        return JsonDocument.Parse(text).RootElement.Clone();
+    }
+
+    private static StringContent Json(string json) => new(json, Encoding.UTF8, "application/json");
+
+    /// <summary>The payload of the content windows with this command, in order.</summary>
+    private static byte[] Content(List<byte[]> packets, byte cmd0, byte cmd1, byte slot) =>
+        packets.Where(p => p.Length > 15 && p[2] == cmd0 && p[3] == cmd1 && p[14] == slot).SelectMany(p => p.Skip(15)).ToArray();
+
+    [Fact]
+    public async Task ApiListsTheTargetsAndGuardsItsRoutes()
+    {
+        using var anonymous = new HttpClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync(_app.BaseUrl + "api/targets")).StatusCode);
+        Assert.Contains("<html", await anonymous.GetStringAsync(_app.BaseUrl));
+
+        var targets = (await Api("GET", "api/targets")).GetProperty("targets").EnumerateArray().ToList();
+        var a = targets.Single(t => t.GetProperty("name").GetString() == "TEST-A");
+        // The size comes from the display's answer to the type query (type 129).
+        Assert.Equal((32, 32, "Duo"), (a.GetProperty("width").GetInt32(), a.GetProperty("height").GetInt32(), a.GetProperty("group").GetString()));
+        var duo = targets.Single(t => t.GetProperty("kind").GetString() == "group");
+        Assert.Equal(2 * 32 + 7, duo.GetProperty("width").GetInt32());
+
+        await Api("GET", "api/status?target=onbekend", status: 404);
+        await Api("POST", "api/nergens", status: 404);
+        await Api("POST", "api/slots/play?target=TEST-A&slots=9", status: 400);
+        await Api("POST", "api/text?target=TEST-A", Json("{\"text\":\"x\",\"native\":true,\"animation\":3}"), status: 400);
+        await Api("POST", "api/slots/play?target=Duo&slots=1", status: 400);
+    }
+
+    [Fact]
+    public async Task TextPictureAndSlotsReachTheDisplay()
+    {
+        int mark = _app.Mark();
+        await Api("POST", "api/text?target=TEST-A", Json("{\"text\":\"Hallo\",\"color\":\"#ff0000\",\"scroll\":false}"));
+        // One still frame goes as a PNG (command 02 00) into slot 0.
+        var (frames, _) = ImageTools.Load(new MemoryStream(Content(_app.Packets(RunningApp.A, mark), 0x02, 0x00, 0)));
+        Assert.Equal(new Size(32, 32), frames[0].Size);
+        Assert.Contains(Enumerable.Range(0, 32 * 32), i => frames[0].GetPixel(i % 32, i / 32).R > 200);
+
+        mark = _app.Mark();
+        using var picture = new Bitmap(8, 4);
+        using (var g = Graphics.FromImage(picture)) g.Clear(Color.Lime);
+        var png = new MemoryStream();
+        picture.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        await Api("POST", "api/image?target=TEST-A&slot=2&fit=stretch", new ByteArrayContent(png.ToArray()));
+        Assert.NotEmpty(Content(_app.Packets(RunningApp.A, mark), 0x02, 0x00, 2));
+        var slots = (await Api("GET", "api/slots?target=TEST-A")).GetProperty("slots").EnumerateArray().ToList();
+        Assert.Contains(slots, s => s.GetProperty("slot").GetInt32() == 2 && s.GetProperty("hasCopy").GetBoolean());
+
+        mark = _app.Mark();
+        await Api("POST", "api/slots/play?target=TEST-A&slots=2");
+        await Api("POST", "api/slots/playlist?target=TEST-A");
+        await Api("POST", "api/slots/delete?target=TEST-A&slots=2");
+        Assert.Equal(new[] { "07 00 08 80 01 00 02", "07 00 08 80 01 00 02", "07 00 02 01 01 00 02" },
+            _app.Packets(RunningApp.A, mark).Select(p => LedProtocol.ToHex(p)));
+        Assert.Empty((await Api("GET", "api/slots?target=TEST-A")).GetProperty("slots").EnumerateArray());
+    }
+
+    [Fact]
+    public async Task PowerBrightnessClearAndNativeTextSendTheirCommands()
+    {
+        int mark = _app.Mark();
+        await Api("POST", "api/power?target=TEST-B&on=0");
+        await Api("POST", "api/brightness?target=TEST-B&value=30");
+        await Api("POST", "api/clear?target=TEST-B");
+        Assert.Equal(new[] { "05 00 07 01 00", "05 00 04 80 1E", "04 00 03 80" }, _app.Packets(RunningApp.B, mark).Select(p => LedProtocol.ToHex(p)));
+        Assert.Equal(30, _app.Context(RunningApp.B).Entry.Brightness);
+
+        mark = _app.Mark();
+        await Api("POST", "api/text?target=TEST-B", Json("{\"text\":\"Eigen\",\"native\":true,\"animation\":1,\"slot\":3}"));
+        var transfer = Content(_app.Packets(RunningApp.B, mark), 0x00, 0x01, 3);
+        Assert.Equal((byte)1, transfer[4]);        // the effect
+    }
+
+    [Fact]
+    public async Task GroupTextGivesEachMemberItsOwnTile()
+    {
+        int mark = _app.Mark();
+        // A still line in bold on the right half of the group picture: only the right display lights up.
+        await Api("POST", "api/text?target=Duo", Json("{\"text\":\"         XX\",\"scroll\":false,\"size\":30,\"bold\":true}"));
+        Bitmap First(ulong address) => ImageTools.Load(new MemoryStream(Content(_app.Packets(address, mark), 0x03, 0x00, 4))).bitmaps[0];
+        int Lit(Bitmap b) => Enumerable.Range(0, b.Width * b.Height).Count(i => b.GetPixel(i % b.Width, i / b.Width).GetBrightness() > 0.5f);
+        Assert.Equal(0, Lit(First(RunningApp.A)));
+        Assert.True(Lit(First(RunningApp.B)) > 20);
+    }
+
+    [Fact]
+    public async Task BadgeGetsItsMessagesAsOneFrame()
+    {
+        int mark = _app.Mark();
+        await _app.Call("SendBadgeAsync", _app.Context(RunningApp.Badge));
+        var frame = _app.Packets(RunningApp.Badge, mark).SelectMany(p => p).ToArray();
+        Assert.Equal("wang", Encoding.ASCII.GetString(frame, 0, 4));
+        Assert.True(frame[0x11] > 0);              // columns of the first message ("PixelShow")
+    }
+
+    [Fact]
+    public async Task TickerPutsTheHeadlinesInTheDisplaysSlotsAndPlaysThem()
+    {
+        using var feed = new HttpListener();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        feed.Prefixes.Add(url);
+        feed.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await feed.GetContextAsync();
+            var rss = Encoding.UTF8.GetBytes("<rss><channel><item><title>Eerste kop</title></item><item><title>Tweede kop</title></item></channel></rss>");
+            ctx.Response.OutputStream.Write(rss, 0, rss.Length);
+            ctx.Response.Close();
+        });
+        var a = _app.Context(RunningApp.A);
+        a.Entry.Ticker = new TickerSettings { Enabled = true, Urls = url + "rss.xml", SlotFirst = 2 };
+
+        int mark = _app.Mark();
+        await _app.Call("RunRssAsync", a, null);
+        var packets = _app.Packets(RunningApp.A, mark);
+        Assert.NotEmpty(Content(packets, 0x00, 0x01, 2));
+        Assert.Equal("07 00 08 80 01 00 02", LedProtocol.ToHex(packets.Last()));
+        Assert.Contains("Eerste kop", a.Rss.PreviewText);
+    }
+}
