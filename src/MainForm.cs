@@ -373,7 +373,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 var part = parts[i];
                 // Vorige tekst weg, want er kan op dit moment al bij het display tekst staan.
                 await SendAsync(LedProtocol.Text(slot, 0, ""));
-                await SendAsync(LedProtocol.Text(slot, 0, part, 1, native));
+                await SendAsync(LedProtocol.Text(slot, 0, part, ctx.Height / 16, native));
                 await SendAsync(LedProtocol.Text(slot, 1, ""));
                 slots.Add(slot);
             }

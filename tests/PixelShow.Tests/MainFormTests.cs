@@ -42,7 +42,9 @@ public sealed class RunningApp : IDisposable
         var shown = new ManualResetEventSlim();
         _ui = new Thread(() =>
         {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             Form = new MainForm();
+            Form.HandleCreated += (_, _) => SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
             Form.Shown += (_, _) => shown.Set();
             Application.Run(Form);
         });
@@ -92,6 +94,17 @@ public sealed class RunningApp : IDisposable
             at += Math.Max(len, 1);
         }
         return packets;
+    }
+
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext marshals to the thread that first used Windows Forms, which
+    /// in a test run is an earlier test's thread; this one marshals to the form's own thread, as Windows
+    /// Forms does in the program with its one UI thread.
+    /// </summary>
+    private sealed class FormContext(Control form) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => form.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => form.Invoke(d, state);
     }
 
     public void Dispose()
