@@ -210,6 +210,13 @@ public class MainFormTests : IClassFixture<RunningApp>
         int Lit(Bitmap b) => Enumerable.Range(0, b.Width * b.Height).Count(i => b.GetPixel(i % b.Width, i / b.Width).GetBrightness() > 0.5f);
         Assert.Equal(0, Lit(First(RunningApp.A)));
         Assert.True(Lit(First(RunningApp.B)) > 20);
+
+        // Identifying shows each member its own name and place.
+        mark = _app.Mark();
+        var duo = _app.Context(RunningApp.A).Group!;
+        await _app.Call("IdentifyGroupAsync", duo);
+        Assert.True(Lit(First(RunningApp.A)) > 20);
+        Assert.True(Lit(First(RunningApp.B)) > 20);
     }
 
     [Fact]
@@ -222,23 +229,29 @@ public class MainFormTests : IClassFixture<RunningApp>
         Assert.True(frame[0x11] > 0);              // columns of the first message ("PixelShow")
     }
 
+    /// <summary>A web server on a free loopback port that answers one request with <paramref name="body"/>.</summary>
+    private static HttpListener Serve(byte[] body, out string url)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        var server = new HttpListener();
+        server.Prefixes.Add(url);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var ctx = await server.GetContextAsync();
+            ctx.Response.OutputStream.Write(body, 0, body.Length);
+            ctx.Response.Close();
+        });
+        return server;
+    }
+
     [Fact]
     public async Task TickerPutsTheHeadlinesInTheDisplaysSlotsAndPlaysThem()
     {
-        using var feed = new HttpListener();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        feed.Prefixes.Add(url);
-        feed.Start();
-        _ = Task.Run(async () =>
-        {
-            var ctx = await feed.GetContextAsync();
-            var rss = Encoding.UTF8.GetBytes("<rss><channel><item><title>Eerste kop</title></item><item><title>Tweede kop</title></item></channel></rss>");
-            ctx.Response.OutputStream.Write(rss, 0, rss.Length);
-            ctx.Response.Close();
-        });
+        using var feed = Serve(Encoding.UTF8.GetBytes("<rss><channel><item><title>Eerste kop</title></item><item><title>Tweede kop</title></item></channel></rss>"), out var url);
         var a = _app.Context(RunningApp.A);
         a.Entry.Ticker = new TickerSettings { Enabled = true, Urls = url + "rss.xml", SlotFirst = 2 };
 
@@ -248,5 +261,32 @@ public class MainFormTests : IClassFixture<RunningApp>
         Assert.NotEmpty(Content(packets, 0x00, 0x01, 2));
         Assert.Equal("07 00 08 80 01 00 02", LedProtocol.ToHex(packets.Last()));
         Assert.Contains("Eerste kop", a.Rss.PreviewText);
+    }
+
+    [Fact]
+    public async Task ScriptPictureIsShownOnTheDisplay()
+    {
+        using var picture = new Bitmap(64, 64);
+        using (var g = Graphics.FromImage(picture)) g.Clear(Color.Blue);
+        var png = new MemoryStream();
+        picture.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        using var script = Serve(png.ToArray(), out var url);
+        var b = _app.Context(RunningApp.B);
+        b.Entry.Script = new ScriptSettings { Enabled = true, Url = url + "plaatje.php" };
+
+        int mark = _app.Mark();
+        await _app.Call("RunScriptAsync", b, null);
+        var (frames, _) = ImageTools.Load(new MemoryStream(Content(_app.Packets(RunningApp.B, mark), 0x02, 0x00, 0)));
+        Assert.Equal(Color.Blue.ToArgb(), frames[0].GetPixel(16, 16).ToArgb());
+        Assert.Contains("Nieuw plaatje", b.Script.Info);
+    }
+
+    [Fact]
+    public async Task ScoreboardGoesToTheSelectedDisplay()
+    {
+        int mark = _app.Mark();
+        await _app.Call("SendScoreAsync", false);
+        var sent = _app.Packets(RunningApp.A, mark).Concat(_app.Packets(RunningApp.B, mark)).ToList();
+        Assert.True(Content(sent, 0x02, 0x00, 0).Length > 0 || Content(sent, 0x03, 0x00, 0).Length > 0);
     }
 }
