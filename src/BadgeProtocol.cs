@@ -1,4 +1,3 @@
-using System.Drawing.Text;
 using System.Text.RegularExpressions;
 
 namespace PixelShow;
@@ -104,26 +103,12 @@ internal static class BadgeProtocol
     private static bool[,] FromText(DisplayEntry entry, string text, int height)
     {
         if (string.IsNullOrEmpty(entry.BadgeFont)) return LedFont.Mask(text);
-        var family = new FontFamily(entry.BadgeFont);
-        using var font = new Font(family, entry.BadgeFontPx, entry.BadgeBold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
-        using var format = (StringFormat)StringFormat.GenericTypographic.Clone();
-        format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
-        int width;
-        using (var probe = new Bitmap(1, 1))
-        using (var g = Graphics.FromImage(probe))
-            width = Math.Max(1, (int)Math.Ceiling(g.MeasureString(text, font, PointF.Empty, format).Width));
-        using var bmp = new Bitmap(width, height);
-        using (var g = Graphics.FromImage(bmp))
+        // Whole pixels only: a LED is on or off.
+        using var strip = TextRenderer.RenderStrip(new TextOptions
         {
-            g.Clear(Color.Black);
-            // Whole pixels only: a LED is on or off.
-            g.TextRenderingHint = TextRenderingHint.SingleBitPerPixelGridFit;
-            // The baseline sits just high enough for the descenders to fit in the bottom rows.
-            float em = family.GetEmHeight(font.Style);
-            float ascent = font.Size * family.GetCellAscent(font.Style) / em, descent = font.Size * family.GetCellDescent(font.Style) / em;
-            g.DrawString(text, font, Brushes.White, 0, height - (float)Math.Ceiling(descent) - ascent, format);
-        }
-        return Lit(bmp);
+            Text = text, FontFamily = entry.BadgeFont, SizePx = entry.BadgeFontPx, Bold = entry.BadgeBold, Smooth = false,
+        }, height, out _);
+        return Lit(strip);
     }
 
     /// <summary>Een afbeelding geschaald naar de hoogte van de badge; lichte pixels gaan aan.</summary>
