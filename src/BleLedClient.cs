@@ -440,19 +440,12 @@ internal sealed class BleLedClient : IDisposable
         }
     }
 
-    // One upload at a time per display; a rhythm frame (SendTempDataAsync) is skipped while it is taken.
+    // One rhythm packet at a time per display: a rhythm frame is skipped while the previous one runs.
     private readonly SemaphoreSlim _lane = new(1, 1);
-    private TransferMode? _held;
 
     /// <summary>
-    /// Houdt de uploadbaan van dit display vast: er loopt hoogstens één upload tegelijk. De eerstvolgende
-    /// SendSequenceAsync neemt de baan over en geeft hem aan het eind vrij; anders doet Dispose dat.
-    /// </summary>
-    public TransferMode HoldUploadLane() => _held = new TransferMode(_lane);
-
-    /// <summary>
-    /// Stuurt een los pakket (ritme) zonder op antwoord te wachten, maar alleen als er geen upload of
-    /// vorig pakket loopt; geeft terug of het verstuurd is.
+    /// Stuurt een los pakket (ritme) zonder op antwoord te wachten, maar alleen als er geen vorig
+    /// pakket loopt; geeft terug of het verstuurd is.
     /// </summary>
     public async Task<bool> SendTempDataAsync(byte[] data)
     {
@@ -467,42 +460,6 @@ internal sealed class BleLedClient : IDisposable
         }
         finally
         {
-            _lane.Release();
-        }
-    }
-
-    /// <summary>
-    /// Codeert de beelden (elk op zijn eigen maat) als GIF en stuurt die als inhoudsvensters naar het
-    /// slot. progress krijgt (0, 0) bij het begin en (laatste beeld, 1) als het display alles bevestigde.
-    /// </summary>
-    public async Task SendSequenceAsync(IReadOnlyList<Bitmap> frames, IReadOnlyList<int> widths,
-        IReadOnlyList<int> heights, IReadOnlyList<int> delays, byte slot, Action<int, int>? progress)
-    {
-        // A lane held by HoldUploadLane is taken over; without one this upload waits for the lane.
-        var held = _held?.TakeOver();
-        _held = null;
-        await (held ?? _lane.WaitAsync());
-        var sized = new List<Bitmap>();
-        try
-        {
-            for (var i = 0; i < frames.Count; i++)
-            {
-                sized.Add(frames[i].Width == widths[i] && frames[i].Height == heights[i]
-                    ? frames[i]
-                    : ImageTools.Prepare(frames[i], widths[i], heights[i], FitMode.Fit, false));
-            }
-            // A single frame gets 1000 ms, as everywhere one picture goes as a GIF.
-            var gif = GifEncoder.Encode(sized, frames.Count == 1 ? [1000] : delays);
-            progress?.Invoke(0, 0);
-            await SendWindowsAsync(ContentPackets.ImageWindows(gif, true, slot));
-            progress?.Invoke(frames.Count - 1, 1);
-        }
-        finally
-        {
-            foreach (var b in sized.Except(frames))
-            {
-                b.Dispose();
-            }
             _lane.Release();
         }
     }
@@ -523,23 +480,4 @@ internal sealed class BleLedClient : IDisposable
         // Kort wachten tot de verbinding is vrijgegeven.
         try { _closing.Wait(TimeSpan.FromSeconds(2)); } catch { }
     }
-}
-
-/// <summary>Een vastgehouden uploadbaan van één display (BleLedClient.HoldUploadLane).</summary>
-internal sealed class TransferMode : IDisposable
-{
-    private readonly SemaphoreSlim _lane;
-    private Task? _taking;
-
-    internal TransferMode(SemaphoreSlim lane)
-    {
-        _lane = lane;
-        _taking = lane.WaitAsync();
-    }
-
-    /// <summary>Geeft de baan door aan een upload: het wachten erop, of null als hij al is doorgegeven.</summary>
-    internal Task? TakeOver() => Interlocked.Exchange(ref _taking, null);
-
-    /// <summary>Geeft de baan vrij als geen upload hem heeft overgenomen.</summary>
-    public void Dispose() => TakeOver()?.ContinueWith(_ => _lane.Release(), TaskScheduler.Default);
 }

@@ -491,25 +491,14 @@ internal sealed partial class MainForm : Form, IDisplayController
         var places = ActiveMembers(g).Select(m => (m, disp: DisplayOf(m))).Where(x => x.disp is not null)
             .Select(x => (x.m, x.disp!)).ToList();
         await BusyAsync(async () => {
+            // SendGroupTilesAsync uploads every member's tile, plays the slot on all of them together
+            // and keeps each member's slot copy.
+            await SendGroupTilesAsync(g, places, frames, delays, new Size(tile.w, tile.h), slot, what, perDisplay);
             foreach (var (m, disp) in places)
             {
-                // Column and row are zero-based; the log shows them one-based as (column, row).
-                int col = g.MemberCol(m), row = g.MemberRow(m);
                 List<DisplayContext> displays = [disp];
-                var (dframes, ddelays) = perDisplay is null
-                    ? (frames.Select(f => CutTile(g, f, m, tile)).ToList(), delays)
-                    : perDisplay(m, disp);
-                try
-                {
-                AddLog($"→ groep {g.Name} ({col + 1}, {row + 1}): {what}, {dframes.Count} beeld{(dframes.Count == 1 ? "" : "en")}");
-                await Task.WhenAll(displays.Select(disp => {
-                using TransferMode lifted = disp.Client.HoldUploadLane();
-                return disp.Client.SendSequenceAsync(dframes, dframes.Select(_ => tile.w).ToList(),
-                    dframes.Select(_ => tile.h).ToList(), ddelays, (byte)slot,
-                    (b, t) => SetStatusFor(disp, (t == 0 ? "Overzetten" : "Opslaan") + " " + (t == 0 ? "begonnen" : "klaar") + $": {b + 1}/{dframes.Count}"));}));
                 var live = displays.Where(d => d.IsConnected).ToList();
-                // A failure here is only logged, so the remaining members still receive their
-                // content.
+                // A failure here is only logged, so the remaining members still get their follow-up.
                 try { await ApplySubWaitAsync(live, 0x0000); }
                 catch (Exception ex) { AddLog("Groep: wachtwoord wisselen mislukt: " + ex.Message); }
                 if (what == "scorebord")
@@ -518,14 +507,6 @@ internal sealed partial class MainForm : Form, IDisplayController
                     var replay = LedProtocol.PlaySlots([slot99]);
                     await Task.WhenAll(disp.Client.WriteAsync(replay), Task.Delay(80).ContinueWith(_ => disp.Client.WriteAsync(replay)));
                     AddLogFor(disp, $"afspeelopdracht voor slot {slot99} verstuurd (scorebord)");
-                }
-                foreach (var c in displays) c.DirectMode = false;
-                }
-                finally
-                {
-                    // Each member's frames (its tile of the shared frames, or those from
-                    // perDisplay) are created per member and are disposed here.
-                    foreach (var f in dframes) f.Dispose();
                 }
             }
             if (what == "scorebord")

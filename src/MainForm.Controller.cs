@@ -173,9 +173,6 @@ internal sealed partial class MainForm
     /// <summary>Zo lang mag de upload naar één display duren voor hij als vastgelopen geldt.</summary>
     private static readonly TimeSpan TransferWatchdog = TimeSpan.FromSeconds(30);
 
-    /// <summary>Voortgang van één display in de statusregel; mag van een andere draad komen.</summary>
-    private void SetStatusFor(DisplayContext ctx, string text) => SafeInvoke(() => _status.Text = ctx.Title + ": " + text);
-
     /// <summary>
     /// Legt het subwachtwoord van de displays vast (0 = geen) en wacht tot elk weer antwoordt, zodat
     /// de volgende opdracht een display treft dat klaar is met opslaan.

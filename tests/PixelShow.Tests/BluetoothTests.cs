@@ -96,32 +96,6 @@ public class BluetoothTests
     }
 
     [Fact]
-    public async Task HeldUploadLaneKeepsRhythmOutUntilTheSequenceIsIn()
-    {
-        using var client = await ConnectedDisplay();
-        var frames = new List<Bitmap> { new(64, 32), new(64, 32) };
-        var phases = new List<(int, int)>();
-
-        Task send;
-        using (client.HoldUploadLane())
-        {
-            Assert.False(await client.SendTempDataAsync(LedProtocol.RhythmLevel(3, 0)));
-            send = client.SendSequenceAsync(frames, [32, 32], [32, 32], [200, 200], 4, (b, t) => phases.Add((b, t)));
-        }
-        await send;
-        Assert.True(await client.SendTempDataAsync(LedProtocol.RhythmLevel(3, 0)));
-
-        Assert.Equal([(0, 0), (1, 1)], phases);
-        var sent = Received(Display);
-        Assert.Equal(new byte[] { 0x03, 0x00, 0x00 }, sent.Skip(2).Take(3));
-        Assert.Equal(4, sent[14]);
-        // The frames went as a 32 x 32 GIF.
-        var (read, _) = ImageTools.Load(new MemoryStream(sent.Skip(15).Take(sent.Length - 15 - 6).ToArray()));
-        Assert.Equal(new Size(32, 32), read[0].Size);
-        Assert.Equal(LedProtocol.RhythmLevel(3, 0), sent.Skip(sent.Length - 6));
-    }
-
-    [Fact]
     public void ContentWindowsCarryTotalCrcAndSlotAndSplitAt12KiB()
     {
         var payload = Enumerable.Range(0, 30000).Select(i => (byte)(i * 7)).ToArray();

@@ -179,9 +179,11 @@ public class MainFormTests : IClassFixture<RunningApp>
         await Api("POST", "api/slots/play?target=TEST-A&slots=2");
         await Api("POST", "api/slots/playlist?target=TEST-A");
         await Api("POST", "api/slots/delete?target=TEST-A&slots=2");
-        Assert.Equal(new[] { "07 00 08 80 01 00 02", "07 00 08 80 01 00 02", "07 00 02 01 01 00 02" },
+        // The playlist plays every listed slot; the group's slot 4 is there too once a group test has run.
+        var playlist = LedProtocol.ToHex(LedProtocol.PlaySlots(slots.Select(s => (byte)s.GetProperty("slot").GetInt32()).ToList()));
+        Assert.Equal(new[] { "07 00 08 80 01 00 02", playlist, "07 00 02 01 01 00 02" },
             _app.Packets(RunningApp.A, mark).Select(p => LedProtocol.ToHex(p)));
-        Assert.Empty((await Api("GET", "api/slots?target=TEST-A")).GetProperty("slots").EnumerateArray());
+        Assert.DoesNotContain((await Api("GET", "api/slots?target=TEST-A")).GetProperty("slots").EnumerateArray(), s => s.GetProperty("slot").GetInt32() == 2);
     }
 
     [Fact]
@@ -206,17 +208,25 @@ public class MainFormTests : IClassFixture<RunningApp>
         int mark = _app.Mark();
         // A still line in bold on the right half of the group picture: only the right display lights up.
         await Api("POST", "api/text?target=Duo", Json("{\"text\":\"         XX\",\"scroll\":false,\"size\":30,\"bold\":true}"));
-        Bitmap First(ulong address) => ImageTools.Load(new MemoryStream(Content(_app.Packets(address, mark), 0x03, 0x00, 4))).bitmaps[0];
+        // A still picture goes as a PNG (02 00), an animation as a GIF (03 00), into the group slot 4,
+        // which both members then play.
+        Bitmap First(ulong address, byte cmd0) => ImageTools.Load(new MemoryStream(Content(_app.Packets(address, mark), cmd0, 0x00, 4))).bitmaps[0];
         int Lit(Bitmap b) => Enumerable.Range(0, b.Width * b.Height).Count(i => b.GetPixel(i % b.Width, i / b.Width).GetBrightness() > 0.5f);
-        Assert.Equal(0, Lit(First(RunningApp.A)));
-        Assert.True(Lit(First(RunningApp.B)) > 20);
+        Assert.Equal(0, Lit(First(RunningApp.A, 0x02)));
+        Assert.True(Lit(First(RunningApp.B, 0x02)) > 20);
+        foreach (var member in new[] { ("TEST-A", RunningApp.A), ("TEST-B", RunningApp.B) })
+        {
+            Assert.Contains("07 00 08 80 01 00 04", _app.Packets(member.Item2, mark).Select(p => LedProtocol.ToHex(p)));
+            var slots = (await Api("GET", "api/slots?target=" + member.Item1)).GetProperty("slots").EnumerateArray();
+            Assert.Contains(slots, s => s.GetProperty("slot").GetInt32() == 4 && s.GetProperty("hasCopy").GetBoolean());
+        }
 
         // Identifying shows each member its own name and place.
         mark = _app.Mark();
         var duo = _app.Context(RunningApp.A).Group!;
         await _app.Call("IdentifyGroupAsync", duo);
-        Assert.True(Lit(First(RunningApp.A)) > 20);
-        Assert.True(Lit(First(RunningApp.B)) > 20);
+        Assert.True(Lit(First(RunningApp.A, 0x03)) > 20);
+        Assert.True(Lit(First(RunningApp.B, 0x03)) > 20);
     }
 
     [Fact]
