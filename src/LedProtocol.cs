@@ -111,21 +111,16 @@ static class LedProtocol
     }
 
     /// <summary>
-    /// The display's own text command for a slot, drawn in the LED font: size 1 is a 16-pixel
-    /// strip with 7-pixel letters, size 2 a 32-pixel strip with 14-pixel letters. The display
-    /// keeps one text line per slot, line 0; an empty line 0 blanks the slot's text, and an empty
-    /// other line needs nothing, so its packet is empty. The windows are joined into one array.
+    /// The display's own text command for a line of a slot, on a 16-pixel strip. The display keeps
+    /// one text line per slot, line 0; an empty line 0 blanks the slot's text, and an empty other
+    /// line needs nothing, so its packet is empty. The windows are joined into one array.
     /// </summary>
-    public static byte[] Text(int slot, int line, string text, int size = 1, NativeTextOptions? options = null)
+    public static byte[] Text(int slot, int line, string text)
     {
         if (line != 0)
             return text.Length == 0 ? []
                 : throw new ArgumentOutOfRangeException(nameof(line), "Het display kent maar één tekstregel per slot.");
-        var o = options ?? new NativeTextOptions();
-        var height = 16 * Math.Clamp(size, 1, 2);
-        NativeText.Check(height, o);
-        using var strip = NativeText.LedStrip(text, height);
-        return [.. ContentPackets.TextWindows(NativeText.Transfer(strip, o, height, out _), (byte)slot).SelectMany(w => w)];
+        return [.. NativeText.Windows(new TextOptions { Text = text }, new NativeTextOptions(), 16, (byte)slot, out _).SelectMany(w => w)];
     }
 
     /// <summary>Parse a query-type reply into width/height.</summary>

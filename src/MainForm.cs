@@ -366,14 +366,14 @@ internal sealed partial class MainForm : Form, IDisplayController
         var extras = new List<int>();
         await InCtxAsync(ctx, async () =>
         {
-            if (!NativeText.Validate(ctx.Height, native, parts, out var error)) throw new InvalidOperationException(error);
+            if (!NativeText.Validate(ctx.Height, native, parts.ConvertAll(p => TickerOptions(p, 2, 60)), out var error)) throw new InvalidOperationException(error);
             for (var i = 0; i < used; i++)
             {
                 var slot = first + i;
                 var part = parts[i];
                 // Vorige tekst weg, want er kan op dit moment al bij het display tekst staan.
                 await SendAsync(LedProtocol.Text(slot, 0, ""));
-                await SendAsync(LedProtocol.Text(slot, 0, part, ctx.Height / 16, native));
+                await SendAsync([.. NativeText.Windows(TickerOptions(part, 2, 60), native, ctx.Height, (byte)slot, out _).SelectMany(w => w)]);
                 await SendAsync(LedProtocol.Text(slot, 1, ""));
                 slots.Add(slot);
             }

@@ -23,28 +23,15 @@ internal static class NativeText
     /// </summary>
     public static int MaxTextWidth(int displayHeight) => MaxChunks * (displayHeight is 16 ? 8 : 16) - 4;
 
-    public static List<byte[]> Windows(TextOptions text, NativeTextOptions o, int displayHeight, byte slot,
-        out int chunkCount)
-    {
-        Check(displayHeight, o);
-        using var bitmap = TextRenderer.RenderStrip(text, displayHeight, out _);
-        return ContentPackets.TextWindows(Transfer(bitmap, o, displayHeight, out chunkCount), slot);
-    }
-
     /// <summary>
     /// Controleert wat Windows zou weigeren: de instellingen en de breedte van elk deel, getekend
-    /// zoals <see cref="LedProtocol.Text"/> het doet. Geeft de reden in <paramref name="error"/>.
+    /// zoals Windows het doet. Geeft de reden in <paramref name="error"/>.
     /// </summary>
-    public static bool Validate(int height, NativeTextOptions o, List<string> parts, out string error)
+    public static bool Validate(int height, NativeTextOptions o, List<TextOptions> parts, out string error)
     {
         try
         {
-            Check(height, o);
-            foreach (var part in parts)
-            {
-                using var strip = LedStrip(part, height);
-                Transfer(strip, o, height, out _);
-            }
+            foreach (var part in parts) Windows(part, o, height, 0, out _);
             error = "";
             return true;
         }
@@ -55,25 +42,8 @@ internal static class NativeText
         }
     }
 
-    /// <summary>
-    /// De tekst in het LED-lettertype als strook van <paramref name="height"/> (16 of 32) hoog,
-    /// wit op zwart; de letters worden per 16 pixels hoogte één keer zo groot.
-    /// </summary>
-    internal static Bitmap LedStrip(string text, int height)
-    {
-        var scale = Math.Max(1, height / 16);
-        var mask = LedFont.Mask(text);
-        var strip = new Bitmap(Math.Max(1, mask.GetLength(0) * scale), height);
-        using (var g = Graphics.FromImage(strip)) g.Clear(Color.Black);
-        var top = (height - LedFont.Height * scale) / 2;
-        for (var x = 0; x < mask.GetLength(0); x++)
-            for (var y = 0; y < LedFont.Height; y++)
-                if (mask[x, y]) Dots.Rect(strip, x * scale, top + y * scale, scale, scale, Color.White);
-        return strip;
-    }
-
-    /// <summary>De instellingen die het display niet aankan; gooit een ApiException met de reden.</summary>
-    internal static void Check(int displayHeight, NativeTextOptions o)
+    public static List<byte[]> Windows(TextOptions text, NativeTextOptions o, int displayHeight, byte slot,
+        out int chunkCount)
     {
         // Only heights 16 and 32 have a known chunk layout; anything else is turned away before
         // any rendering.
@@ -87,13 +57,10 @@ internal static class NativeText
             throw new ApiException(400, "De snelheid moet 0 tot en met 100 zijn.");
         if (o.Rainbow is < 0 or > 9)
             throw new ApiException(400, "De regenboogstand moet 0 tot en met 9 zijn.");
-    }
 
-    /// <summary>De overdracht voor een strook: kop en blokjes, zonder de vensters eromheen.</summary>
-    internal static byte[] Transfer(Bitmap bitmap, NativeTextOptions o, int displayHeight, out int chunkCount)
-    {
         var chunk = displayHeight == 16 ? 8 : 16;
         var bytesPerRow = chunk / 8;
+        using var bitmap = TextRenderer.RenderStrip(text, displayHeight, out _);
         // Rounds up so a partial last chunk is still sent; a 20-pixel strip in 8-pixel chunks
         // gives 3.
         var count = (bitmap.Width + chunk - 1) / chunk;
@@ -130,6 +97,6 @@ internal static class NativeText
                     transfer.Add(value);
                 }
         }
-        return [.. transfer];
+        return ContentPackets.TextWindows([.. transfer], slot);
     }
 }

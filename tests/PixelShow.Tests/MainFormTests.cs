@@ -261,16 +261,20 @@ public class MainFormTests : IClassFixture<RunningApp>
     [Fact]
     public async Task TickerPutsTheHeadlinesInTheDisplaysSlotsAndPlaysThem()
     {
-        using var feed = Serve(Encoding.UTF8.GetBytes("<rss><channel><item><title>Eerste kop</title></item><item><title>Tweede kop</title></item></channel></rss>"), out var url);
+        // 40 headlines are more than two slots hold: both slots are filled, the rest is left out.
+        var items = string.Concat(Enumerable.Range(1, 40).Select(i => $"<item><title>Kop {i} van het nieuws van vandaag</title></item>"));
+        using var feed = Serve(Encoding.UTF8.GetBytes($"<rss><channel>{items}</channel></rss>"), out var url);
         var a = _app.Context(RunningApp.A);
-        a.Entry.Ticker = new TickerSettings { Enabled = true, Urls = url + "rss.xml", SlotFirst = 2 };
+        a.Entry.Ticker = new TickerSettings { Enabled = true, Urls = url + "rss.xml", MaxItems = 40, SlotFirst = 1, SlotCount = 2 };
 
         int mark = _app.Mark();
         await _app.Call("RunRssAsync", a, null);
         var packets = _app.Packets(RunningApp.A, mark);
-        Assert.NotEmpty(Content(packets, 0x00, 0x01, 2));
-        Assert.Equal("07 00 08 80 01 00 02", LedProtocol.ToHex(packets.Last()));
-        Assert.Contains("Eerste kop", a.Rss.PreviewText);
+        Assert.True(Content(packets, 0x00, 0x01, 1).Length > 1000, a.Rss.Info);
+        Assert.True(Content(packets, 0x00, 0x01, 2).Length > 1000);
+        Assert.Equal("08 00 08 80 02 00 01 02", LedProtocol.ToHex(packets.Last()));
+        Assert.Contains("weggelaten", a.Rss.Info);
+        Assert.Contains("Kop 40 van", a.Rss.PreviewText);
     }
 
     [Fact]

@@ -85,31 +85,17 @@ public class RenderingTests
     {
         var longText = string.Concat(Enumerable.Repeat("Heel lang nieuws ", 60));
         var tooLong = Assert.Throws<ApiException>(() => NativeText.Windows(Text(longText, size: 16), new NativeTextOptions(), 16, 1, out _));
-        Assert.False(NativeText.Validate(16, new NativeTextOptions(), ["kort", longText], out var error));
+        Assert.False(NativeText.Validate(16, new NativeTextOptions(), [Text("kort"), Text(longText, size: 16)], out var error));
         Assert.Contains("te lang", error);
         Assert.Contains("te lang", tooLong.Message);
 
         var effect3 = new NativeTextOptions { Animation = 3 };
         var hang = Assert.Throws<ApiException>(() => NativeText.Windows(Text("kort"), effect3, 16, 1, out _));
-        Assert.False(NativeText.Validate(16, effect3, ["kort"], out error));
+        Assert.False(NativeText.Validate(16, effect3, [Text("kort")], out error));
         Assert.Equal(hang.Message, error);
 
-        Assert.True(NativeText.Validate(32, new NativeTextOptions(), ["kort", "ook kort"], out error));
-        Assert.False(NativeText.Validate(20, new NativeTextOptions(), ["kort"], out error));
-    }
-
-    [Fact]
-    public void TickerTextPacketCarriesThePartInItsSlot()
-    {
-        var packet = LedProtocol.Text(3, 0, "Hallo", 1, new NativeTextOptions { Color = Color.Lime });
-        Assert.Equal(packet.Length, packet[0] | packet[1] << 8);
-        Assert.Equal(new byte[] { 0x00, 0x01 }, packet.Skip(2).Take(2));
-        Assert.Equal(3, packet[14]);
-        // Payload: the chunk count (8 columns each on a 16-pixel strip), then the header.
-        Assert.Equal((LedFont.Measure("Hallo") + 7) / 8, packet[15]);
-        Assert.Equal(new byte[] { 0, 255, 0 }, packet.Skip(15 + 7).Take(3));
-        Assert.Empty(LedProtocol.Text(3, 1, ""));
-        Assert.Throws<ApiException>(() => LedProtocol.Text(3, 0, "x", 1, new NativeTextOptions { Animation = 4 }));
+        Assert.True(NativeText.Validate(32, new NativeTextOptions(), [Text("kort"), Text("ook kort")], out error));
+        Assert.False(NativeText.Validate(20, new NativeTextOptions(), [Text("kort")], out error));
     }
 
     [Fact]
