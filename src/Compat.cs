@@ -38,6 +38,19 @@ internal static class Net48Compat
         public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
     }
 
+    extension(Control control)
+    {
+        /// <summary>Mono kent Control.DeviceDpi niet; de DPI van het scherm komt dan uit GDI+.</summary>
+        public int ScreenDpi
+        {
+            get
+            {
+                using var g = control.CreateGraphics();
+                return (int)Math.Round(g.DpiX);
+            }
+        }
+    }
+
     extension(TextBox box)
     {
         /// <summary>The grey hint shown while the box is empty (the edit control's cue banner).</summary>

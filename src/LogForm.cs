@@ -35,6 +35,7 @@ internal sealed class LogForm : Form
     private readonly Func<IReadOnlyList<LogFilter>> _getFilters;
     private readonly Action _onClear;
     private bool _loading;
+    private new int DeviceDpi => this.ScreenDpi;
 
     public LogForm(Func<IReadOnlyList<LogEntry>> getEntries, Func<IReadOnlyList<LogFilter>> getFilters,
         Action onClear)

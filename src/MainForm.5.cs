@@ -152,8 +152,9 @@ internal sealed partial class MainForm : Form, IDisplayController
         string previous = _tabs.SelectedTab?.Text;
         // The tab pages are rebuilt for every selection. The previously chosen tab is then
         // restored by its caption, if that caption exists in the new set.
-        // Mono's TabControl fails when the page that holds the focus is removed, so the focus moves first.
-        if (_tabs.ContainsFocus) _list.Focus();
+        // Mono's TabControl fails when the page that holds the focus is removed, so the focus moves first;
+        // also when the window is not active (a dialog just closed) and its active control is on a page.
+        if (_tabs.ContainsFocus || _tabs.Contains(_split.ActiveControl)) _split.ActiveControl = _list;
         _tabs.TabPages.Clear();
         if (_selCtx?.Entry is { IsBadge: not false })
         {
@@ -171,6 +172,13 @@ internal sealed partial class MainForm : Form, IDisplayController
         if (_tabs.TabPages.Cast<TabPage>().FirstOrDefault((TabPage p) => p.Text == previous) is { } selectedTab)
         {
             _tabs.SelectedTab = selectedTab;
+        }
+        // Without the chosen tab Mono selects the first page only when it is enabled (Selecting cancels
+        // it otherwise), and then shows none; Windows shows the first. UpdateEnabled sets the pages next.
+        if (_tabs.SelectedIndex < 0)
+        {
+            _tabs.TabPages[0].Enabled = true;
+            _tabs.SelectedIndex = 0;
         }
 
         bool group = _selGroup != null;

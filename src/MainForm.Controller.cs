@@ -14,15 +14,7 @@ internal sealed partial class MainForm
     [DllImport("user32.dll")]
     private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, IntPtr lParam);
 
-    /// <summary>Mono kent Control.DeviceDpi niet; de DPI van het scherm komt dan uit GDI+.</summary>
-    private new int DeviceDpi
-    {
-        get
-        {
-            using var g = CreateGraphics();
-            return (int)Math.Round(g.DpiX);
-        }
-    }
+    private new int DeviceDpi => this.ScreenDpi;
 
     private static HttpClient CreateHttp()
     {

@@ -78,6 +78,13 @@ public sealed class RunningApp : IDisposable
         ((List<DisplayContext>)typeof(MainForm).GetField("_displays", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form)!)
             .Single(c => c.Entry.Address == address);
 
+    /// <summary>Runs <paramref name="work"/> on the form's UI thread, as a click does, and gives back its result.</summary>
+    public T OnUi<T>(Func<T> work) => (T)Form.Invoke(new Func<object?>(() => work()))!;
+
+    /// <summary>A private field of the form or of one of its windows.</summary>
+    internal static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
     /// <summary>The lines of the stand-in's log so far, to read only what an action adds.</summary>
     public int Mark() => File.Exists(Log) ? File.ReadAllLines(Log).Length : 0;
 
@@ -227,6 +234,65 @@ public class MainFormTests : IClassFixture<RunningApp>
         await _app.Call("IdentifyGroupAsync", duo);
         Assert.True(Lit(First(RunningApp.A, 0x03)) > 20);
         Assert.True(Lit(First(RunningApp.B, 0x03)) > 20);
+    }
+
+    [Fact]
+    public void PagesFollowTheSelectionWhileAPageHoldsTheActiveControl()
+    {
+        IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        var list = RunningApp.Field<ListBox>(_app.Form, "_list");
+        var tabs = RunningApp.Field<TabControl>(_app.Form, "_tabs");
+        var duo = _app.Context(RunningApp.A).Group;
+        var before = _app.OnUi(() => list.SelectedItem);
+        // A group member shows its slots; its first pages are disabled, and the group's are not.
+        var groupPage = _app.OnUi(() =>
+        {
+            list.SelectedItem = _app.Context(RunningApp.A);
+            list.SelectedItem = duo;
+            return tabs.SelectedTab;
+        });
+        Assert.True(groupPage is Control { Visible: true }, "the group shows no page");
+
+        // As when a dialog has just opened and closed: the focus left the window while its active
+        // control stayed on the ticker page, and the badge's pages come in its place.
+        var dialog = _app.OnUi(() =>
+        {
+            var ticker = RunningApp.Field<TabPage>(_app.Form, "_pgTicker");
+            tabs.SelectedTab = ticker;
+            All(ticker).OfType<TextBox>().First().Focus();
+            var other = new Form();
+            other.Show();
+            other.Focus();
+            return other;
+        });
+        Thread.Sleep(500);
+        var badgePage = _app.OnUi(() =>
+        {
+            list.SelectedItem = _app.Context(RunningApp.Badge);
+            return tabs.SelectedTab;
+        });
+        _app.OnUi(() => { dialog.Dispose(); list.SelectedItem = before; return 0; });
+        Assert.Equal(("Berichten", true), (badgePage?.Text, badgePage is Control { Visible: true }));
+    }
+
+    [Fact]
+    public void LogWindowShowsTheLinesOfTheChosenDisplay()
+    {
+        var (all, onlyB) = _app.OnUi(() =>
+        {
+            typeof(MainForm).GetMethod("ShowLogWindow", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_app.Form, null);
+            var log = RunningApp.Field<LogForm>(_app.Form, "_logForm");
+            var box = RunningApp.Field<TextBox>(log, "_box");
+            var filter = RunningApp.Field<ToolStripComboBox>(log, "_filterBox");
+            var lines = box.Lines;
+            filter.SelectedItem = filter.Items.Cast<LogFilter>().First(f => f.Name.StartsWith("TEST-B"));
+            var linesOfB = box.Lines;
+            log.Close();
+            return (lines, linesOfB);
+        });
+        Assert.Contains(all, l => l.Contains("[TEST-A]"));
+        Assert.Contains(onlyB, l => l.Contains("Verbonden"));
+        Assert.True(onlyB.Length < all.Length);
     }
 
     [Fact]
