@@ -25,7 +25,7 @@ internal static class NativeText
 
     /// <summary>
     /// Controleert wat Windows zou weigeren: de instellingen en de breedte van elk deel, getekend
-    /// zoals Windows het doet. Geeft de reden in <paramref name="error"/>.
+    /// zoals <see cref="Windows"/> het doet. Geeft de reden in <paramref name="error"/>.
     /// </summary>
     public static bool Validate(int height, NativeTextOptions o, List<TextOptions> parts, out string error)
     {
