@@ -64,10 +64,4 @@ internal sealed class GroupEntry
         if (m == null) Members.Add(m = new GroupSlotRef { Row = row, Column = col });
         return m;
     }
-
-    /// <summary>De rij (vanaf 0) van een vak in deze groep.</summary>
-    public int MemberRow(GroupSlotRef m) => m.Row;
-
-    /// <summary>De kolom (vanaf 0) van een vak in deze groep.</summary>
-    public int MemberCol(GroupSlotRef m) => m.Column;
 }

@@ -75,8 +75,7 @@ public sealed class RunningApp : IDisposable
         typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Form, args)))!;
 
     internal DisplayContext Context(ulong address) =>
-        ((List<DisplayContext>)typeof(MainForm).GetField("_displays", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form)!)
-            .Single(c => c.Entry.Address == address);
+        Field<List<DisplayContext>>(Form, "_displays").Single(c => c.Entry.Address == address);
 
     /// <summary>Runs <paramref name="work"/> on the form's UI thread, as a click does, and gives back its result.</summary>
     public T OnUi<T>(Func<T> work) => (T)Form.Invoke(new Func<object?>(() => work()))!;
