@@ -51,8 +51,10 @@ internal sealed class LogForm : Form
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         Load += (_, _) => Loc.Attach(this);
 
+        // Mono's TextBox measures an unwrapped line prefix by prefix, so one packet's full hex would
+        // hold up the program for minutes; wrapped there, a line is no wider than the window.
         _box = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both,
-            WordWrap = false, Dock = DockStyle.Fill, Font = new Font("Consolas", 9f) };
+            WordWrap = Environment.OSVersion.Platform != PlatformID.Win32NT, Dock = DockStyle.Fill, Font = new Font("Consolas", 9f) };
         _filterBox = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 300,
             AutoSize = false };
         _header = new Label { Dock = DockStyle.Top, AutoSize = false, Height = 22,
@@ -131,7 +133,8 @@ internal sealed class LogForm : Form
             if (!_getFilters().Select(f => f.Name).SequenceEqual(_filterBox.Items.Cast<LogFilter>().Select(f => f.Name)))
                 FillFilters();
         };
-        Reload();
+        // Filled once the box has its size, so that Mono wraps the lines only once.
+        Load += (_, _) => Reload();
     }
 
     /// <summary>

@@ -510,7 +510,7 @@ internal sealed partial class MainForm : Form, IDisplayController
             slotButton.Enabled = connected;
         }
 
-        _rssNowBtn.Enabled = connected;
+        _rssNowBtn.Enabled = (selGroup != null ? supportsText : connected);
         _phpNowBtn.Enabled = (selGroup != null ? supportsText : connected);
         // If the current tab has just been disabled, the first enabled tab is selected instead,
         // falling back to Setup for groups or Screen for displays.

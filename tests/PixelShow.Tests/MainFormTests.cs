@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -275,8 +276,13 @@ public class MainFormTests : IClassFixture<RunningApp>
     }
 
     [Fact]
-    public void LogWindowShowsTheLinesOfTheChosenDisplay()
+    public async Task LogWindowShowsTheLinesOfTheChosenDisplay()
     {
+        // A long packet's hex (a ticker window) must not hold up the window.
+        var packet = new byte[2000];
+        (packet[0], packet[1], packet[2], packet[3]) = (2000 & 0xFF, 2000 >> 8, 0xFF, 0xFF);
+        await _app.Call("WriteToAsync", _app.Context(RunningApp.A), packet);
+        var watch = Stopwatch.StartNew();
         var (all, onlyB) = _app.OnUi(() =>
         {
             typeof(MainForm).GetMethod("ShowLogWindow", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_app.Form, null);
@@ -292,6 +298,7 @@ public class MainFormTests : IClassFixture<RunningApp>
         Assert.Contains(all, l => l.Contains("[TEST-A]"));
         Assert.Contains(onlyB, l => l.Contains("Verbonden"));
         Assert.True(onlyB.Length < all.Length);
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), $"the log window took {watch.Elapsed}");
     }
 
     [Fact]
