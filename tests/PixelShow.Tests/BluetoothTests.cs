@@ -17,9 +17,7 @@ public class BluetoothTests
     }
 
     /// <summary>Everything the stand-in received from one address, joined.</summary>
-    private static byte[] Received(ulong address) =>
-        File.ReadAllLines(Log).Where(l => l.StartsWith(BleAddress.Format(address) + " "))
-            .SelectMany(l => l.Split(' ').Skip(1).Select(h => Convert.ToByte(h, 16))).ToArray();
+    private static byte[] Received(ulong address) => RunningApp.Received(Log, address);
 
     private static async Task<BleLedClient> ConnectedDisplay()
     {

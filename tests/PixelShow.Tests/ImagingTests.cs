@@ -4,7 +4,7 @@ namespace PixelShow.Tests;
 
 public class ImagingTests
 {
-    private static Bitmap Filled(int w, int h, Color c)
+    internal static Bitmap Filled(int w, int h, Color c)
     {
         var b = new Bitmap(w, h);
         using var g = Graphics.FromImage(b);
@@ -49,7 +49,10 @@ public class ImagingTests
     {
         // A 20 x 10 white picture into 10 x 10.
         using var src = Filled(20, 10, Color.White);
-        using var fit = ImageTools.Prepare(src, 10, 10, FitMode.Fit, smooth: false);
+        var (fit, name) = MediaPrep.PrepareImage(src, 10, 10, FitMode.Fit, smooth: false);
+        using var _ = fit;
+        Assert.Equal(new Size(10, 10), fit.Size);
+        Assert.Contains("20x10", name);
         Assert.Equal(Color.Black.ToArgb(), fit.GetPixel(5, 1).ToArgb());   // letterbox above
         Assert.Equal(Color.White.ToArgb(), fit.GetPixel(5, 5).ToArgb());
         using var fill = ImageTools.Prepare(src, 10, 10, FitMode.Fill, smooth: false);

@@ -27,10 +27,7 @@ public sealed class RunningApp : IDisposable
             "AA:BB:CC:00:00:31=display:TEST-A:129;AA:BB:CC:00:00:32=display:TEST-B:129;AA:BB:CC:00:00:33=badge:LSLED");
         Environment.SetEnvironmentVariable("PIXELSHOW_BLE_LOG", Log);
         File.Delete(Log);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = FreePort();
 
         var s = new AppSettings { SettingsVersion = 3, ApiEnabled = true, ApiPort = port, ApiKey = Key, UpdateCheckOnStartup = false };
         var a = new DisplayEntry { Address = A, DeviceName = "TEST-A" };
@@ -85,14 +82,28 @@ public sealed class RunningApp : IDisposable
     internal static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
+    /// <summary>Everything an address received in a stand-in's log after line <paramref name="mark"/>, joined.</summary>
+    internal static byte[] Received(string log, ulong address, int mark = 0) =>
+        File.ReadAllLines(log).Skip(mark).Where(l => l.StartsWith(BleAddress.Format(address) + " "))
+            .SelectMany(l => l.Split(' ').Skip(1).Select(h => Convert.ToByte(h, 16))).ToArray();
+
+    /// <summary>A loopback port that is free now.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     /// <summary>The lines of the stand-in's log so far, to read only what an action adds.</summary>
     public int Mark() => File.Exists(Log) ? File.ReadAllLines(Log).Length : 0;
 
     /// <summary>The packets an address received after <paramref name="mark"/>, split by their length field.</summary>
     public List<byte[]> Packets(ulong address, int mark)
     {
-        var bytes = File.ReadAllLines(Log).Skip(mark).Where(l => l.StartsWith(BleAddress.Format(address) + " "))
-            .SelectMany(l => l.Split(' ').Skip(1).Select(h => Convert.ToByte(h, 16))).ToArray();
+        var bytes = Received(Log, address, mark);
         var packets = new List<byte[]>();
         for (int at = 0; at + 2 <= bytes.Length;)
         {
@@ -173,11 +184,7 @@ public class MainFormTests : IClassFixture<RunningApp>
         Assert.Contains(Enumerable.Range(0, 32 * 32), i => frames[0].GetPixel(i % 32, i / 32).R > 200);
 
         mark = _app.Mark();
-        using var picture = new Bitmap(8, 4);
-        using (var g = Graphics.FromImage(picture)) g.Clear(Color.Lime);
-        var png = new MemoryStream();
-        picture.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-        await Api("POST", "api/image?target=TEST-A&slot=2&fit=stretch", new ByteArrayContent(png.ToArray()));
+        await Api("POST", "api/image?target=TEST-A&slot=2&fit=stretch", new ByteArrayContent(Png(8, 4, Color.Lime)));
         Assert.NotEmpty(Content(_app.Packets(RunningApp.A, mark), 0x02, 0x00, 2));
         var slots = (await Api("GET", "api/slots?target=TEST-A")).GetProperty("slots").EnumerateArray().ToList();
         Assert.Contains(slots, s => s.GetProperty("slot").GetInt32() == 2 && s.GetProperty("hasCopy").GetBoolean());
@@ -311,13 +318,19 @@ public class MainFormTests : IClassFixture<RunningApp>
         Assert.True(frame[0x11] > 0);              // columns of the first message ("PixelShow")
     }
 
+    /// <summary>A picture of one colour as a PNG file.</summary>
+    private static byte[] Png(int w, int h, Color c)
+    {
+        using var picture = ImagingTests.Filled(w, h, c);
+        var png = new MemoryStream();
+        picture.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        return png.ToArray();
+    }
+
     /// <summary>A web server on a free loopback port that answers one request with <paramref name="body"/>.</summary>
     private static HttpListener Serve(byte[] body, out string url)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
+        url = $"http://127.0.0.1:{RunningApp.FreePort()}/";
         var server = new HttpListener();
         server.Prefixes.Add(url);
         server.Start();
@@ -352,11 +365,7 @@ public class MainFormTests : IClassFixture<RunningApp>
     [Fact]
     public async Task ScriptPictureIsShownOnTheDisplay()
     {
-        using var picture = new Bitmap(64, 64);
-        using (var g = Graphics.FromImage(picture)) g.Clear(Color.Blue);
-        var png = new MemoryStream();
-        picture.Save(png, System.Drawing.Imaging.ImageFormat.Png);
-        using var script = Serve(png.ToArray(), out var url);
+        using var script = Serve(Png(64, 64, Color.Blue), out var url);
         var b = _app.Context(RunningApp.B);
         b.Entry.Script = new ScriptSettings { Enabled = true, Url = url + "plaatje.php" };
 

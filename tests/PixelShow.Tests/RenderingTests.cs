@@ -184,17 +184,4 @@ public class RenderingTests
         using var high = RhythmStyles.Frame(0, Enumerable.Repeat(1f, 11).ToArray(), 0, 0);
         Assert.True(Lit(high) > Lit(low));
     }
-
-    [Fact]
-    public void ScriptPictureIsPreparedToTheDisplaySize()
-    {
-        using var src = new Bitmap(200, 100);
-        using (var g = Graphics.FromImage(src)) g.Clear(Color.Red);
-        var (prepared, name) = MediaPrep.PrepareImage(src, 64, 64, FitMode.Fit, false);
-        Assert.Equal(new Size(64, 64), prepared.Size);
-        // Fit keeps the shape: black bands above and below.
-        Assert.Equal(Color.Black.ToArgb(), prepared.GetPixel(32, 2).ToArgb());
-        Assert.Equal(Color.Red.ToArgb(), prepared.GetPixel(32, 32).ToArgb());
-        Assert.Contains("200x100", name);
-    }
 }
