@@ -92,11 +92,7 @@ internal static class BadgeProtocol
                     if (top + y >= 0 && top + y < height && p[x, y]) px[x0 + x, top + y] = true;
             x0 += p.GetLength(0) + 1;
         }
-        if (slot.Invert)
-            for (int x = 0; x < px.GetLength(0); x++)
-                for (int y = 0; y < height; y++)
-                    px[x, y] = !px[x, y];
-        return px;
+        return slot.Invert ? BadgeSamples.Inverted(px) : px;
     }
 
     /// <summary>Tekst in het lettertype van de badge; leeg is het ingebouwde pixelfont (LedFont).</summary>

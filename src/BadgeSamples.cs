@@ -29,7 +29,7 @@ internal static class BadgeSamples
     private static readonly string[] FullScreen = { "Kader", "Schaakbord", "Golf" };
 
     /// <summary>Omgekeerd-variant: elke pixel omgedraaid.</summary>
-    private static bool[,] Inverted(bool[,] px)
+    internal static bool[,] Inverted(bool[,] px)
     {
         int w = px.GetLength(0), h = px.GetLength(1);
         var o = new bool[w, h];

@@ -33,16 +33,18 @@ internal sealed partial class MainForm : Form, IDisplayController
         }
         else if (!string.IsNullOrWhiteSpace(r.Text2))
         {
-            List<LineSpec> lines =
-            [
-                new(opt.Text, ParseAlign(r.Align), opt.Scroll),
-                new(r.Text2, ParseAlign(r.Align2), r.Scroll2 ?? opt.Scroll),
-            ];
-            await SendLinesAsync(opt, lines, slot, "tekst op twee regels (web)");
+            await SendLinesAsync(opt, ApiLines(opt, r), slot, "tekst op twee regels (web)");
         }
         else
         { await SendTextAsync(opt, slot, "tekst (web)"); }
     }
+
+    /// <summary>De twee regels van een tekstopdracht van de webbediening.</summary>
+    private static List<LineSpec> ApiLines(TextOptions opt, ApiTextRequest r) =>
+    [
+        new(opt.Text, ParseAlign(r.Align), opt.Scroll),
+        new(r.Text2!, ParseAlign(r.Align2), r.Scroll2 ?? opt.Scroll),
+    ];
 
     // ------------------------------------------------------------ eigen tekst
     private async Task SendNativeTextAsync(TextOptions text, NativeTextOptions native, int slot, string what, string name, bool playAfter)
@@ -91,16 +93,20 @@ internal sealed partial class MainForm : Form, IDisplayController
             await SendNativeTextAsync(TickerOptions(parts[i], 2, 60), native, slot, $"RSS-ticker slot {slot}", "RSS: " + ShortName(parts[i]), false);
             slots.Add(slot);
         }
+        List<int> extras = ExtraSlots(t.ExtraSlots, slots);
+        await PlaySlotsCoreAsync(slots.Concat(extras).ToList());
+    }
+
+    /// <summary>De slots bij "Ook meespelen" die naast de tickerslots afspelen.</summary>
+    private static List<int> ExtraSlots(string text, List<int> slots)
         // Extra slots are parsed loosely: non-numbers become 0 and, like anything outside 1..4 or
         // already filled by the ticker, are dropped. For example "2; 5,x,2" with ticker slots
         // [1,2] yields no extras.
-        List<int> extras = t.ExtraSlots.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
+        => text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(x => int.TryParse(x, out int n) ? n : 0)
             .Where(n => n >= 1 && n <= 4 && !slots.Contains(n))
             .Distinct()
             .ToList();
-        await PlaySlotsCoreAsync(slots.Concat(extras).ToList());
-    }
 
     /// <summary>Meldingen en verbindingscontrole voor een RSS-taak op één display of een groep.</summary>
     private (Action<string> info, Action<string> log, Func<bool> ready) RssCallbacks(DisplayContext? ctx, GroupEntry? group) =>

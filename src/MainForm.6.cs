@@ -411,8 +411,15 @@ internal sealed partial class MainForm : Form, IDisplayController
     {
         CheckGroupReady(g);
         var canvas = GroupCanvasSize(g, GroupTileSize(g));
+        var frames = PrepareApiFrames(data, canvas.w, canvas.h, mode, smooth, out var srcDelays);
+        try { await SendGroupAsync(g, frames, srcDelays, what); }
+        finally { ImageTools.DisposeAll(frames); }
+    }
+
+    /// <summary>Leest een plaatje of animatie van de webbediening en zet elk beeld op de gegeven maat.</summary>
+    private static List<Bitmap> PrepareApiFrames(byte[] data, int width, int height, FitMode mode, bool smooth, out List<int> srcDelays)
+    {
         List<Bitmap> srcFrames;
-        List<int> srcDelays;
         try
         {
             using var ms = new MemoryStream(data);
@@ -429,11 +436,10 @@ internal sealed partial class MainForm : Form, IDisplayController
             // The frame limit is checked after loading, and the source frames are disposed in the
             // finally block whether or not the check passes.
             if (srcFrames.Count > MaxApiFrames) throw new ApiException(400, $"Te veel beelden in de animatie (maximaal {MaxApiFrames}).");
-            frames = srcFrames.Select(f => ImageTools.Prepare(f, canvas.w, canvas.h, mode, smooth)).ToList();
+            frames = srcFrames.Select(f => ImageTools.Prepare(f, width, height, mode, smooth)).ToList();
         }
         finally { ImageTools.DisposeAll(srcFrames); }
-        try { await SendGroupAsync(g, frames, srcDelays, what); }
-        finally { ImageTools.DisposeAll(frames); }
+        return frames;
     }
 
     /// <summary>Speelt het groepsslot in elk lid af — diezelfde opdracht en dezelfde route als slot afspelen van een los display.</summary>

@@ -81,11 +81,7 @@ internal sealed partial class MainForm
     private List<int> ApplySlotPlaylist(DisplayContext ctx, int first, List<int> slots)
     {
         var cfg = ctx.InActiveGroup ? ctx.Group!.Ticker : ctx.Entry.Ticker;
-        var extras = cfg.ExtraSlots.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
-            .Select(x => int.TryParse(x, out int n) ? n : 0)
-            .Where(n => n >= 1 && n <= 4 && !slots.Contains(n))
-            .Distinct()
-            .ToList();
+        var extras = ExtraSlots(cfg.ExtraSlots, slots);
         if (slots.Count == 0) return extras;
         foreach (var slot in slots) RegisterSlotFor(ctx.Entry.Address, slot, "RSS-ticker", "Tekst (display)", null);
         Send(LedProtocol.PlaySlots(slots.Concat(extras).Select(s => (byte)s).ToList()));
@@ -134,21 +130,7 @@ internal sealed partial class MainForm
     private async Task ShowImageCoreAsync(byte[] data, FitMode mode, bool smooth, int slot, string what, string name)
     {
         EnsureReady();
-        List<Bitmap> source;
-        List<int> delays;
-        try
-        {
-            using var ms = new MemoryStream(data);
-            (source, delays) = ImageTools.Load(ms);
-        }
-        catch (Exception) { throw new ApiException(400, "Dit is geen geldig plaatje (png, jpg, gif of bmp)."); }
-        List<Bitmap> frames;
-        try
-        {
-            if (source.Count > MaxApiFrames) throw new ApiException(400, $"Te veel beelden in de animatie (maximaal {MaxApiFrames}).");
-            frames = source.Select(f => ImageTools.Prepare(f, _dispW, _dispH, mode, smooth)).ToList();
-        }
-        finally { ImageTools.DisposeAll(source); }
+        var frames = PrepareApiFrames(data, _dispW, _dispH, mode, smooth, out var delays);
         try { await SendFramesAsync(frames, delays, what, null!, name, slot); }
         finally { ImageTools.DisposeAll(frames); }
     }
@@ -224,9 +206,7 @@ internal sealed partial class MainForm
             var canvas = GroupCanvasSize(g, GroupTileSize(g));
             var result = string.IsNullOrWhiteSpace(request.Text2)
                 ? TextRenderer.Render(options, canvas.w, canvas.h)
-                : TextRenderer.RenderLines(options,
-                    [new(options.Text, ParseAlign(request.Align), options.Scroll),
-                     new(request.Text2!, ParseAlign(request.Align2), request.Scroll2 ?? options.Scroll)], canvas.w, canvas.h);
+                : TextRenderer.RenderLines(options, ApiLines(options, request), canvas.w, canvas.h);
             try { await SendGroupAsync(g, result.Frames, result.Delays, "tekst (web)"); }
             finally { ImageTools.DisposeAll(result.Frames); }
         });

@@ -69,18 +69,18 @@ internal static class ScoreboardRenderer
         var nameA = new NameLine([new(o.NameA, o.NameColorA)], 0, w, o.LongNames);
         var nameB = new NameLine([new(o.NameB, o.NameColorB)], 0, w, o.LongNames);
         // Both teams follow the longer scroll, so their frames stay in step.
-        var count = FrameCount(show ? [nameA, nameB] : [], out var step, out var n);
-        var teamA = Animate(o, w, h, show ? [nameA] : [], (bmp, top, height) => DrawScores(bmp, [new(o.ScoreA.ToString(), o.ColorA, true)], top, height), count, step, n);
-        var teamB = Animate(o, w, h, show ? [nameB] : [], (bmp, top, height) => DrawScores(bmp, [new(o.ScoreB.ToString(), o.ColorB, true)], top, height), count, step, n);
+        var count = FrameCount(show ? [nameA, nameB] : [], out var n);
+        var teamA = Animate(o, w, h, show ? [nameA] : [], (bmp, top, height) => DrawScores(bmp, [new(o.ScoreA.ToString(), o.ColorA, true)], top, height), count, n);
+        var teamB = Animate(o, w, h, show ? [nameB] : [], (bmp, top, height) => DrawScores(bmp, [new(o.ScoreB.ToString(), o.ColorB, true)], top, height), count, n);
         return (teamA.Frames, teamB.Frames, teamA.Delays);
     }
 
     private static bool Names(ScoreOptions o) => o.ShowNames && (o.NameA.Length > 0 || o.NameB.Length > 0);
 
     private static (List<Bitmap> Frames, List<int> Delays) Animate(ScoreOptions o, int w, int h, List<NameLine> names,
-        Action<Bitmap, int, int> scores, int count = 0, int step = 0, int n = 0)
+        Action<Bitmap, int, int> scores, int count = 0, int n = 0)
     {
-        if (count == 0) count = FrameCount(names, out step, out n);
+        if (count == 0) count = FrameCount(names, out n);
         // The name row is 7 pixels with one empty row towards the score.
         var nameRows = names.Count > 0 ? LedFont.Height + 1 : 0;
         var scoreTop = names.Count > 0 && !o.NamesBelow ? nameRows : 0;
@@ -103,10 +103,10 @@ internal static class ScoreboardRenderer
     /// Hoeveel beelden het scrollen kost: stilstand, heen, stilstand, terug. Normaal 2 pixels per
     /// beeld; bij een heel lange naam grotere stappen, zodat het aantal beelden beperkt blijft.
     /// </summary>
-    private static int FrameCount(List<NameLine> names, out int step, out int n)
+    private static int FrameCount(List<NameLine> names, out int n)
     {
         var margin = names.Where(Scrolls).Select(l => Width(l.Runs) - l.Width).DefaultIfEmpty(0).Max();
-        step = Math.Max(2, (margin + 99) / 100);
+        var step = Math.Max(2, (margin + 99) / 100);
         n = (margin + step - 1) / step;
         return n == 0 ? 1 : 2 * Hold + 2 * n;
     }
