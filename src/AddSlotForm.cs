@@ -16,9 +16,7 @@ internal sealed class AddSlotForm : Form
     {
         Ui.Dialog(this, "Slot toevoegen", 400, 176);
         var note = Ui.Note("Voeg een slot toe dat al in het display staat, zodat je het kunt afspelen. PixelShow heeft daar geen kopie van.", 376);
-        // A fixed two-line box: Mono does not grow an auto-sized label placed by hand when it wraps.
-        note.AutoSize = false;
-        note.Bounds = new Rectangle(9, 10, 380, 40);
+        note.Location = new Point(9, 10);
         var slotLabel = new Label { Text = "Slotnummer:", AutoSize = true, Location = new Point(12, 66) };
         _slot = new NumericUpDown
         {

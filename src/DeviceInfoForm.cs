@@ -17,9 +17,7 @@ internal sealed class DeviceInfoForm : Form
         foreach (var (label, value) in rows)
             _list.Items.Add(new ListViewItem([label, value]));
         var hint = Ui.Hint("Selecteer één of meer regels (Ctrl of Shift) en kopieer ze; zonder selectie kopieert de knop alles.", 536);
-        // A fixed two-line box: Mono does not grow an auto-sized label placed by hand when it wraps.
-        hint.AutoSize = false;
-        hint.Bounds = new Rectangle(9, 266, 540, 36);
+        hint.Location = new Point(9, 266);
         var copy = new Button { Text = "Alles kopiëren", AutoSize = true, Location = new Point(12, 312), UseVisualStyleBackColor = true };
         var close = Ui.DlgBtn("Sluiten", DialogResult.Cancel, 452, 312);
         CancelButton = close;

@@ -24,9 +24,7 @@ internal sealed class DisplayForm : Form
         var nameLabel = new Label { Text = "Naam in PixelShow:", AutoSize = true, Location = new Point(12, 68) };
         _name = new TextBox { Text = entry.CustomName ?? "", Location = new Point(150, 65), Width = 278 };
         var hint = Ui.Hint("De naam geldt alleen in PixelShow. Laat je hem leeg, dan wordt de naam van het apparaat gebruikt.", 416);
-        // A fixed two-line box: Mono does not grow an auto-sized label placed by hand when it wraps.
-        hint.AutoSize = false;
-        hint.Bounds = new Rectangle(12, 94, 416, 36);
+        hint.Location = new Point(12, 94);
         _auto = new CheckBox { Text = "Automatisch verbinden", AutoSize = true, Checked = entry.AutoConnect, Location = new Point(12, 136) };
         var ok = Ui.DlgBtn("OK", DialogResult.OK, 228, 174);
         var cancel = Ui.DlgBtn("Annuleren", DialogResult.Cancel, 332, 174);
