@@ -5,8 +5,9 @@ namespace PixelShow;
 
 internal sealed partial class MainForm : Form, IDisplayController
 {
-    public MainForm()
+    public MainForm(AppSettings settings)
     {
+        _settings = settings;
         Text = "PixelShow";
         // Venster past binnen het werkgebied (zonder de taakbalk) en komt
         // gecentreerd (zie StartPosition).

@@ -8,7 +8,7 @@ namespace PixelShow;
 internal sealed partial class MainForm
 {
     // ---- toestand ----
-    private readonly AppSettings _settings = AppSettings.Load();
+    private readonly AppSettings _settings;
     private readonly List<DisplayContext> _displays = new();
     private DisplayContext? _selCtx, _opCtx, _rhythmCtx;
     private GroupEntry? _selGroup;

@@ -7,7 +7,8 @@ internal static class Program
     {
         ApplicationConfiguration.Initialize();
         // The page builders translate with Loc, so the language is set before the window is made.
-        Loc.Init(AppSettings.Load().Language!);
-        Application.Run(new MainForm());
+        var settings = AppSettings.Load();
+        Loc.Init(settings.Language!);
+        Application.Run(new MainForm(settings));
     }
 }

@@ -41,7 +41,7 @@ public sealed class RunningApp : IDisposable
         _ui = new Thread(() =>
         {
             WindowsFormsSynchronizationContext.AutoInstall = false;
-            Form = new MainForm();
+            Form = new MainForm(AppSettings.Load());
             Form.HandleCreated += (_, _) => SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
             Form.Shown += (_, _) => shown.Set();
             Application.Run(Form);
