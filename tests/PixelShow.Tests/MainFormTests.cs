@@ -42,7 +42,9 @@ public sealed class RunningApp : IDisposable
         {
             WindowsFormsSynchronizationContext.AutoInstall = false;
             Form = new MainForm(AppSettings.Load());
-            Form.HandleCreated += (_, _) => SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
+            // Set before Application.Run, which would otherwise put a thread-pool context in its place:
+            // MainForm makes its handle in its constructor, so HandleCreated has already been raised.
+            SynchronizationContext.SetSynchronizationContext(new FormContext(Form));
             Form.Shown += (_, _) => shown.Set();
             Application.Run(Form);
         });
