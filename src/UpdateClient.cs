@@ -196,9 +196,11 @@ internal static class UpdateClient
     public static async Task<string> DownloadAsync(string url,
         IProgress<(long read, long total)> progress, CancellationToken ct)
     {
-        // Alleen http- of https-links.
+        // Alleen https-links; http alleen als de updatepagina zelf over http loopt (een stand-in op
+        // deze pc), zodat niemand onderweg het programma kan vervangen.
         if (!Uri.TryCreate(new Uri(UpdateSettings.BaseUrl), url, out Uri? uri) ||
-            (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+            (uri.Scheme != Uri.UriSchemeHttps &&
+             (uri.Scheme != Uri.UriSchemeHttp || new Uri(UpdateSettings.BaseUrl).Scheme != Uri.UriSchemeHttp)))
             throw new UpdateException("De downloadlink is ongeldig.");
 
         string dir = Path.Combine(Path.GetTempPath(), "PixelShow-update");

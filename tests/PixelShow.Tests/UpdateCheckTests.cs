@@ -53,11 +53,18 @@ public sealed class UpdateCheckTests : IDisposable
     }
 
     [Fact]
-    public async Task DownloadRefusesAWebPage()
+    public async Task DownloadRefusesAWebPageAndAPlainLinkFromASecurePage()
     {
         List();
         var ex = await Assert.ThrowsAsync<UpdateException>(() =>
             UpdateClient.DownloadAsync("/setup.exe", new Progress<(long, long)>(), default));
         Assert.Equal("De downloadlink geeft een webpagina in plaats van een programma.", ex.Message);
+
+        // An update page on https that links to a plain http installer: anyone on the way could swap it.
+        List($"{UpdateSettings.VersionId + 1}|stable|Versie 2|/setup/PixelShow-2-Setup.exe");
+        string plain = new Uri(new Uri(_page.BaseUrl), "/setup/PixelShow-2-Setup.exe").ToString();
+        Environment.SetEnvironmentVariable("PIXELSHOW_UPDATE_URL", "https://www.updates.example/notemplate.php?p=11");
+        ex = await Assert.ThrowsAsync<UpdateException>(() => UpdateClient.DownloadAsync(plain, new Progress<(long, long)>(), default));
+        Assert.Equal("De downloadlink is ongeldig.", ex.Message);
     }
 }
