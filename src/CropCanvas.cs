@@ -114,11 +114,13 @@ internal sealed class CropCanvas : Control
         }
         else
         {
-            // The view reaches a quarter of the longest side past each edge, so a Fit frame that
-            // is wider than the picture can still be shown and dragged. ClampCrop shrinks anything
-            // larger than this view.
+            // The view reaches a quarter of the longest side past each edge, and at least as far as
+            // the Fit frame at the display's aspect, so that frame can always be shown and dragged.
+            // ClampCrop shrinks anything larger than this view.
             var margin = Math.Max(_image.Width, _image.Height) * 0.25f;
-            _view = new RectangleF(-margin, -margin, _image.Width + 2 * margin, _image.Height + 2 * margin);
+            var mx = Math.Max(margin, (float)(_image.Height * _aspect - _image.Width) / 2);
+            var my = Math.Max(margin, (float)(_image.Width / _aspect - _image.Height) / 2);
+            _view = new RectangleF(-mx, -my, _image.Width + 2 * mx, _image.Height + 2 * my);
         }
         LayoutView();
         ClampCrop();

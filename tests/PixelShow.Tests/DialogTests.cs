@@ -56,6 +56,19 @@ public class DialogTests
     }
 
     [Fact]
+    public void CropEditorFitShowsTheWholeOfANarrowPicture()
+    {
+        // A square picture on a 64 × 16 display: the Fit frame is four times as wide as the picture.
+        using var square = ImagingTests.Filled(32, 32, Color.Red);
+        using var dlg = new CropEditorForm([square], [100], 64, 16, false, null, FitMode.Fit);
+        dlg.Show();
+        Find<Button>(dlg).Single(b => b.Text == "Passend").PerformClick();
+        Find<Button>(dlg).Single(b => b.DialogResult == DialogResult.OK).PerformClick();
+        dlg.Close();
+        Assert.Equal(new RectangleF(-48, 0, 128, 32), dlg.Result!.Rect);
+    }
+
+    [Fact]
     public void BadgeIconFormOnOkGivesUniqueNamesWithoutSquareBrackets()
     {
         BadgeIcon[] icons = [new() { Name = "Hart" }, new() { Name = "pijl" }, new() { Name = "PIJL" }, new() { Name = "" }, new() { Name = "x" }];
