@@ -165,9 +165,8 @@ static class LedProtocol
     public static bool TryParseHex(string text, out byte[] data)
     {
         data = [];
-        // Separators such as spaces, commas or "0x" prefixes are dropped. The 'x' is discarded but
-        // the '0' is kept as a digit.
-        string pure = new string(text.Where(Uri.IsHexDigit).ToArray());
+        // "0x" prefixes, and separators such as spaces or commas, are dropped.
+        string pure = new string(text.Replace("0x", " ").Replace("0X", " ").Where(Uri.IsHexDigit).ToArray());
         // An odd digit count is rejected rather than padded. On failure, data stays an empty
         // array.
         if (pure.Length == 0 || pure.Length % 2 != 0) return false;

@@ -22,8 +22,8 @@ public class LedProtocolTests
     [Fact]
     public void HexParsingSkipsSeparatorsAndRefusesOddDigits()
     {
-        Assert.True(LedProtocol.TryParseHex("05 00, 04-80 0x3", out var data));
-        Assert.Equal("05 00 04 80 03", LedProtocol.ToHex(data));
+        Assert.True(LedProtocol.TryParseHex("0x05 0x00, 04-80 0X1E", out var data));
+        Assert.Equal("05 00 04 80 1E", LedProtocol.ToHex(data));
         Assert.False(LedProtocol.TryParseHex("05 0", out var odd));
         Assert.Empty(odd);
     }
