@@ -127,7 +127,7 @@ partial class MainForm
 	/// <summary>Alle slots van het huidige display.</summary>
 	List<int> AllSlots() => CurrentSlotEntries().Select(s => s.Slot).ToList();
 	/// <summary>Alle afspeelslots op het display.</summary>
-	List<int> PlaylistSlots() => CurrentSlotEntries().Select(s => s.Slot).ToList();
+	List<int> PlaylistSlots() => CurrentSlotEntries().Where(s => s.InPlaylist).Select(s => s.Slot).ToList();
 	void MoveSelectedSlots(int direction)
 	{
 		var selected = SelectedSlots().ToHashSet();

@@ -191,9 +191,13 @@ public class MainFormTests : IClassFixture<RunningApp>
         var slots = (await Api("GET", "api/slots?target=TEST-A")).GetProperty("slots").EnumerateArray().ToList();
         Assert.Contains(slots, s => s.GetProperty("slot").GetInt32() == 2 && s.GetProperty("hasCopy").GetBoolean());
 
+        // A slot taken out of the playlist is left out of it.
+        var settings = RunningApp.Field<AppSettings>(_app.Form, "_settings");
+        _app.OnUi(() => { settings.Slots.Add(new SlotEntry { Device = RunningApp.A, Slot = 3, Name = "Niet afspelen", InPlaylist = false }); return 0; });
         mark = _app.Mark();
         await Api("POST", "api/slots/play?target=TEST-A&slots=2");
         await Api("POST", "api/slots/playlist?target=TEST-A");
+        _app.OnUi(() => settings.Slots.RemoveAll(s => s.Device == RunningApp.A && s.Slot == 3));
         await Api("POST", "api/slots/delete?target=TEST-A&slots=2");
         // The playlist plays every listed slot; the group's slot 4 is there too once a group test has run.
         var playlist = LedProtocol.ToHex(LedProtocol.PlaySlots(slots.Select(s => (byte)s.GetProperty("slot").GetInt32()).ToList()));
