@@ -126,7 +126,9 @@ internal sealed partial class MainForm : Form, IDisplayController
     // ------------------------------------------------------------ script
     private (Func<bool> ready, Func<byte[], FitMode, Task> showImage) ScriptCallbacks(DisplayContext? ctx, GroupEntry? group, ScriptSettings cfg) =>
         (() => ctx != null ? ctx.IsConnected : group != null && GroupReady(group),
-         (data, mode) => ShowImageCoreAsync(data, mode, cfg.Smooth, 0, "plaatje (script)", "Script-plaatje"));
+         (data, mode) => ctx != null
+             ? InCtxAsync(ctx, () => ShowImageCoreAsync(data, mode, cfg.Smooth, 0, "plaatje (script)", "Script-plaatje"))
+             : ShowGroupImageBytesAsync(group!, data, mode, cfg.Smooth, "plaatje (script)"));
 
     // ------------------------------------------------------------ groepen
     private async Task SendGroupTilesAsync(GroupEntry g, List<(GroupSlotRef member, DisplayContext ctx)> places, List<Bitmap> frames,
