@@ -99,19 +99,22 @@ internal static class Loc
                 return vp;
             }
         }
-        // Pattern rules first, then the known fixed parts.
+        // Pattern rules for whole lines first, then the known fixed parts, then the fragment rules,
+        // so a fragment rule cannot break a fixed part that holds it.
         string s = text;
         // Every matching rule is applied in turn rather than stopping at the first, so an anchored
         // rule and several unanchored fragment rules (such as ", wordt " and the row/column count)
         // can all rewrite parts of the same line.
         foreach (var (re, fn) in Rules)
-            if (re.IsMatch(s)) s = re.Replace(s, fn);
+            if (re.ToString()[0] == '^' && re.IsMatch(s)) s = re.Replace(s, fn);
         // The fixed parts are sorted longest first, so a long Dutch phrase is replaced whole
         // before a shorter key inside it could split it. Each replacement works on text that may
         // already be partly English from the rules above.
         foreach (var (k, val) in _parts)
             if (s.Contains(k, StringComparison.Ordinal))
                 s = s.Replace(k, val, StringComparison.Ordinal);
+        foreach (var (re, fn) in Rules)
+            if (re.ToString()[0] != '^' && re.IsMatch(s)) s = re.Replace(s, fn);
         return s;
     }
     /// <summary>
@@ -473,7 +476,7 @@ internal static class Loc
         ("De feed wordt verdeeld over de gekozen slots (wat daar stond, wordt overschreven) en het display scrolt de tekst zelf. ",
             "The feed is divided over the chosen slots (what was there is overwritten) and the display scrolls the text itself. "),
         ("Bij een groep krijgt elk display van de groep dezelfde tekst en scrolt die zelf; kies dan slots die de groep zelf niet gebruikt. Een slot neemt ongeveer 2000 pixels tekst; past de feed niet, dan vervallen de laatste koppen. Lettertype en grootte komen van het ",
-            "For a group, every display in the group gets the same text and scrolls it itself; choose slots the group does not use itself. A slot holds about 2000 pixels of text; if the feed does not fit, the last items are dropped. Font and size come from the Text tab. With \"Also play\" you enter slots (for example a picture in slot 4) that are played together with the ticker after every refresh. "),
+            "For a group, every display in the group gets the same text and scrolls it itself; choose slots the group does not use itself. A slot holds about 2000 pixels of text; if the feed does not fit, the last items are dropped. Font and size come from the "),
         ("tabblad Tekst. Bij \"Ook meespelen\" vul je slots in (bijvoorbeeld een plaatje in slot 4) die na elke verversing samen met de ticker worden afgespeeld.",
             "Text tab. With \"Also play\" you enter slots (for example a picture in slot 4) that are played together with the ticker after every refresh."),
         ("Ticker", "Ticker"),
