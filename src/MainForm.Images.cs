@@ -65,8 +65,7 @@ partial class MainForm
 		{
 			return;
 		}
-		_imgName = item.Name;
-		SetImageSource(stream);
+		SetImageSource(stream, item.Name);
 	}
 
 	void PickImageFile()
@@ -83,8 +82,7 @@ partial class MainForm
 		try
 		{
 			using var fs = File.OpenRead(dlg.FileName);
-			_imgName = ShortName(Path.GetFileNameWithoutExtension(dlg.FileName));
-			SetImageSource(fs);
+			SetImageSource(fs, ShortName(Path.GetFileNameWithoutExtension(dlg.FileName)));
 		}
 		catch (Exception ex)
 		{
@@ -113,11 +111,13 @@ partial class MainForm
 		_status.Text = $"Video ingelezen: {_srcFrames.Count} beelden.";
 	}
 
-	void SetImageSource(Stream stream)
+	void SetImageSource(Stream stream, string name)
 	{
 		try
 		{
 			var (frames, delays) = ImageTools.Load(stream);
+			// The name changes only with a picture that loads, so a failed file keeps the old name.
+			_imgName = name;
 			var old = _srcFrames;
 			_srcFrames = frames;
 			_srcDelays = delays;

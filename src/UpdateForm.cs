@@ -99,9 +99,11 @@ internal sealed class UpdateForm : Form
             var icon = AppIcon.Get();
             // AppIcon.Get may return null; the 64×64 request picks the closest frame of the icon
             // before it is converted to a bitmap.
-            if (icon != null) appIcon = new Icon(icon, 64, 64).ToBitmap();
+            if (icon != null) { using var sized = new Icon(icon, 64, 64); appIcon = sized.ToBitmap(); }
         }
         catch { /* ignored */ }
+        // The bitmap belongs to this dialog and goes with it.
+        Disposed += (_, _) => appIcon?.Dispose();
         var appPicture = new PictureBox
         {
             Image = appIcon, SizeMode = PictureBoxSizeMode.Zoom,
