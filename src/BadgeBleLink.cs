@@ -151,14 +151,13 @@ internal sealed class BadgeBleLink : BadgeLink
         {
             try
             {
-                // The handler is attached before the descriptor write; only characteristics whose
-                // setup did not throw land in _notifying and get their handler removed in
-                // Disconnect.
+                // The handler is attached before the descriptor write, and the characteristic lands
+                // in _notifying with it, so Disconnect removes the handler even if the write throws.
                 notify.ValueChanged += OnValueChanged;
+                _notifying.Add(notify);
 
                 GattCommunicationStatus status = await notify.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
-                _notifying.Add(notify);
                 Note($"Meldingen aan voor {ShortId(notify.Uuid)}: {status}");
             }
             catch (Exception ex)

@@ -195,8 +195,10 @@ internal sealed class BleLedClient : IDisposable
         {
             DebugLog.Step("BLE: meldingen aanzetten");
             _notify.ValueChanged += OnValueChanged;
-            await _notify.WriteClientCharacteristicConfigurationDescriptorAsync(
-                GattClientCharacteristicConfigurationDescriptorValue.Notify);
+            // Without notifications no acknowledgement arrives, so every upload would time out.
+            if (await _notify.WriteClientCharacteristicConfigurationDescriptorAsync(
+                    GattClientCharacteristicConfigurationDescriptorValue.Notify) != CommStatus.Success)
+                throw new InvalidOperationException("De meldingen van het display konden niet worden aangezet.");
         }
 
         try
