@@ -472,6 +472,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         GroupEntry selGroup = _selGroup;
         bool connected = selCtx?.IsConnected ?? false;
         bool inActiveGroup = selCtx?.InActiveGroup ?? false;
+        _screenMenuState?.Invoke();
         if (selCtx != null && selCtx.Entry.IsBadge)
         {
             _pgBadgeMsgs.Enabled = true;

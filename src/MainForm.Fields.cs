@@ -25,6 +25,8 @@ internal sealed partial class MainForm
     private (int, int) _lastTarget;
     private CropSettings? _crop;
     private string? _listSignature;
+    /// <summary>Zet Hernoemen en Verwijderen in het menu Scherm aan of uit; BuildMenu geeft het een waarde.</summary>
+    private Action? _screenMenuState;
     private int _signalTick, _rhythmFrames, _clockPreviewMinute = -1;
     private readonly ApiServer _api = new();
     private readonly BleLedClient _scanner = new();

@@ -38,9 +38,9 @@ internal sealed partial class MainForm
         var miRemove = Mi("&Verwijderen", "\uE74D", Keys.None, RemoveSelected);
         var miRename = Mi("&Hernoemen", "\uE70F", Keys.F2, EditSelected);
         mScreen.DropDownItems.AddRange(new ToolStripItem[] { miAdd, miGroep, new ToolStripSeparator(), miRename, miRemove });
-        // Enablement is worked out each time the menu opens, so it follows the current selection
-        // without extra bookkeeping.
-        mScreen.DropDownOpening += (_, _) =>
+        // Enablement is worked out each time the menu opens and each time UpdateEnabled runs, so it
+        // follows the current selection, and the F2 shortcut with it, without extra bookkeeping.
+        _screenMenuState = () =>
         {
             var c = _selCtx;
             // A display that belongs to the active group, or any display while a badge group is
@@ -49,6 +49,7 @@ internal sealed partial class MainForm
                 (c != null && !c.InActiveGroup && _connMgr.ActiveGroup is not { IsBadge: true });
             miRename.Enabled = miRemove.Enabled;
         };
+        mScreen.DropDownOpening += (_, _) => _screenMenuState();
 
         var mBeeld = new ToolStripMenuItem("Be&eld");
         mBeeld.DropDownItems.Add(Mi("&Bluetooth-communicatie...", "\uE8BD", Keys.Control | Keys.L, ShowLogWindow));
