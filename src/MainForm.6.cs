@@ -33,8 +33,9 @@ internal sealed partial class MainForm : Form, IDisplayController
 
     private void RebuildGroupMemoryOverview()
     {
-        // Clear alone does not dispose the removed controls, so they are disposed first.
-        foreach (Control c in _grpMemFlow.Controls) c.Dispose();
+        // Clear alone does not dispose the removed controls, so they are disposed first, from a
+        // copy of the list, since each one leaves the collection as it is disposed.
+        foreach (Control c in _grpMemFlow.Controls.Cast<Control>().ToList()) c.Dispose();
         _grpMemFlow.Controls.Clear();
         var g = _selGroup;
         if (g is null) return;
@@ -206,6 +207,7 @@ internal sealed partial class MainForm : Form, IDisplayController
     /// <summary>Plaatst bij elke rij (van boven naar beneden) een vakje per kolom dat een display kiest.</summary>
     private void RebuildGroupMembers()
     {
+        foreach (Control c in _grpMembers.Controls.Cast<Control>().ToList()) c.Dispose();
         _grpMembers.Controls.Clear();
         _grpUi.Clear();
         var g = _selGroup;
@@ -511,7 +513,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 {
                     byte slot99 = (byte)(disp.Entry.SubPassword == 0 ? 99 : 98);
                     var replay = LedProtocol.PlaySlots([slot99]);
-                    await Task.WhenAll(disp.Client.WriteAsync(replay), Task.Delay(80).ContinueWith(_ => disp.Client.WriteAsync(replay)));
+                    await Task.WhenAll(disp.Client.WriteAsync(replay), Task.Delay(80).ContinueWith(_ => disp.Client.WriteAsync(replay)).Unwrap());
                     AddLogFor(disp, $"afspeelopdracht voor slot {slot99} verstuurd (scorebord)");
                 }
             }
