@@ -198,9 +198,9 @@ internal static class UpdateClient
     {
         // Alleen https-links; http alleen als de updatepagina zelf over http loopt (een stand-in op
         // deze pc), zodat niemand onderweg het programma kan vervangen.
-        if (!Uri.TryCreate(new Uri(UpdateSettings.BaseUrl), url, out Uri? uri) ||
-            (uri.Scheme != Uri.UriSchemeHttps &&
-             (uri.Scheme != Uri.UriSchemeHttp || new Uri(UpdateSettings.BaseUrl).Scheme != Uri.UriSchemeHttp)))
+        var page = new Uri(UpdateSettings.BaseUrl);
+        if (!Uri.TryCreate(page, url, out Uri? uri) ||
+            (uri.Scheme != Uri.UriSchemeHttps && (uri.Scheme != Uri.UriSchemeHttp || page.Scheme != Uri.UriSchemeHttp)))
             throw new UpdateException("De downloadlink is ongeldig.");
 
         string dir = Path.Combine(Path.GetTempPath(), "PixelShow-update");
