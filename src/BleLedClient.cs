@@ -2,12 +2,7 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
-using BleDevice = Windows.Devices.Bluetooth.BluetoothLEDevice;
-using BleState = Windows.Devices.Bluetooth.BluetoothConnectionStatus;
-using Characteristic = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristic;
-using CommStatus = Windows.Devices.Bluetooth.GenericAttributeProfile.GattCommunicationStatus;
-using GattSession = Windows.Devices.Bluetooth.GenericAttributeProfile.GattSession;
-using StorageBuffer = Windows.Storage.Streams.DataWriter;
+using Windows.Storage.Streams;
 
 namespace PixelShow;
 
@@ -23,11 +18,11 @@ internal sealed class BleLedClient : IDisposable
         new("0000fa02-0000-1000-8000-00805f9b34fb");
 
     private BluetoothLEAdvertisementWatcher? _watcher;
-    private BleDevice? _device;
+    private BluetoothLEDevice? _device;
     private GattSession? _session;
     private GattDeviceService? _service;
-    private Characteristic? _write;
-    private Characteristic? _notify;
+    private GattCharacteristic? _write;
+    private GattCharacteristic? _notify;
     private int _chunkSize = 20;
     // Vorig vrijgeven. Geketend zodat een nieuwe verbinding eerst wacht tot
     // de vorige is losgelaten.
@@ -38,7 +33,7 @@ internal sealed class BleLedClient : IDisposable
     public event Action? ConnectionLost;
 
     public bool IsConnected =>
-        _write is not null && _device?.ConnectionStatus == BleState.Connected;
+        _write is not null && _device?.ConnectionStatus == BluetoothConnectionStatus.Connected;
 
     public int ChunkSize => _chunkSize;
 
@@ -140,7 +135,7 @@ internal sealed class BleLedClient : IDisposable
         }
         DebugLog.Step("BLE: apparaat openen");
         DebugLog.Write($"BLE {endpoint}: apparaat openen");
-        var device = await BleDevice.FromBluetoothAddressAsync(address)
+        var device = await BluetoothLEDevice.FromBluetoothAddressAsync(address)
             ?? throw new InvalidOperationException("Het apparaat is niet bereikbaar.");
         _device = device;
         device.ConnectionStatusChanged += OnConnectionStatusChanged;
@@ -149,7 +144,7 @@ internal sealed class BleLedClient : IDisposable
         DebugLog.Write($"BLE {endpoint}: diensten opvragen");
         var services = await device.GetGattServicesForUuidAsync(
             ServiceUuid, BluetoothCacheMode.Uncached);
-        if (services.Status != CommStatus.Success || services.Services.Count == 0)
+        if (services.Status != GattCommunicationStatus.Success || services.Services.Count == 0)
         {
             // The services that were returned are disposed anyway, because on an error status the
             // list can still hold handles.
@@ -165,7 +160,7 @@ internal sealed class BleLedClient : IDisposable
         DebugLog.Step("BLE: kenmerken opvragen");
         DebugLog.Write($"BLE {endpoint}: kenmerken opvragen");
         var chars = await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached);
-        if (chars.Status != CommStatus.Success)
+        if (chars.Status != GattCommunicationStatus.Success)
         {
             throw new InvalidOperationException("Kenmerken van de LED-service konden niet worden gelezen.");
         }
@@ -197,7 +192,7 @@ internal sealed class BleLedClient : IDisposable
             _notify.ValueChanged += OnValueChanged;
             // Without notifications no acknowledgement arrives, so every upload would time out.
             if (await _notify.WriteClientCharacteristicConfigurationDescriptorAsync(
-                    GattClientCharacteristicConfigurationDescriptorValue.Notify) != CommStatus.Success)
+                    GattClientCharacteristicConfigurationDescriptorValue.Notify) != GattCommunicationStatus.Success)
                 throw new InvalidOperationException("De meldingen van het display konden niet worden aangezet.");
         }
 
@@ -323,14 +318,14 @@ internal sealed class BleLedClient : IDisposable
         for (var offset = 0; offset < data.Length; offset += _chunkSize)
         {
             var count = Math.Min(_chunkSize, data.Length - offset);
-            var buffer = new StorageBuffer();
+            var writer = new DataWriter();
             // ToArray copies the part because WriteBytes expects an array and not a span.
-            buffer.WriteBytes(data.AsSpan(offset, count).ToArray());
-            using (buffer)
+            writer.WriteBytes(data.AsSpan(offset, count).ToArray());
+            using (writer)
             {
                 var result = await write.WriteValueWithResultAsync(
-                    buffer.DetachBuffer(), option);
-                if (result.Status != CommStatus.Success)
+                    writer.DetachBuffer(), option);
+                if (result.Status != GattCommunicationStatus.Success)
                 {
                     throw new InvalidOperationException($"Schrijven mislukt ({result.Status}).");
                 }
@@ -338,7 +333,7 @@ internal sealed class BleLedClient : IDisposable
         }
     }
 
-    private void OnValueChanged(Characteristic sender, GattValueChangedEventArgs args)
+    private void OnValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
     {
         using var reader = Windows.Storage.Streams.DataReader.FromBuffer(args.CharacteristicValue);
         var bytes = new byte[reader.UnconsumedBufferLength];
@@ -400,13 +395,13 @@ internal sealed class BleLedClient : IDisposable
                 for (var offset = 0; offset < data.Length; offset += chunk)
                 {
                     var count = Math.Min(chunk, data.Length - offset);
-                    var buffer = new StorageBuffer();
-                    buffer.WriteBytes(data.AsSpan(offset, count).ToArray());
-                    using (buffer)
+                    var writer = new DataWriter();
+                    writer.WriteBytes(data.AsSpan(offset, count).ToArray());
+                    using (writer)
                     {
                         var result = await write.WriteValueWithResultAsync(
-                            buffer.DetachBuffer(), option);
-                        if (result.Status != CommStatus.Success)
+                            writer.DetachBuffer(), option);
+                        if (result.Status != GattCommunicationStatus.Success)
                         {
                             throw new InvalidOperationException($"Schrijven mislukt ({result.Status}).");
                         }
@@ -466,10 +461,10 @@ internal sealed class BleLedClient : IDisposable
         }
     }
 
-    private void OnConnectionStatusChanged(BleDevice sender, object args)
+    private void OnConnectionStatusChanged(BluetoothLEDevice sender, object args)
     {
         // Only the Disconnected status raises ConnectionLost; other status changes are ignored.
-        if (sender.ConnectionStatus == BleState.Disconnected)
+        if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
         {
             ConnectionLost?.Invoke();
         }
