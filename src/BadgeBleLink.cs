@@ -6,9 +6,9 @@ using Windows.Storage.Streams;
 namespace PixelShow;
 
 /// <summary>
-/// Onboard-bereik via <b>Bluetooth LE</b>.
+/// De badge via <b>Bluetooth LE</b>.
 ///
-/// <para>BLE is een tweede weg naar de badge, naast de verbinding in <see cref="BadgeLink"/>. De badge heeft
+/// <para>BLE is een tweede weg naar de badge, naast de verbinding in <see cref="BadgeUsbLink"/>. De badge heeft
 /// de <b>GATT-service 0xFEE0</b> met het schrijfkenmerk <b>0xFEE1</b>; ontbreekt dat kenmerk, dan wordt het
 /// eerste schrijfbare kenmerk van de service gebruikt. Meldingen van de badge worden gelogd.
 /// </para>
@@ -258,7 +258,7 @@ internal sealed class BadgeBleLink : BadgeLink
         });
     }
 
-    private static IBuffer Make(byte[] data, int offset, int length)
+    private static IBuffer ToBuffer(byte[] data, int offset, int length)
     {
         using DataWriter writer = new();
         writer.WriteBytes(data.AsSpan(offset, length).ToArray());
@@ -317,7 +317,7 @@ internal sealed class BadgeBleLink : BadgeLink
 
             try
             {
-                result = await write.WriteValueWithResultAsync(Make(data, sent, length), options[optionIndex]);
+                result = await write.WriteValueWithResultAsync(ToBuffer(data, sent, length), options[optionIndex]);
             }
             catch (Exception ex) when (sent >= usefulLength || sent + length >= data.Length)
             {

@@ -19,8 +19,8 @@ abstract class BadgeLink : IDisposable
     public abstract Task ConnectAsync();
     public abstract void Disconnect();
 
-    /// <summary>Stuurt <paramref name="data"/> door; <paramref name="usefulLength"/> is de lengte die verzonden moet
-    /// worden. <paramref name="progress"/> krijgt (verzonden, totaal).</summary>
+    /// <summary>Stuurt <paramref name="data"/> door; <paramref name="usefulLength"/> is de lengte zonder de
+    /// opvulling. <paramref name="progress"/> krijgt (verzonden, totaal).</summary>
     public abstract Task SendAsync(byte[] data, int usefulLength, Action<int, int>? progress);
 
     /// <summary>

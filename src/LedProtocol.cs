@@ -10,14 +10,14 @@ namespace PixelShow;
 /// </summary>
 static class LedProtocol
 {
-    /// <summary>The device keeps 4 image slots; play slots are fixed at 0–3.</summary>
+    /// <summary>The device keeps 4 image slots; play slots are fixed at 1–4.</summary>
     public const int MaxSlot = 4;
 
     /// <summary>The device type byte from a query-type reply (byte 4) and what it implies.</summary>
     public sealed record DeviceInfo(byte TypeByte, int Width, int Height,
                                     bool PasswordSet, bool KnownType);
 
-    public static byte[] Power(bool on)              // 05 00 07 <0/1>
+    public static byte[] Power(bool on)              // 05 00 07 01 <0/1>
         => [0x05, 0x00, 0x07, 0x01, (byte)(on ? 1 : 0)];
 
     /// <summary>
@@ -45,16 +45,16 @@ static class LedProtocol
         => [0x05, 0x00, 0x12, 0x80, WeekdayCode(now)];
 
     /// <summary>Clock mode: style 0 = frame with transition, 1 = simple, 2 = rainbow.</summary>
-    public static byte[] ClockMode(int style, bool formatBit, bool showDate, DateTime now)
+    public static byte[] ClockMode(int style, bool twelveHour, bool showDate, DateTime now)
         => [0x0b, 0x00, 0x06, 0x01,
-            (byte)style, (byte)(formatBit ? 0 : 1), (byte)(showDate ? 1 : 0),
+            (byte)style, (byte)(twelveHour ? 0 : 1), (byte)(showDate ? 1 : 0),
             (byte)(now.Year - 2000), (byte)now.Month, (byte)now.Day, WeekdayCode(now)];
 
     /// <summary>Rhythm "light" animation level (0–7).</summary>
     public static byte[] RhythmLevel(int level, int mode)   // 06 00 00 02 <level> <mode>
         => [0x06, 0x00, 0x00, 0x02, (byte)Math.Clamp(level, 0, 7), (byte)mode];
 
-    /// <summary>HIGH-FPS RHYTHM: one 11-bar chart frame (10 00 01 02 + style + 11 bars of 1–15).</summary>
+    /// <summary>One 11-bar chart frame (10 00 01 02 + style + 11 bars of 1–15).</summary>
     public static byte[] RhythmChart(int style, byte[] bands)
     {
         // The first byte 0x10 is the total packet length of 16.
@@ -76,7 +76,7 @@ static class LedProtocol
     public static byte[] DiyFunMode(int mode)               // 05 00 04 01 <mode>
         => [0x05, 0x00, 0x04, 0x01, (byte)mode];
 
-    /// <summary>Play the given slots (0–3) as an animation immediately.</summary>
+    /// <summary>Play the given slots (1–4) as an animation immediately.</summary>
     public static byte[] PlaySlots(IReadOnlyList<byte> slots)
     {
         // The cap of 100 keeps the count inside its single byte. The packet is then at most 106
