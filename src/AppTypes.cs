@@ -24,8 +24,8 @@ internal sealed class TickerSettings
         Urls ??= "";
         IntervalMin = Math.Clamp(IntervalMin, 5, 1440);
         MaxItems = Math.Clamp(MaxItems, 0, 100);
-        SlotFirst = Math.Clamp(SlotFirst, 1, 4);
-        SlotCount = Math.Clamp(SlotCount, 1, 4);
+        SlotFirst = Math.Clamp(SlotFirst, 1, DisplaySlots.Count);
+        SlotCount = Math.Clamp(SlotCount, 1, DisplaySlots.Count);
         Anim = Math.Clamp(Anim, 0, 5);
         Speed = Math.Clamp(Speed, 0, 100);
         Rainbow = Math.Clamp(Rainbow, 0, 9);

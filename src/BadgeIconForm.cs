@@ -126,7 +126,7 @@ sealed class BadgeIconForm : Form
             else
             {
                 _name.Text = "";
-                _grid.Load(new bool[11, 11]);
+                _grid.Load(new bool[BadgeIcon.Size, BadgeIcon.Size]);
             }
         }
         finally { _loading = false; }

@@ -100,7 +100,7 @@ internal static class ClockStyles
     {
         // Out-of-range styles are clamped to 1..8 rather than rejected. s is zero-based from here
         // on.
-        var s = Math.Clamp(style, 1, 8) - 1;
+        var s = Math.Clamp(style, 1, Count) - 1;
         var b = Dots.New(s == 7 ? Color.FromArgb(0, 40, 150) : null);
         var px = 2;
         if (s != 6)
@@ -463,7 +463,7 @@ internal static class ClockStyles
     /// <summary>clocks8: digits vullen de 64x16 helemaal, robotkop schaalt mee.</summary>
     public static Bitmap Big(int style, string text, int step)
     {
-        var s = Math.Clamp(style, 1, 8) - 1;
+        var s = Math.Clamp(style, 1, Count) - 1;
         if (s == 6) return RainbowFrame(text, step);
         var b = Dots.New(s == 7 ? Color.FromArgb(0, 35, 130) : null);
         if (s == 7) Corners(b, step);

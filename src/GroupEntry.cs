@@ -48,7 +48,7 @@ internal sealed class GroupEntry
         if (Columns * Rows > 4) Rows = Math.Max(1, 4 / Columns);
         GapX = Math.Clamp(GapX, 0, 60);
         GapY = Math.Clamp(GapY, 0, 30);
-        Slot = Math.Clamp(Slot, 1, 4);
+        Slot = Math.Clamp(Slot, 1, DisplaySlots.Count);
         Members ??= new List<GroupSlotRef>();
         Script ??= new ScriptSettings();
         Script.Clamp();

@@ -9,7 +9,7 @@ internal sealed class LedIconBox : Control
     private const int Cells = 16;
     private readonly Bitmap? _icon;
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
-    private readonly Bitmap _frame = new(16, 16); // cached text pattern
+    private readonly Bitmap _frame = new(Cells, Cells); // cached text pattern
     private DateTime _start;
     private DateTime _last;
     private int _pattern = -1;

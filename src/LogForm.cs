@@ -102,8 +102,8 @@ internal sealed class LogForm : Form
         _filterBox.Width = 280;
         bar.Items.AddRange(new ToolStripItem[]
         {
-            IconButton("\uE8C8", "Kopiëren", "Kopiëren", () => Copy(false)),
-            IconButton("\uE74D", "Wissen", "Wissen", Clear),
+            IconButton(Icons.CopyGlyph, "Kopiëren", "Kopiëren", () => Copy(false)),
+            IconButton(Icons.DeleteGlyph, "Wissen", "Wissen", Clear),
             new ToolStripSeparator(), topMost, new ToolStripSeparator(),
             new ToolStripLabel("Tonen:"), _filterBox
         });

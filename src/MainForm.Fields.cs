@@ -32,7 +32,7 @@ internal sealed partial class MainForm
     private readonly BleLedClient _scanner = new();
     private RhythmEngine? _rhythm;
     private List<MMDevice> _musicDevices = new();
-    private float[] _liveLevels = new float[11];
+    private float[] _liveLevels = new float[RhythmEngine.BandCount];
     private float _liveVolume;
     private DateTime _liveAt, _styleStart = DateTime.UtcNow;
     private TransportMode _transport;
@@ -138,7 +138,7 @@ internal sealed partial class MainForm
     private readonly CheckBox _playAfterSave = new() { Text = "Na opslaan het slot meteen afspelen", AutoSize = true };
 
     // ---- klok en muziek ----
-    private readonly NumericUpDown _clockStyle = new() { Minimum = 1, Maximum = 8, Value = 1, Width = 45 };
+    private readonly NumericUpDown _clockStyle = new() { Minimum = 1, Maximum = ClockStyles.Count, Value = 1, Width = 45 };
     private readonly CheckBox _clock24 = new() { Text = "24-uurs klok", AutoSize = true };
     private readonly CheckBox _clockDate = new() { Text = "Datum tonen", AutoSize = true };
     private readonly List<StyleTile> _clockTiles = new(), _rhythmTiles = new();

@@ -45,9 +45,9 @@ internal sealed partial class MainForm : Form, IDisplayController
             var entry = ctx.Entry;
             // Clamping keeps a SwitchMode outside 0–3 from indexing past the array; such values
             // are shown as the nearest mode.
-            string how = Loc.T(modes[Math.Clamp(entry.SwitchMode, 0, 3)]);
+            string how = Loc.T(modes[Math.Clamp(entry.SwitchMode, 0, (int)SwitchMode.All)]);
             // Only mode 2 uses a fixed trigger slot, so only that mode shows its number.
-            if (entry.SwitchMode == 2) how += " " + entry.TriggerSlot;
+            if (entry.SwitchMode == (int)SwitchMode.Fixed) how += " " + entry.TriggerSlot;
             var link = new LinkLabel
             {
                 Text = entry.Title,

@@ -28,15 +28,15 @@ internal sealed partial class MainForm
         var px = (int)Math.Round(16f * DeviceDpi / 96f);
         _menu = new MenuStrip { ImageScalingSize = new Size(px, px) };
         var mFile = new ToolStripMenuItem("&Bestand");
-        var miZettingen = Mi("&Instellingen...", "\uE713", (Keys.Control | Keys.Oemcomma), () => { OpenSettings(0); SaveSettingsNow(); }, "Ctrl+,");
-        var miExit = Mi("&Afsluiten", "\uE7E8", Keys.None, Close, "Alt+F4");
+        var miZettingen = Mi("&Instellingen...", Icons.SettingsGlyph, (Keys.Control | Keys.Oemcomma), () => { OpenSettings(SettingsForm.TabGeneral); SaveSettingsNow(); }, "Ctrl+,");
+        var miExit = Mi("&Afsluiten", Icons.PowerGlyph, Keys.None, Close, "Alt+F4");
         mFile.DropDownItems.AddRange(new ToolStripItem[] { miZettingen, new ToolStripSeparator(), miExit });
 
         var mScreen = new ToolStripMenuItem("&Scherm");
-        var miAdd = Mi("Scherm &toevoegen...", "\uE7F4", Keys.Control | Keys.N, AddDisplay);
-        var miGroep = Mi("&Groep toevoegen...", "\uE8A9", Keys.Control | Keys.Shift | Keys.N, AddGroup);
-        var miRemove = Mi("&Verwijderen", "\uE74D", Keys.None, RemoveSelected);
-        var miRename = Mi("&Hernoemen", "\uE70F", Keys.F2, EditSelected);
+        var miAdd = Mi("Scherm &toevoegen...", Icons.MonitorGlyph, Keys.Control | Keys.N, AddDisplay);
+        var miGroep = Mi("&Groep toevoegen...", Icons.GridGlyph, Keys.Control | Keys.Shift | Keys.N, AddGroup);
+        var miRemove = Mi("&Verwijderen", Icons.DeleteGlyph, Keys.None, RemoveSelected);
+        var miRename = Mi("&Hernoemen", Icons.EditGlyph, Keys.F2, EditSelected);
         mScreen.DropDownItems.AddRange(new ToolStripItem[] { miAdd, miGroep, new ToolStripSeparator(), miRename, miRemove });
         // Enablement is worked out each time the menu opens and each time UpdateEnabled runs, so it
         // follows the current selection, and the F2 shortcut with it, without extra bookkeeping.
@@ -52,24 +52,24 @@ internal sealed partial class MainForm
         mScreen.DropDownOpening += (_, _) => _screenMenuState();
 
         var mBeeld = new ToolStripMenuItem("Be&eld");
-        mBeeld.DropDownItems.Add(Mi("&Bluetooth-communicatie...", "\uE8BD", Keys.Control | Keys.L, ShowLogWindow));
+        mBeeld.DropDownItems.Add(Mi("&Bluetooth-communicatie...", Icons.LogGlyph, Keys.Control | Keys.L, ShowLogWindow));
 
         var mHelp = new ToolStripMenuItem("&Help");
-        mHelp.DropDownItems.Add(Mi("&Controleren op updates...", "\uE946", Keys.None, () => ShowUpdateWindow(null)));
+        mHelp.DropDownItems.Add(Mi("&Controleren op updates...", Icons.InfoGlyph, Keys.None, () => ShowUpdateWindow(null)));
         mHelp.DropDownItems.Add(new ToolStripSeparator());
-        mHelp.DropDownItems.Add(Mi("&Over PixelShow...", "\uE946", Keys.None, () => { using var about = new AboutForm(); about.ShowDialog(this); }));
+        mHelp.DropDownItems.Add(Mi("&Over PixelShow...", Icons.InfoGlyph, Keys.None, () => { using var about = new AboutForm(); about.ShowDialog(this); }));
 
         _menu.Items.AddRange([mFile, mScreen, mBeeld, mHelp]);
         MainMenuStrip = _menu;
 
         // context menu on the display list
         _listMenu = new ContextMenuStrip { ImageScalingSize = new Size(px, px) };
-        var miRename2 = Mi("&Naam wijzigen", "\uE70F", Keys.None, EditSelected, "F2");
-        var miRemove2 = Mi("&Verwijderen", "\uE74D", Keys.None, RemoveSelected);
-        var cmDevice = new ToolStripMenuItem("&Apparaat") { Image = Icons.MenuIcon("\uE772", px) };
-        var cmOn = Mi("Scherm &aan", "\uE7E8", Keys.None, () => _ = RunConnectAsync(TurnOnCurrent));
-        var cmOff = Mi("Scherm &uit", "\uE7E8", Keys.None, TurnOffCurrent);
-        var cmInfo = Mi("Apparaat&informatie...", "\uE946", Keys.None, () => RunUi(ShowDeviceInfoAsync));
+        var miRename2 = Mi("&Naam wijzigen", Icons.EditGlyph, Keys.None, EditSelected, "F2");
+        var miRemove2 = Mi("&Verwijderen", Icons.DeleteGlyph, Keys.None, RemoveSelected);
+        var cmDevice = new ToolStripMenuItem("&Apparaat") { Image = Icons.MenuIcon(Icons.DeviceGlyph, px) };
+        var cmOn = Mi("Scherm &aan", Icons.PowerGlyph, Keys.None, () => _ = RunConnectAsync(TurnOnCurrent));
+        var cmOff = Mi("Scherm &uit", Icons.PowerGlyph, Keys.None, TurnOffCurrent);
+        var cmInfo = Mi("Apparaat&informatie...", Icons.InfoGlyph, Keys.None, () => RunUi(ShowDeviceInfoAsync));
         cmDevice.DropDownItems.AddRange(new ToolStripItem[] { cmOn, cmOff, new ToolStripSeparator(), cmInfo });
         _listMenu.Items.AddRange(new ToolStripItem[] { miRename2, miRemove2, cmDevice });
         _listMenu.Opening += (_, _) =>
@@ -112,7 +112,7 @@ internal sealed partial class MainForm
     private void BuildLayout()
     {
         // Toolbar buttons are 28 px at 96 DPI, scaled with DeviceDpi like the menu icons.
-        var btnPx = (int)Math.Round(28 * DeviceDpi / 96f);
+        var btnPx = (int)Math.Round(Icons.Size * DeviceDpi / 96f);
         _listBar.ImageScalingSize = new Size(btnPx, btnPx);
         _btnAddDisplay.Image = Icons.AddDisplay(btnPx);
         _btnAddGroup.Image = Icons.AddGroup(btnPx);

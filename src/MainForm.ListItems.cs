@@ -85,7 +85,7 @@ internal sealed partial class MainForm
         if (_listIconFont != null)
         {
             var iconRect = new Rectangle(b.X + 4, cy - 15, 30, 30);
-            System.Windows.Forms.TextRenderer.DrawText(g, group ? "\uE8A9" : "\uE7F4", _listIconFont, iconRect,
+            System.Windows.Forms.TextRenderer.DrawText(g, group ? Icons.GridGlyph : Icons.MonitorGlyph, _listIconFont, iconRect,
                 selected ? Color.White : Color.FromArgb(70, 80, 100),
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             var sr = new Rectangle(b.X + 24, cy + 3, 11, 11);

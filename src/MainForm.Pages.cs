@@ -198,7 +198,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         // Stored values are clamped so a bad value from the settings file cannot set an index
         // outside the combo box items. Trigger slots run from 1 to 4.
         _switchBox.SelectedIndex = Math.Clamp(c.Entry.SwitchMode, 0, (int)SwitchMode.All);
-        _triggerNum.Value = Math.Clamp(c.Entry.TriggerSlot, 1, 4);
+        _triggerNum.Value = Math.Clamp(c.Entry.TriggerSlot, 1, DisplaySlots.Count);
         _triggerNum.Enabled = c.Entry.SwitchMode == (int)SwitchMode.Fixed;
         _playAfterSave.Checked = c.Entry.PlayAfterSave;
     }
@@ -418,7 +418,7 @@ internal sealed partial class MainForm : Form, IDisplayController
     private Control BuildClockTiles()
     {
         var panel = TileHost();
-        for (int n = 0; n < 8; n++)
+        for (int n = 0; n < ClockStyles.Count; n++)
         {
             // Style numbers are 1-based, while tile indexes are 0-based.
             int style = n + 1;
@@ -450,7 +450,7 @@ internal sealed partial class MainForm : Form, IDisplayController
     private Control BuildRhythmTiles()
     {
         var panel = TileHost();
-        for (int n = 0; n < 7; n++)
+        for (int n = 0; n < RhythmStyles.Names.Length; n++)
         {
             // This is a per-iteration copy for the click lambda, for the same reason as with the
             // clock tiles.
@@ -501,7 +501,7 @@ internal sealed partial class MainForm : Form, IDisplayController
             if (_tabs.SelectedTab == _pgClock)
             {
                 // The clamp keeps the index into ClockStyles.Names within 1 to 8.
-                int n = Math.Clamp((int)_clockStyle.Value, 1, 8);
+                int n = Math.Clamp((int)_clockStyle.Value, 1, ClockStyles.Count);
                 var now = DateTime.Now;
                 // The minute is stored so a periodic check can re-render once the displayed minute
                 // goes stale.
@@ -509,7 +509,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 var (frames, delays) = ClockStyles.Render(n, now, _clock24.Checked, _clockDate.Checked);
                 // This tests the unclamped value, so an out-of-range style number gets the
                 // replacement text.
-                bool official = (int)_clockStyle.Value is >= 1 and <= 8;
+                bool official = (int)_clockStyle.Value is >= 1 and <= ClockStyles.Count;
                 ShowStyleFrames(frames, delays, official
                     ? "Zo ongeveer ziet de klok eruit (stijl " + ClockStyles.Names[n - 1] + "). Het display tekent de klok zelf, dus de echte weergave kan licht afwijken."
                     : "Voor dit stijlnummer heeft PixelShow geen voorbeeld; hier staat stijl 1 ter vervanging. Het display tekent de klok zelf.");

@@ -11,8 +11,8 @@ internal sealed partial class MainForm : Form, IDisplayController
     private readonly TextBox _rssUrls = new() { Multiline = true, ScrollBars = ScrollBars.Vertical, Width = 520, Height = 80 };
     private readonly NumericUpDown _rssInterval = new() { Minimum = 5, Maximum = 1440, Width = 80 };
     private readonly NumericUpDown _rssMax = new() { Minimum = 0, Maximum = 100, Width = 80 };
-    private readonly NumericUpDown _rssSlotFirst = new() { Minimum = 1, Maximum = 4, Width = 60 };
-    private readonly NumericUpDown _rssSlotCount = new() { Minimum = 1, Maximum = 4, Width = 60 };
+    private readonly NumericUpDown _rssSlotFirst = new() { Minimum = 1, Maximum = DisplaySlots.Count, Width = 60 };
+    private readonly NumericUpDown _rssSlotCount = new() { Minimum = 1, Maximum = DisplaySlots.Count, Width = 60 };
     private readonly ComboBox _rssAnim = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 210 };
     private readonly NumericUpDown _rssNativeSpeed = new() { Minimum = 0, Maximum = 100, Width = 70 };
     private readonly NumericUpDown _rssRainbow = new() { Minimum = 0, Maximum = 9, Width = 60 };
@@ -125,8 +125,8 @@ internal sealed partial class MainForm : Form, IDisplayController
         _rssInterval.Value = Math.Clamp(c.IntervalMin, 5, 1440);
         _rssMax.Value = Math.Clamp(c.MaxItems, 0, 100);
         _rssSep.Text = c.SeparatorText;
-        _rssSlotFirst.Value = Math.Clamp(c.SlotFirst, 1, 4);
-        _rssSlotCount.Value = Math.Clamp(c.SlotCount, 1, 4);
+        _rssSlotFirst.Value = Math.Clamp(c.SlotFirst, 1, DisplaySlots.Count);
+        _rssSlotCount.Value = Math.Clamp(c.SlotCount, 1, DisplaySlots.Count);
         _rssExtra.Text = c.ExtraSlots;
         // Clamped to the list so a stored index beyond the available effects selects the last one
         // instead of throwing.

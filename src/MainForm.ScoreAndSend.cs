@@ -48,7 +48,7 @@ internal sealed partial class MainForm : Form, IDisplayController
     {
         // Always eleven bands: bands the input lacks stay at 0 and extra ones are ignored. Each
         // byte maps to 0..1, so 255 gives 1.0 and 128 gives about 0.502.
-        var levels = new float[11];
+        var levels = new float[RhythmEngine.BandCount];
         for (int i = 0; i < levels.Length && i < bands.Length; i++)
             levels[i] = bands[i] / 255f;
         _liveLevels = levels;
@@ -485,7 +485,7 @@ internal sealed partial class MainForm : Form, IDisplayController
     private async Task SendFileCoreAsync(byte[] file, bool isGif, int slot, string what, string description)
     {
         // Slots range over 0..4, and 0 means show directly without storing.
-        var packets = ContentPackets.ImageWindows(file, isGif, (byte)Math.Clamp(slot, 0, 4));
+        var packets = ContentPackets.ImageWindows(file, isGif, (byte)Math.Clamp(slot, 0, DisplaySlots.Count));
         string saved = slot > 0 ? $", wordt bewaard in slot {slot}" : "";
         AddLog($"→ {what}: {description}, {file.Length} bytes in {packets.Count} deel(en){saved}");
         _progress.Maximum = Math.Max(1, packets.Count);
@@ -505,7 +505,7 @@ internal sealed partial class MainForm : Form, IDisplayController
     {
         EnsureReady();
         if (frames.Count == 0) throw new ApiException(400, "Er is niets om te versturen.");
-        slot = Math.Clamp(slot, 0, 4);
+        slot = Math.Clamp(slot, 0, DisplaySlots.Count);
         // Any other content takes the display away from the scoreboard, so live following stops.
         if (what != "scorebord") _scLive = false;
         await BusyAsync(async () =>
@@ -578,10 +578,10 @@ internal sealed partial class MainForm : Form, IDisplayController
     private int NextFreeSlot()
     {
         var used = CurrentSlotEntries().Select(s => s.Slot).ToHashSet();
-        for (int q = 1; q <= 4; q++)
+        for (int q = 1; q <= DisplaySlots.Count; q++)
             if (!used.Contains(q)) return q;
         // When all four slots are used, slot 4 is suggested and its content will be overwritten.
-        return 4;
+        return DisplaySlots.Count;
     }
 
     private void SuggestSlot()

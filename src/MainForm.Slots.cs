@@ -201,10 +201,10 @@ partial class MainForm
 		// Alleen kopieën die PixelShow zelf heeft bewaard, zijn herstelbaar.
 		var repair = Cur.Entry.SwitchMode switch
 		{
-			3 => available,
-			2 => [available.FirstOrDefault(e => e.Slot == Cur.Entry.TriggerSlot) ?? throw new ApiException(409,
+			(int)SwitchMode.All => available,
+			(int)SwitchMode.Fixed => [available.FirstOrDefault(e => e.Slot == Cur.Entry.TriggerSlot) ?? throw new ApiException(409,
 				$"Het display toont een los plaatje en slot {Cur.Entry.TriggerSlot} is als triggerslot gekozen, maar PixelShow heeft daar geen kopie van. Kies een ander triggerslot, of stuur eerst iets naar dat slot.")],
-			1 => [available.FirstOrDefault(e => wanted.Contains(e.Slot)) ?? available.FirstOrDefault()],
+			(int)SwitchMode.FirstWithCopy => [available.FirstOrDefault(e => wanted.Contains(e.Slot)) ?? available.FirstOrDefault()],
 			// Bij voorkeur het laatst gespeelde slot
 			_ => [available.FirstOrDefault(e => e.Slot == _lastSlot) ?? available.FirstOrDefault()]
 		};

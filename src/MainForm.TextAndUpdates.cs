@@ -196,8 +196,8 @@ internal sealed partial class MainForm : Form, IDisplayController
 
     private void ShowUpdateWindow(UpdateAnswer? initial)
     {
-        // The callback lets the update window open settings on tab 3.
-        using var dlg = new UpdateForm(_settings, initial, () => OpenSettings(3));
+        // The callback lets the update window open settings on the updates tab.
+        using var dlg = new UpdateForm(_settings, initial, () => OpenSettings(SettingsForm.TabUpdates));
         dlg.ShowDialog(this);
     }
 

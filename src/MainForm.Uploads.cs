@@ -11,7 +11,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         TextOptions opt = ApiTextOptions(r);
         // Slot is clamped to 0..4; any out-of-range request lands on the nearest end, and 0 means
         // show directly without storing.
-        int slot = Math.Clamp(r.Slot ?? 0, 0, 4);
+        int slot = Math.Clamp(r.Slot ?? 0, 0, DisplaySlots.Count);
         bool nat = r.Native == true;
         if (nat)
         {
@@ -104,7 +104,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         // [1,2] yields no extras.
         => text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(x => int.TryParse(x, out int n) ? n : 0)
-            .Where(n => n >= 1 && n <= 4 && !slots.Contains(n))
+            .Where(n => n >= 1 && n <= DisplaySlots.Count && !slots.Contains(n))
             .Distinct()
             .ToList();
 

@@ -322,7 +322,7 @@ internal sealed partial class MainForm : Form, IDisplayController
     {
         // Slots run from SlotFirst up to slot 4 at most, so the usable count is capped by what
         // remains. For example, SlotFirst 3 with SlotCount 4 gives min(4, 2) = 2 slots.
-        var use = Math.Min(cfg.SlotCount, 4 - cfg.SlotFirst + 1);
+        var use = Math.Min(cfg.SlotCount, DisplaySlots.Count - cfg.SlotFirst + 1);
         var first = cfg.SlotFirst;
         var native = new NativeTextOptions
         {

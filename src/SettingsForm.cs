@@ -14,7 +14,7 @@ public sealed class SettingsForm : Form
     public const int TabUpdates = 3;
     public const int TabStorage = 4;
 
-    public SettingsForm() : this(AppSettings.Load(), 0) { }
+    public SettingsForm() : this(AppSettings.Load(), TabGeneral) { }
 
     /// <summary>Of de keuze voor bèta- of alphaversies bij OK is gewijzigd.</summary>
     internal bool UpdateChannelsChanged { get; private set; }

@@ -222,13 +222,13 @@ internal sealed class AppSettings
         // 8765.
         if (s.ApiPort is < 1024 or > 65535) s.ApiPort = 8765;
         if (s.SwitchMode is < 0 or > 3) s.SwitchMode = 0;
-        s.TriggerSlot = Math.Clamp(s.TriggerSlot, 1, 4);
+        s.TriggerSlot = Math.Clamp(s.TriggerSlot, 1, DisplaySlots.Count);
         s.RssIntervalMin = Math.Clamp(s.RssIntervalMin, 5, 1440);
         s.RssMaxItems = Math.Clamp(s.RssMaxItems, 0, 100);
         s.RssSpeed = Math.Clamp(s.RssSpeed, 5, 100);
         s.RssMode = Math.Clamp(s.RssMode, 0, 1);
-        s.RssSlotFirst = Math.Clamp(s.RssSlotFirst, 1, 4);
-        s.RssSlotCount = Math.Clamp(s.RssSlotCount, 1, 4);
+        s.RssSlotFirst = Math.Clamp(s.RssSlotFirst, 1, DisplaySlots.Count);
+        s.RssSlotCount = Math.Clamp(s.RssSlotCount, 1, DisplaySlots.Count);
         s.RssNativeAnim = Math.Clamp(s.RssNativeAnim, 0, 5);
         s.RssNativeSpeed = Math.Clamp(s.RssNativeSpeed, 0, 100);
         s.RssNativeRainbow = Math.Clamp(s.RssNativeRainbow, 0, 9);
@@ -243,7 +243,7 @@ internal sealed class AppSettings
         if (s.GroupColumns * s.GroupRows > 4) s.GroupRows = Math.Max(1, 4 / s.GroupColumns);
         s.GroupGapX = Math.Clamp(s.GroupGapX, 0, 60);
         s.GroupGapY = Math.Clamp(s.GroupGapY, 0, 30);
-        s.GroupSlot = Math.Clamp(s.GroupSlot, 1, 4);
+        s.GroupSlot = Math.Clamp(s.GroupSlot, 1, DisplaySlots.Count);
         s.GroupMembers ??= new();
         s.RssExtraSlots ??= "";
         if (string.IsNullOrEmpty(s.RssSeparatorText)) s.RssSeparatorText = " ";
@@ -289,7 +289,7 @@ internal sealed class AppSettings
         foreach (var d in s.Displays)
         {
             d.SwitchMode = d.SwitchMode is < 0 or > 3 ? 0 : d.SwitchMode;
-            d.TriggerSlot = Math.Clamp(d.TriggerSlot, 1, 4);
+            d.TriggerSlot = Math.Clamp(d.TriggerSlot, 1, DisplaySlots.Count);
             if (string.IsNullOrWhiteSpace(d.Id)) d.Id = Guid.NewGuid().ToString("N");   // settings.json zonder Id
             d.Ticker ??= new();
             d.Ticker.Clamp();
@@ -313,7 +313,7 @@ internal sealed class AppSettings
             }
         }
         // slots buiten 1..4 + hun kopie-bestand weg.
-        foreach (var b in s.Slots.Where(x => x.Slot > 4 || x.Slot < 1).ToList())
+        foreach (var b in s.Slots.Where(x => x.Slot > DisplaySlots.Count || x.Slot < 1).ToList())
         {
             SlotStore.Delete(b.Device, b);
             s.Slots.Remove(b);
