@@ -42,18 +42,12 @@ internal sealed partial class MainForm : Form, IDisplayController
 
         _selCtx = _list.SelectedItem as DisplayContext;
         _selGroup = _list.SelectedItem as GroupEntry;
-        string? num = _selCtx?.Entry.Id;
-        if (num == null)
-        {
-            num = _selGroup?.Id;
-        }
-
-        string? text = num;
+        string? selectedId = _selCtx?.Entry.Id ?? _selGroup?.Id;
         // Settings are saved only when the selected id actually changes, not on every selection
         // event.
-        if (text != _settings.SelectedId)
+        if (selectedId != _settings.SelectedId)
         {
-            _settings.SelectedId = text;
+            _settings.SelectedId = selectedId;
             _settings.Save();
         }
 
@@ -113,16 +107,14 @@ internal sealed partial class MainForm : Form, IDisplayController
                 SuggestSlot();
             }
 
-            (int, int) tuple = TargetSize();
-            (int, int) tuple2 = tuple;
-            (int, int) lastTarget = _lastTarget;
+            var target = TargetSize();
             // The crop is only cleared when the target width or height actually changes. Switching
             // between two 64 × 16 displays keeps the user's crop, while moving to a 128 × 32 group
             // discards it.
-            if (tuple2.Item1 != lastTarget.Item1 || tuple2.Item2 != lastTarget.Item2)
+            if (target != _lastTarget)
             {
                 _crop = null;
-                _lastTarget = tuple;
+                _lastTarget = target;
             }
 
             UpdateImagePreview();
@@ -156,7 +148,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         // also when the window is not active (a dialog just closed) and its active control is on a page.
         if (_tabs.ContainsFocus || _tabs.Contains(_split.ActiveControl)) _split.ActiveControl = _list;
         _tabs.TabPages.Clear();
-        if (_selCtx?.Entry is { IsBadge: not false })
+        if (_selCtx?.Entry is { IsBadge: true })
         {
             _tabs.TabPages.AddRange(_pgBadgeMsgs, _pgBadgeSet);
         }
@@ -207,8 +199,8 @@ internal sealed partial class MainForm : Form, IDisplayController
         GroupEntry selGroup = _selGroup;
         if (selGroup != null)
         {
-            // GroupTileSize may throw, for example when the group has no usable members. In that
-            // case the canvas falls back to 64 × 16 tiles so the previews still get a size.
+            // GroupTileSize throws when the members differ in size. In that case the canvas falls
+            // back to 64 × 16 tiles so the previews still get a size.
             try
             {
                 return GroupCanvasSize(selGroup, GroupTileSize(selGroup));
@@ -288,10 +280,10 @@ internal sealed partial class MainForm : Form, IDisplayController
     {
         DebugLog.Beat();
         DebugLog.Step("tik: lijst");
-        string text = ListSignature();
-        if (text != _listSignature)
+        string signature = ListSignature();
+        if (signature != _listSignature)
         {
-            _listSignature = text;
+            _listSignature = signature;
             _list.Invalidate();
         }
 
@@ -368,22 +360,18 @@ internal sealed partial class MainForm : Form, IDisplayController
 
     private void SampleSignals()
     {
-        int signalTick = _signalTick + 1;
-        _signalTick = signalTick;
         // Signal strength is sampled only on every second UI tick, which halves the number of RSSI
         // reads sent to the devices.
-        if (signalTick % 2 != 0)
+        if (++_signalTick % 2 != 0)
         {
             return;
         }
 
-        using List<DisplayContext>.Enumerator enumerator = _displays.GetEnumerator();
-        while (enumerator.MoveNext())
+        foreach (DisplayContext ctx in _displays)
         {
-            DisplayContext current = enumerator.Current;
             // SignalBusy allows at most one RSSI read per display at a time. Badges are never
             // polled.
-            if (!current.IsConnected || current.SignalBusy || current.Entry.IsBadge)
+            if (!ctx.IsConnected || ctx.SignalBusy || ctx.Entry.IsBadge)
             {
                 continue;
             }
@@ -391,9 +379,8 @@ internal sealed partial class MainForm : Form, IDisplayController
             // The flag is set here on the UI thread before the task starts and cleared in the
             // task's finally block. A read that fails or returns nothing therefore never blocks
             // later ticks.
-            current.SignalBusy = true;
-            DisplayContext ctx = current;
-            _ = (Task.Run(async () =>
+            ctx.SignalBusy = true;
+            _ = Task.Run(async () =>
             {
                 try
                 {
@@ -407,7 +394,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 {
                     ctx.SignalBusy = false;
                 }
-            }));
+            });
         }
     }
 
@@ -420,8 +407,8 @@ internal sealed partial class MainForm : Form, IDisplayController
 
         // Thresholds are inclusive: -60 dBm or higher is good, -61 to -75 is reasonable, and
         // anything lower is weak. Zero is treated as no reading.
-        string arg = ((rssi >= -60) ? "goed" : ((rssi >= -75) ? "redelijk" : "zwak"));
-        return $"{rssi} dBm ({arg})";
+        string quality = ((rssi >= -60) ? "goed" : ((rssi >= -75) ? "redelijk" : "zwak"));
+        return $"{rssi} dBm ({quality})";
     }
 
     private void UpdateStatusStrip()
@@ -445,11 +432,9 @@ internal sealed partial class MainForm : Form, IDisplayController
             GroupEntry selGroup = _selGroup;
             if (selGroup != null)
             {
-                (int, int) tuple = TargetSize();
-                int item = tuple.Item1;
-                int item2 = tuple.Item2;
+                var (w, h) = TargetSize();
                 List<DisplayContext> list = GroupContexts(selGroup);
-                _stripType.Text = (selGroup.Mirror ? $"Elk display: {item} × {item2}" : $"Groepsbeeld: {item} × {item2}");
+                _stripType.Text = (selGroup.Mirror ? $"Elk display: {w} × {h}" : $"Groepsbeeld: {w} × {h}");
                 _stripMac.Visible = false;
                 _stripLink.Text = $"Verbinding: {list.Count((DisplayContext m) => m.IsConnected)} van {list.Count} verbonden";
                 _stripSignal.Text = "";
@@ -483,53 +468,47 @@ internal sealed partial class MainForm : Form, IDisplayController
 
         // For a group, every group-level action depends on GroupReady: the group is not released,
         // it has members, and all of them are connected.
-        bool supportsText = false;
-        if (selGroup != null)
-        {
-            bool flag = GroupReady(selGroup);
-            supportsText = flag;
-        }
+        bool groupReady = selGroup != null && GroupReady(selGroup);
 
-        _pgImage.Enabled = (selGroup != null ? supportsText : (connected && !inActiveGroup));
-        _pgText.Enabled = (selGroup != null ? supportsText : (connected && !inActiveGroup));
-        _pgTicker.Enabled = (selGroup != null ? supportsText : (connected && !inActiveGroup));
+        _pgImage.Enabled = (selGroup != null ? groupReady : (connected && !inActiveGroup));
+        _pgText.Enabled = (selGroup != null ? groupReady : (connected && !inActiveGroup));
+        _pgTicker.Enabled = (selGroup != null ? groupReady : (connected && !inActiveGroup));
         _pgClock.Enabled = (connected && !inActiveGroup);
-        _pgScore.Enabled = (selGroup != null ? supportsText : (connected && !inActiveGroup));
+        _pgScore.Enabled = (selGroup != null ? groupReady : (connected && !inActiveGroup));
         _pgSlots.Enabled = connected;
         _pgMusic.Enabled = (connected && !inActiveGroup);
         UpdatePreviewEnabled();
         _pgTools.Enabled = connected;
         _cardView.Enabled = connected;
         _pgGroupCtl.Enabled = (selGroup != null && GroupContexts(selGroup).Any((DisplayContext m) => m.IsConnected));
-        _grpReplay.Enabled = supportsText;
-        _grpIdentify.Enabled = supportsText;
-        _imgSend.Enabled = (selGroup != null ? supportsText : (connected && !inActiveGroup));
-        _textSend.Enabled = (selGroup != null ? supportsText : (connected && !inActiveGroup));
-        _scSend.Enabled = ((selGroup != null) ? (supportsText && GroupSupportsScore(selGroup)) : (connected && !inActiveGroup));
+        _grpReplay.Enabled = groupReady;
+        _grpIdentify.Enabled = groupReady;
+        _imgSend.Enabled = (selGroup != null ? groupReady : (connected && !inActiveGroup));
+        _textSend.Enabled = (selGroup != null ? groupReady : (connected && !inActiveGroup));
+        _scSend.Enabled = ((selGroup != null) ? (groupReady && GroupSupportsScore(selGroup)) : (connected && !inActiveGroup));
         foreach (Button slotButton in _slotButtons)
         {
             slotButton.Enabled = connected;
         }
 
-        _rssNowBtn.Enabled = (selGroup != null ? supportsText : connected);
-        _phpNowBtn.Enabled = (selGroup != null ? supportsText : connected);
+        _rssNowBtn.Enabled = (selGroup != null ? groupReady : connected);
+        _phpNowBtn.Enabled = (selGroup != null ? groupReady : connected);
         // If the current tab has just been disabled, the first enabled tab is selected instead,
         // falling back to Setup for groups or Screen for displays.
-        if (_tabs.SelectedTab is { Enabled: false } tabPage)
+        if (_tabs.SelectedTab is { Enabled: false })
         {
-            TabPage tabPage2 = _tabs.TabPages.Cast<TabPage>().FirstOrDefault((TabPage p) => p.Enabled) ?? ((selGroup != null) ? _pgSetup : _pgScreen);
-            if (_tabs.TabPages.Contains(tabPage2))
+            TabPage firstEnabled = _tabs.TabPages.Cast<TabPage>().FirstOrDefault((TabPage p) => p.Enabled) ?? ((selGroup != null) ? _pgSetup : _pgScreen);
+            if (_tabs.TabPages.Contains(firstEnabled))
             {
-                _tabs.SelectedTab = tabPage2;
+                _tabs.SelectedTab = firstEnabled;
             }
         }
     }
 
     private void ShowLogWindow()
     {
-        LogForm logForm = _logForm;
         // Only one log window is kept open. A second request brings the existing one to the front.
-        if (logForm != null && !logForm.IsDisposed)
+        if (_logForm is { IsDisposed: false })
         {
             _logForm.Activate();
             return;
@@ -546,7 +525,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         _logForm.StartPosition = FormStartPosition.Manual;
         // The window opens offset from this form, clamped so it never starts at negative screen
         // coordinates.
-        _logForm.Location = new Point(Math.Max(0, base.Left + 40), Math.Max(0, base.Top + 80));
+        _logForm.Location = new Point(Math.Max(0, Left + 40), Math.Max(0, Top + 80));
         _logForm.Show(this);
     }
 
@@ -645,7 +624,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         _musicStart = Ui.Btn("Starten", StartRhythm);
         _musicStop = Ui.Btn("Stoppen", StopRhythm);
         _musicStop.Enabled = false;
-        GroupBox control = Ui.Card("Muziekritme", Ui.Line(Ui.Lbl("Bron:", 0), _musicSource), Ui.Line(Ui.Lbl("Apparaat:", 0), _musicDevice, Ui.Btn("Vernieuwen", FillMusicDevices)), Ui.Lbl("Stijl (klik een voorbeeld aan):", 0), BuildRhythmTiles(), Ui.Line(Ui.Lbl("Gevoeligheid:", 0), _musicSens), Ui.Line(_musicStart, _musicStop, _musicState), Ui.Line(Ui.Lbl("Niveau:", 0), _musicLevel), Ui.Hint("PixelShow luistert naar het geluid en stuurt tien keer per seconde de balkjes of het volume naar het display. De stijlen tekent het display zelf; PixelShow stuurt alleen de uitslag (bij Volume 1 en 2 het volume van het geluid). Stuur na afloop een plaatje, tekst of de klok om het display weer iets anders te laten tonen.", 600), Ui.Hint("Microfoon: sommige laptopmicrofoons hebben slimme software die alleen stemmen doorlaat en andere geluiden wegfiltert. Dan reageert het ritme nauwelijks op muziek. Zet in de geluidsinstellingen van Windows dan spraakverbetering of ruisonderdrukking uit voor die microfoon. Lukt dat niet, kies dan de bron \"Geluid van deze pc\" of gebruik een externe microfoon.", 600));
+        GroupBox card = Ui.Card("Muziekritme", Ui.Line(Ui.Lbl("Bron:", 0), _musicSource), Ui.Line(Ui.Lbl("Apparaat:", 0), _musicDevice, Ui.Btn("Vernieuwen", FillMusicDevices)), Ui.Lbl("Stijl (klik een voorbeeld aan):", 0), BuildRhythmTiles(), Ui.Line(Ui.Lbl("Gevoeligheid:", 0), _musicSens), Ui.Line(_musicStart, _musicStop, _musicState), Ui.Line(Ui.Lbl("Niveau:", 0), _musicLevel), Ui.Hint("PixelShow luistert naar het geluid en stuurt tien keer per seconde de balkjes of het volume naar het display. De stijlen tekent het display zelf; PixelShow stuurt alleen de uitslag (bij Volume 1 en 2 het volume van het geluid). Stuur na afloop een plaatje, tekst of de klok om het display weer iets anders te laten tonen.", 600), Ui.Hint("Microfoon: sommige laptopmicrofoons hebben slimme software die alleen stemmen doorlaat en andere geluiden wegfiltert. Dan reageert het ritme nauwelijks op muziek. Zet in de geluidsinstellingen van Windows dan spraakverbetering of ruisonderdrukking uit voor die microfoon. Lukt dat niet, kies dan de bron \"Geluid van deze pc\" of gebruik een externe microfoon.", 600));
         _musicStyle.SelectedIndexChanged += delegate
         {
             if (_rhythm?.Running == true)
@@ -660,7 +639,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 _rhythm.Sensitivity = _musicSens.Value;
             }
         };
-        return Ui.Page(control);
+        return Ui.Page(card);
     }
 
     private void FillMusicDevices()
@@ -669,18 +648,18 @@ internal sealed partial class MainForm : Form, IDisplayController
         _musicDevice.Items.Add(Loc.T("Standaardapparaat van Windows"));
         // The previous MMDevice objects are released before the list is rebuilt. If enumeration
         // then fails, the combo still holds the default entry and index 0 stays valid.
-        foreach (NAudio.CoreAudioApi.MMDevice musicDevice in _musicDevices)
+        foreach (NAudio.CoreAudioApi.MMDevice device in _musicDevices)
         {
-            musicDevice.Dispose();
+            device.Dispose();
         }
 
         _musicDevices = new List<NAudio.CoreAudioApi.MMDevice>();
         try
         {
             _musicDevices = RhythmEngine.Devices(_musicSource.SelectedIndex == 1);
-            foreach (NAudio.CoreAudioApi.MMDevice musicDevice2 in _musicDevices)
+            foreach (NAudio.CoreAudioApi.MMDevice device in _musicDevices)
             {
-                _musicDevice.Items.Add(musicDevice2.FriendlyName);
+                _musicDevice.Items.Add(device.FriendlyName);
             }
         }
         catch (Exception ex)
@@ -814,11 +793,11 @@ internal sealed partial class MainForm : Form, IDisplayController
         {
             // Volume 0–100 is scaled to a position 0–7. For example, 50 gives round(3.5), which is
             // 4 under banker's rounding, and 100 gives 7.
-            int position = (int)Math.Round((double)volume * 7.0 / 100.0);
+            int position = (int)Math.Round(volume * 7.0 / 100.0);
             rhythmPacket = LedProtocol.RhythmLevel(position, (style == 5) ? 1 : 0);
         }
 
-        _ = (Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             try
             {
@@ -833,10 +812,9 @@ internal sealed partial class MainForm : Form, IDisplayController
             }
             catch (Exception ex) when (frameNo <= 3)
             {
-                Exception ex2 = ex;
-                BeginInvoke((Action)delegate
+                BeginInvoke(() =>
                 {
-                    AddLog($"LET OP: het display neemt het ritme niet aan ({ex2.Message}). Waarschijnlijk is {ctx.Title} van groep wisselen verbinding verbroken; verbind het opnieuw en start het ritme opnieuw.");
+                    AddLog($"LET OP: het display neemt het ritme niet aan ({ex.Message}). Waarschijnlijk is {ctx.Title} van groep wisselen verbinding verbroken; verbind het opnieuw en start het ritme opnieuw.");
                 });
             }
             finally
@@ -845,7 +823,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 // from being sent.
                 _rhythmBusy = false;
             }
-        }));
+        });
     }
 
     private static IEnumerable<GroupSlotRef> ActiveMembers(GroupEntry g)
