@@ -41,7 +41,7 @@ internal sealed class DisplayContext : IDisposable
     public bool DirectMode { get; set; }
     public int LastSlot { get; set; }
     /// <summary>Het scorebord volgt live op dit scherm.</summary>
-    public bool SbLive { get; set; }
+    public bool ScoreboardLive { get; set; }
     /// <summary>Lid van een groep, anders null.</summary>
     public GroupEntry? Group { get; set; }
     /// <summary>

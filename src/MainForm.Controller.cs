@@ -151,7 +151,7 @@ internal sealed partial class MainForm
     /// Legt het subwachtwoord van de displays vast (0 = geen) en wacht tot elk weer antwoordt, zodat
     /// de volgende opdracht een display treft dat klaar is met opslaan.
     /// </summary>
-    private async Task ApplySubWaitAsync(List<DisplayContext> displays, int subPassword)
+    private async Task ApplySubPasswordAsync(List<DisplayContext> displays, int subPassword)
     {
         foreach (var c in displays)
         {
@@ -166,7 +166,7 @@ internal sealed partial class MainForm
     /// Wacht hoogstens <paramref name="limit"/> tot elk display van een actieve groep dat vanzelf hoort
     /// te verbinden weer verbonden is: na een lange upload valt een lid soms even weg.
     /// </summary>
-    private async Task PacePresenceAsync(TimeSpan limit)
+    private async Task WaitForGroupMembersAsync(TimeSpan limit)
     {
         var end = DateTime.Now + limit;
         while (DateTime.Now < end && _displays.Any(d => d.InActiveGroup && !d.ManualOff && !d.IsConnected && WantsAutoConnect(d)))

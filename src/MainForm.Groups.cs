@@ -156,7 +156,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         UpdateGroupInfo();
     }
 
-    /// <summary>Rij, kolom of tussenruimte is veranderd: de indeling past automatisch.</summary>
+    /// <summary>Rij of kolom is veranderd: de indeling past automatisch.</summary>
     private void GroupShapeChanged(bool columnsChanged)
     {
         if (_updatingUi || _grpAdjusting || _selGroup is null) return;
@@ -194,7 +194,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         g.GapY = (int)_grpGapY.Value;
         g.Slot = (int)_grpSlot.Value;
         g.Mirror = _grpMirror.Checked;
-        // Gekozen verbinden: gehandmatige weg-opties vervallen, anders gaat het hercyclen niet door.
+        // Automatisch verbinden aangezet: handmatig losgekoppelde leden doen weer mee, anders verbindt de groep ze niet opnieuw.
         if (_grpAuto.Checked && !g.AutoConnect) foreach (var c in GroupContexts(g)) c.ManualOff = false;
         g.AutoConnect = _grpAuto.Checked;
         _settings.Save();
@@ -507,26 +507,26 @@ internal sealed partial class MainForm : Form, IDisplayController
                 List<DisplayContext> displays = [disp];
                 var live = displays.Where(d => d.IsConnected).ToList();
                 // A failure here is only logged, so the remaining members still get their follow-up.
-                try { await ApplySubWaitAsync(live, 0x0000); }
+                try { await ApplySubPasswordAsync(live, 0x0000); }
                 catch (Exception ex) { AddLog("Groep: wachtwoord wisselen mislukt: " + ex.Message); }
                 if (what == "scorebord")
                 {
-                    byte slot99 = (byte)(disp.Entry.SubPassword == 0 ? 99 : 98);
-                    var replay = LedProtocol.PlaySlots([slot99]);
+                    byte scoreSlot = (byte)(disp.Entry.SubPassword == 0 ? 99 : 98);
+                    var replay = LedProtocol.PlaySlots([scoreSlot]);
                     await Task.WhenAll(disp.Client.WriteAsync(replay), Task.Delay(80).ContinueWith(_ => disp.Client.WriteAsync(replay)).Unwrap());
-                    AddLogFor(disp, $"afspeelopdracht voor slot {slot99} verstuurd (scorebord)");
+                    AddLogFor(disp, $"afspeelopdracht voor slot {scoreSlot} verstuurd (scorebord)");
                 }
             }
             if (what == "scorebord")
             {
-                bool allOxi = GroupContexts(g).All(c => !c.IsConnected || c.Entry.SubPassword == 0);
+                bool allWithoutSubPassword = GroupContexts(g).All(c => !c.IsConnected || c.Entry.SubPassword == 0);
                 // When every connected member has SubPassword 0, all connected members leave the
                 // live scoreboard state. Otherwise only those with a nonzero SubPassword do.
-                foreach (var c in GroupContexts(g)) if (c.IsConnected && (allOxi || c.Entry.SubPassword != 0)) c.SbLive = false;
+                foreach (var c in GroupContexts(g)) if (c.IsConnected && (allWithoutSubPassword || c.Entry.SubPassword != 0)) c.ScoreboardLive = false;
             }
             // The presence wait grows with the number of places. A 2 × 2 grid gives 4·23 + 10 =
             // 102 seconds, plus the transfer watchdog twice, plus another 15 seconds.
-            await PacePresenceAsync(TimeSpan.FromSeconds(g.Columns * g.Rows * 23 + 10) + TransferWatchdog + TransferWatchdog + TimeSpan.FromSeconds(15));
+            await WaitForGroupMembersAsync(TimeSpan.FromSeconds(g.Columns * g.Rows * 23 + 10) + TransferWatchdog + TransferWatchdog + TimeSpan.FromSeconds(15));
         });
     }
 }
