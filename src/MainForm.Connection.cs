@@ -6,7 +6,7 @@ namespace PixelShow;
 
 internal sealed partial class MainForm : Form, IDisplayController
 {
-    // ============== verbinding / logriem ==============
+    // ============== verbinding ==============
 
     void DisconnectCtx(DisplayContext ctx, bool manual)
     {
@@ -26,7 +26,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         ctx.DirectMode = false;
         AddLogFor(ctx, "Verbinding verbroken.");
         _status.Text = "Verbinding met " + ctx.Title + " verbroken." +
-            (WantsAutoConnect(ctx) & manual ? " PixelShow verbindt pas weer als je op Verbinden klikt." : "");
+            (WantsAutoConnect(ctx) && manual ? " PixelShow verbindt pas weer als je op Verbinden klikt." : "");
         _list.Invalidate();
         RefreshHeaderAndState();
     }
@@ -100,10 +100,8 @@ internal sealed partial class MainForm : Form, IDisplayController
         }
     }
 
-    // De twee PixelShow-stukken die tot nu één display hadden, worden één per display:
-    // elk pakt hun spullen van het display dat je in de lijst hebt gekozen, maar voert
-    // alleen uit op het display waarop je klikt. Ze hebben geen terugvaloptie — zonder
-    // gekozen display is er niets om op uit te komen.
+    // Het display waarop een opdracht werkt: dat van InCtxAsync, anders het display dat in de
+    // lijst gekozen is; zonder beide is er niets om op uit te voeren.
     DisplayContext Cur => _opCtx ?? _selCtx ?? throw new ApiException(503, "Kies eerst een display in de lijst.");
     /// <summary>
     /// These members always go through Cur, so each one throws ApiException 503 when neither an
@@ -119,22 +117,21 @@ internal sealed partial class MainForm : Form, IDisplayController
     {
         try
         {
-            var form = this;
             // For example, at 144 DPI the scale is 1.5 and the start size is 1695 × 1125, capped
             // to the working area.
-            double scale = form.DeviceDpi / 96d;
+            double scale = DeviceDpi / 96d;
             var screen = Screen.FromControl(this).WorkingArea;
             int width = Math.Min((int)Math.Round(1130 * scale), screen.Width);
             int height = Math.Min((int)Math.Round(750 * scale), screen.Height);
-            var size = form.Size;
-            form.MinimumSize = new Size(Math.Min((int)(980 * scale), screen.Width), Math.Min((int)(680 * scale), screen.Height));
-            form.Size = new Size(width, height);
-            // of PixelShow zich centreert, blijft de titelbalk onbereikbaar op schermen met één
-            // GROTE schaal. Zet hem dan bovenaan het werkgebied.
-            form.Location = new Point(
+            var size = Size;
+            MinimumSize = new Size(Math.Min((int)(980 * scale), screen.Width), Math.Min((int)(680 * scale), screen.Height));
+            Size = new Size(width, height);
+            // Centreren, maar nooit boven of links van het werkgebied, zodat de titelbalk bereikbaar
+            // blijft op een klein scherm met een grote schaal.
+            Location = new Point(
                 screen.Left + Math.Max(0, (screen.Width - width) / 2),
                 screen.Top + Math.Max(0, (screen.Height - height) / 2));
-            DebugLog.Write($"Venstergrootte: was {size.Width}x{size.Height}, nu {form.Width}x{form.Height}, DPI {form.DeviceDpi}, werkgebied {screen.Width}x{screen.Height}");
+            DebugLog.Write($"Venstergrootte: was {size.Width}x{size.Height}, nu {Width}x{Height}, DPI {DeviceDpi}, werkgebied {screen.Width}x{screen.Height}");
         }
         catch (Exception ex) { DebugLog.Write("Venstergrootte instellen mislukt: " + ex.Message); }
     }

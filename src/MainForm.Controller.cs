@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace PixelShow;
 
 // De webbediening (IDisplayController) en wat het hoofdscherm verder aanroept: menu-items, het
-// verbinden vanuit het contextmenu, de voedingen na het verbinden en het tonen van plaatjes en tekst.
+// verbinden vanuit het contextmenu, de feeds na het verbinden en het tonen van plaatjes en tekst.
 internal sealed partial class MainForm
 {
     /// <summary>Het display toont geen PNG groter dan één inhoudsvenster; groter gaat als GIF.</summary>

@@ -24,7 +24,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         // Only one connect attempt runs at a time across all displays; every path below releases
         // the gate in the finally block.
         await _connectGate.WaitAsync();
-        _connMgr.ActiveGroup = ctx.Entry;
+        _connecting.Entry = ctx.Entry;
         // Scanning is stopped only for Bluetooth badges, and restarted in the finally block under
         // the same condition; a USB badge leaves the scanner alone.
         if (ble) await Task.Run(_scanner.StopScan);
@@ -84,7 +84,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         }
         finally
         {
-            _connMgr.ActiveGroup = null;
+            _connecting.Entry = null;
             _connectGate.Release();
             if (ble) StartScan();
             _list.Invalidate();
@@ -498,7 +498,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         DebugLog.Step("verbinden: wachten op de wachtrij");
         await _connectGate.WaitAsync();
         DebugLog.Step("verbinden: aan de beurt");
-        _connMgr.ActiveGroup = ctx.Entry;
+        _connecting.Entry = ctx.Entry;
         DebugLog.Step("verbinden: zoeken stoppen");
         await Task.Run(_scanner.StopScan);
         var connected = false;
@@ -550,7 +550,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         finally
         {
             DebugLog.Step("verbinden: afronden");
-            _connMgr.ActiveGroup = null;
+            _connecting.Entry = null;
             _connectGate.Release();
             StartScan();
             _list.Invalidate();
@@ -561,7 +561,7 @@ internal sealed partial class MainForm : Form, IDisplayController
             DebugLog.Step("verbonden: sloten lijst");
             if (ReferenceEquals(ctx, _selCtx)) RefreshSlotList();
             // Not awaited, so the connect call returns without waiting for the feeds to start.
-            FeedsOnConnectedAsync(ctx);   // voedingen starten op het display dat net verbinding maakt
+            FeedsOnConnectedAsync(ctx);   // feeds starten op het display dat net verbinding maakt
         }
     }
 

@@ -19,7 +19,7 @@ internal sealed partial class MainForm
     private readonly List<LogEntry> _logEntries = new();
     private LogForm? _logForm;
     private readonly SemaphoreSlim _connectGate = new(1, 1);
-    private readonly ConnectQueue _connMgr = new();
+    private readonly ConnectGateOwner _connecting = new();
     private CancellationTokenSource? _updateCts;
     private UpdateAnswer? _pendingNotice;
     private (int, int) _lastTarget;
@@ -197,8 +197,8 @@ internal sealed partial class MainForm
     private readonly Label _gBrightValue = new() { AutoSize = true, Text = "50 %", Margin = new Padding(6, 7, 0, 0) };
 
     /// <summary>Wie de verbindingswachtrij (_connectGate) nu heeft: het scherm dat aan het verbinden is.</summary>
-    private sealed class ConnectQueue
+    private sealed class ConnectGateOwner
     {
-        public DisplayEntry? ActiveGroup { get; set; }
+        public DisplayEntry? Entry { get; set; }
     }
 }

@@ -46,7 +46,7 @@ internal sealed partial class MainForm
             // A display that belongs to the active group, or any display while a badge group is
             // active, cannot be removed or renamed on its own. A selected group always can.
             miRemove.Enabled = _selGroup != null ||
-                (c != null && !c.InActiveGroup && _connMgr.ActiveGroup is not { IsBadge: true });
+                (c != null && !c.InActiveGroup && _connecting.Entry is not { IsBadge: true });
             miRename.Enabled = miRemove.Enabled;
         };
         mScreen.DropDownOpening += (_, _) => _screenMenuState();
@@ -77,7 +77,7 @@ internal sealed partial class MainForm
             // Unlike the main menu, the context menu only lets groups that pass IsEditableGroup be
             // removed or renamed.
             var grp = _selGroup != null && IsEditableGroup(_selGroup);
-            miRemove2.Enabled = grp || (_selCtx is { InActiveGroup: false } && _connMgr.ActiveGroup is not { IsBadge: true });
+            miRemove2.Enabled = grp || (_selCtx is { InActiveGroup: false } && _connecting.Entry is not { IsBadge: true });
             miRename2.Enabled = miRemove2.Enabled;
 
             var c = _selCtx;
