@@ -45,8 +45,7 @@ partial class MainForm
 		if (m.Success)
 		{
 			int rows = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), cols = int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
-			const int Order = 2;
-			return (Order, $"{Cap(m.Groups[1].Value.Replace('-', ' '))} (voor {rows} {(rows == 1 ? "rij" : "rijen")} × {cols} {(cols == 1 ? "kolom" : "kolommen")})", resource);
+			return (2, $"{Cap(m.Groups[1].Value.Replace('-', ' '))} (voor {rows} {(rows == 1 ? "rij" : "rijen")} × {cols} {(cols == 1 ? "kolom" : "kolommen")})", resource);
 		}
 		if (file.StartsWith("kerst-", StringComparison.OrdinalIgnoreCase))
 		{

@@ -28,16 +28,16 @@ internal sealed partial class MainForm
         var px = (int)Math.Round(16f * DeviceDpi / 96f);
         _menu = new MenuStrip { ImageScalingSize = new Size(px, px) };
         var mFile = new ToolStripMenuItem("&Bestand");
-        var miZettingen = Mi("&Instellingen...", Icons.SettingsGlyph, (Keys.Control | Keys.Oemcomma), () => { OpenSettings(SettingsForm.TabGeneral); SaveSettingsNow(); }, "Ctrl+,");
+        var miSettings = Mi("&Instellingen...", Icons.SettingsGlyph, Keys.Control | Keys.Oemcomma, () => { OpenSettings(SettingsForm.TabGeneral); SaveSettingsNow(); }, "Ctrl+,");
         var miExit = Mi("&Afsluiten", Icons.PowerGlyph, Keys.None, Close, "Alt+F4");
-        mFile.DropDownItems.AddRange(new ToolStripItem[] { miZettingen, new ToolStripSeparator(), miExit });
+        mFile.DropDownItems.AddRange(new ToolStripItem[] { miSettings, new ToolStripSeparator(), miExit });
 
         var mScreen = new ToolStripMenuItem("&Scherm");
         var miAdd = Mi("Scherm &toevoegen...", Icons.MonitorGlyph, Keys.Control | Keys.N, AddDisplay);
-        var miGroep = Mi("&Groep toevoegen...", Icons.GridGlyph, Keys.Control | Keys.Shift | Keys.N, AddGroup);
+        var miAddGroup = Mi("&Groep toevoegen...", Icons.GridGlyph, Keys.Control | Keys.Shift | Keys.N, AddGroup);
         var miRemove = Mi("&Verwijderen", Icons.DeleteGlyph, Keys.None, RemoveSelected);
         var miRename = Mi("&Hernoemen", Icons.EditGlyph, Keys.F2, EditSelected);
-        mScreen.DropDownItems.AddRange(new ToolStripItem[] { miAdd, miGroep, new ToolStripSeparator(), miRename, miRemove });
+        mScreen.DropDownItems.AddRange(new ToolStripItem[] { miAdd, miAddGroup, new ToolStripSeparator(), miRename, miRemove });
         // Enablement is worked out each time the menu opens and each time UpdateEnabled runs, so it
         // follows the current selection, and the F2 shortcut with it, without extra bookkeeping.
         _screenMenuState = () =>
@@ -51,15 +51,15 @@ internal sealed partial class MainForm
         };
         mScreen.DropDownOpening += (_, _) => _screenMenuState();
 
-        var mBeeld = new ToolStripMenuItem("Be&eld");
-        mBeeld.DropDownItems.Add(Mi("&Bluetooth-communicatie...", Icons.LogGlyph, Keys.Control | Keys.L, ShowLogWindow));
+        var mView = new ToolStripMenuItem("Be&eld");
+        mView.DropDownItems.Add(Mi("&Bluetooth-communicatie...", Icons.LogGlyph, Keys.Control | Keys.L, ShowLogWindow));
 
         var mHelp = new ToolStripMenuItem("&Help");
         mHelp.DropDownItems.Add(Mi("&Controleren op updates...", Icons.InfoGlyph, Keys.None, () => ShowUpdateWindow(null)));
         mHelp.DropDownItems.Add(new ToolStripSeparator());
         mHelp.DropDownItems.Add(Mi("&Over PixelShow...", Icons.InfoGlyph, Keys.None, () => { using var about = new AboutForm(); about.ShowDialog(this); }));
 
-        _menu.Items.AddRange([mFile, mScreen, mBeeld, mHelp]);
+        _menu.Items.AddRange([mFile, mScreen, mView, mHelp]);
         MainMenuStrip = _menu;
 
         // context menu on the display list

@@ -171,7 +171,7 @@ internal sealed partial class MainForm : Form, IDisplayController
                 + "Markeer een of meer rijen (Ctrl of Shift ingedrukt voor meer), speel ze af "
                 + "en zet ze met Omhoog en Omlaag in de gewenste volgorde."),
             _slotList,
-            Ui.Line(SlotBtn("Geselecteerde afspelen", () => RunUi(() => PlaySlotsCoreAsync(SelectedOrTickedSlots()))),
+            Ui.Line(SlotBtn("Geselecteerde afspelen", () => RunUi(() => PlaySlotsCoreAsync(SelectedOrPlaylistSlots()))),
                     SlotBtn("Alles afspelen", () => RunUi(() => PlaySlotsCoreAsync(AllSlots())))),
             Ui.Line(Ui.Btn("Omhoog", () => MoveSelectedSlots(-1)),
                     Ui.Btn("Omlaag", () => MoveSelectedSlots(1)),

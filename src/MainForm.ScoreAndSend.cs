@@ -163,12 +163,12 @@ internal sealed partial class MainForm : Form, IDisplayController
     /// Whether the focus applies to a single display or a whole group.
     private void UpdateScoreMode()
     {
-        bool one = _selGroup != null;
-        _scSep.Enabled = !one;
-        _scSepCol.Enabled = !one;
-        _scSepLbl.Enabled = !one;
+        bool isGroup = _selGroup != null;
+        _scSep.Enabled = !isGroup;
+        _scSepCol.Enabled = !isGroup;
+        _scSepLbl.Enabled = !isGroup;
         UpdateScoreNameControls();
-        _scSend.Text = one ? "Naar groep sturen" : "Naar display sturen";
+        _scSend.Text = isGroup ? "Naar groep sturen" : "Naar display sturen";
         UpdateScorePreview();
     }
 
@@ -533,17 +533,16 @@ internal sealed partial class MainForm : Form, IDisplayController
                     exceededPngLimit = true;
                 }
             }
-            bool isGif = asGif;
             string kindText = !asGif
                 ? (_settings.PngMode == 1 ? "PNG (eigen schrijver)" : "PNG")
                 : (isSingle
                     ? (exceededPngLimit ? "GIF met 1 beeld (PNG te groot)" : "GIF met 1 beeld")
                     : $"GIF met {frames.Count} beelden");
-            await SendFileCoreAsync(fileBytes, isGif, slot, what, kindText);
+            await SendFileCoreAsync(fileBytes, asGif, slot, what, kindText);
             RecordLast(Cur.Entry.Id, frames, gifDelays, name + " (" + kindText + ")");
             if (slot > 0)
             {
-                string copyPath = SlotStore.Save(DeviceKey, slot, fileBytes, isGif);
+                string copyPath = SlotStore.Save(DeviceKey, slot, fileBytes, asGif);
                 // When no kind is given, it falls back to "Animatie" for several frames or
                 // "Plaatje" for one.
                 RegisterSlot(slot, name, kind ?? (frames.Count > 1 ? "Animatie" : "Plaatje"), copyPath);

@@ -116,7 +116,7 @@ partial class MainForm
 	List<int> SelectedSlots()
 		=> _slotList.SelectedItems.Cast<ListViewItem>().Select(i => (int)i.Tag!).ToList();
 	/// <summary>De geselecteerde slots; bij geen selectie alle afspeelslots.</summary>
-	List<int> SelectedOrTickedSlots()
+	List<int> SelectedOrPlaylistSlots()
 	{
 		var selected = SelectedSlots();
 		return selected.Count == 0

@@ -12,8 +12,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         // Slot is clamped to 0..4; any out-of-range request lands on the nearest end, and 0 means
         // show directly without storing.
         int slot = Math.Clamp(r.Slot ?? 0, 0, DisplaySlots.Count);
-        bool nat = r.Native == true;
-        if (nat)
+        if (r.Native == true)
         {
             // A black or blank background is passed as null, so pure black never goes out as an
             // explicit background colour.
