@@ -217,17 +217,17 @@ internal sealed partial class MainForm : Form, IDisplayController
         SafeInvoke(() => OnDeviceFound(addr, name, rssi, services));
     }
 
-    private void UiTimerTick(object? a, EventArgs b)
+    private void UiTimerTick(object? sender, EventArgs e)
     {
         OnUiTick();
     }
 
-    private void StyleTimerTick(object? a, EventArgs b)
+    private void StyleTimerTick(object? sender, EventArgs e)
     {
         OnStyleTick();
     }
 
-    private void MainFormLoad(object? a, EventArgs b)
+    private void MainFormLoad(object? sender, EventArgs e)
     {
         ApplyStartSize();
         Loc.Register(_pgImage, _pgText, _pgSlots, _pgTicker, _pgClock, _pgScore, _pgMusic, _pgTools, _pgScreen, _pgSetup,
@@ -245,7 +245,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         _styleTimer.Start();
     }
 
-    private void MainFormClosing(object? a, FormClosingEventArgs b)
+    private void MainFormClosing(object? sender, FormClosingEventArgs e)
     {
         // Timers and the update check stop before anything is disposed so no tick or callback
         // touches disposed objects.
@@ -254,7 +254,7 @@ internal sealed partial class MainForm : Form, IDisplayController
         _noticeTimer.Stop();
         StopAllFeedTimers();
         // Read before SaveSettingsNow so the current list width is persisted.
-        if (_split != null) _settings.ListWidth = _split.SplitterDistance; // de eigengeformatteerde scheidingslijn
+        if (_split != null) _settings.ListWidth = _split.SplitterDistance; // de breedte van de lijst
         SaveSettingsNow();
         _rhythm?.Dispose(); _scTimer.Stop(); _scTimer.Dispose();
         _styleTimer.Stop(); _styleTimer.Dispose();
@@ -263,14 +263,14 @@ internal sealed partial class MainForm : Form, IDisplayController
         foreach (var ctx in _displays) ctx.Dispose();
         foreach (var g in _groupScripts.Values) g.Dispose();
         foreach (var g in _groupRss.Values) g.Dispose();
-        _logForm?.Close();   // het eventloggvenster is een eigen top-level venster
+        _logForm?.Close();   // het logvenster is een eigen top-level venster
         ImageTools.DisposeAll(_srcFrames); ImageTools.DisposeAll(_imgFrames);
         ImageTools.DisposeAll(_textFrames); ImageTools.DisposeAll(_slotPreviewFrames);
         foreach (var l in _lastShown.Values) ImageTools.DisposeAll(l.Frames);
         if (_tickerPreview != null) ImageTools.DisposeAll(_tickerPreview);
     }
 
-    private void TextInputChanged(object? s, EventArgs e)
+    private void TextInputChanged(object? sender, EventArgs e)
     {
         // Restarting the timer delays the re-render until typing pauses; both text boxes share the
         // same debounce.
@@ -286,7 +286,7 @@ internal sealed partial class MainForm : Form, IDisplayController
             select new Bitmap(f)).ToList();
     }
 
-    private void Text2InputChanged(object? s, EventArgs e)
+    private void Text2InputChanged(object? sender, EventArgs e)
     {
         _textDebounce.Stop();
         _textDebounce.Start();
