@@ -126,9 +126,9 @@ internal static class ClockStyles
         }
         // Width available for the time text right of the icon. Centring is clamped at 0, so text
         // that is too wide starts at px and overflows to the right.
-        var start = 64 - px - (s == 6 ? 3 : 2);
+        var room = 64 - px - (s == 6 ? 3 : 2);
         var w = TextWidth(text);
-        DrawText(b, text, px + Math.Max(0, (start - w) / 2), 3, TimeColors[s]);
+        DrawText(b, text, px + Math.Max(0, (room - w) / 2), 3, TimeColors[s]);
         return b;
     }
 
@@ -146,8 +146,7 @@ internal static class ClockStyles
         var bmps = new List<Bitmap>();
         var ms = new List<int>();
         var txt = TimeText(now, h24);
-        // 66 animation frames at 150 ms each, about 9.9 s. This is a multiple of many icon cycles:
-        // the 6-frame man and the 4-frame frog both divide 33 half-steps.
+        // 66 animation frames at 150 ms each, about 9.9 s.
         for (var step = 0; step < 66; step++) { bmps.Add(Big(style, txt, step)); ms.Add(150); }
         if (date)
         {
@@ -175,9 +174,9 @@ internal static class ClockStyles
         var n = r.Length; var o = new string[n];
         for (var i = 0; i < n; i++)
         {
-            var sb = new char[n];
-            for (var j = 0; j < n; j++) sb[j] = r[n - 1 - j][i];
-            o[i] = new string(sb);
+            var row = new char[n];
+            for (var j = 0; j < n; j++) row[j] = r[n - 1 - j][i];
+            o[i] = new string(row);
         }
         return o;
     }
@@ -304,9 +303,9 @@ internal static class ClockStyles
                 if (ch == '.') continue;
                 var col = ch == 'c' ? cyan : ch == 'g' ? Color.FromArgb(40,220,100)
                     : ch == 'W' ? Color.White : Color.FromArgb(255,30,30);
-                // The y offset 1 + r - 1 + 1 equals 1 + r. The 17-row body is drawn from y = 1, so
-                // its last row lands on y = 17, off the 16-row panel.
-                Dots.Px(b, 5 + c, 1 + r - 1 + 1, col);
+                // The 17-row body is drawn from y = 1, so its last row lands on y = 17, off the
+                // 16-row panel.
+                Dots.Px(b, 5 + c, 1 + r, col);
             }
         // Sparks start in phase 6 and move up and left each phase: (12,5), (8,4), (4,3).
         if (p is >= 6 and <= 8)
@@ -400,16 +399,16 @@ internal static class ClockStyles
     private static void Corners(Bitmap b, int step)
     {
         var bright = (step/4) % 2 == 0;
-        var red = bright ? Pal['D'] : Pal['R']; var yel = red;
+        var color = bright ? Pal['D'] : Pal['R'];
         void Tri(int x, int y, int sx, int sy, Color c)
         {
             Dots.Px(b, x, y, c); Dots.Px(b, x+sx, y, c); Dots.Px(b, x, y+sy, c);
             Dots.Px(b, x+2*sx, y, Color.Black); Dots.Px(b, x+sx, y+sy, Color.Black); Dots.Px(b, x, y+2*sy, Color.Black);
         }
-        Tri(0, 0, 1, 1, red);
-        Tri(63, 0, -1, 1, yel);
-        Tri(0, 15, 1, -1, yel);
-        Tri(63, 15, -1, -1, red);
+        Tri(0, 0, 1, 1, color);
+        Tri(63, 0, -1, 1, color);
+        Tri(0, 15, 1, -1, color);
+        Tri(63, 15, -1, -1, color);
     }
 
     // ---- clocks8 grote 8-segmentcijfers ----
@@ -488,7 +487,7 @@ internal static class ClockStyles
         Func<int, Color> get = _ => col;
         const int t = 2;
         var round = s is 1 or 3 or 7;
-        var anim = s == 5;
+        var ornament = s == 5;
         // The colon is shown for 7 steps and hidden for 7. At 150 ms per frame, that is about a
         // one-second cycle.
         var blink = (step/7) % 2 == 0;
@@ -500,9 +499,9 @@ internal static class ClockStyles
         // Two-digit hours start at x = 24. A single digit starts 9 further right at x = 33, so it
         // stays next to the colon at 42. Minutes always start at x = 47.
         var x = h.Length == 2 ? 24 : 33;
-        foreach (var ch in h) { BigDigit(b, ch - '0', x, 1, get, t, round, anim); x += 9; }
+        foreach (var ch in h) { BigDigit(b, ch - '0', x, 1, get, t, round, ornament); x += 9; }
         x = 47;
-        foreach (var ch in mStr) { BigDigit(b, ch - '0', x, 1, get, t, round, anim); x += 9; }
+        foreach (var ch in mStr) { BigDigit(b, ch - '0', x, 1, get, t, round, ornament); x += 9; }
         if (blink) { Dots.Rect(b, 42, 4, 2, 2, get(2)); Dots.Rect(b, 42, 9, 2, 2, get(8)); }
         return b;
     }

@@ -89,7 +89,7 @@ internal static class GifEncoder
 
 		for (var i = 0; i < frames.Count; i++)
 		{
-			// Example: 125 ms becomes 13 units and 3 ms becomes 1, because a zero delay would play
+			// Example: 134 ms becomes 13 units and 3 ms becomes 1, because a zero delay would play
 			// at whatever speed the viewer picks.
 			var delay = Math.Max(1, (int)Math.Round((i < delaysMs.Count ? delaysMs[i] : 100) / 10.0));
 			// Graphic control extension: disposal 2 (restore to background), no transparency, then the delay.

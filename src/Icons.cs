@@ -205,11 +205,11 @@ internal static class Icons
 			// paints one pixel past its width.
 			var b = (int)Math.Round(px * 0.72f);
 			var off = (px - b) / 2;
-			var start = new Rectangle(off, off, b - 1, b - 1);
+			var box = new Rectangle(off, off, b - 1, b - 1);
 			using (var fill = new SolidBrush(on ? Color.FromArgb(0x00, 0x67, 0xC0) : Color.White))
-				g.FillRectangle(fill, start);
+				g.FillRectangle(fill, box);
 			using (var border = new Pen(on ? Color.FromArgb(0x00, 0x67, 0xC0) : Color.FromArgb(0x6E, 0x73, 0x7D)))
-				g.DrawRectangle(border, start);
+				g.DrawRectangle(border, box);
 			if (on)
 			{
 				// Crisp box edges above, a smooth tick here: two strokes joined in the middle.

@@ -28,7 +28,7 @@ internal static class ImageTools
         // Never fewer than one frame, so still images take the same path as animations.
         int frames = Math.Max(1, img.GetFrameCount(dim));
 
-        int[]? delayItem = null;
+        int[]? frameDelays = null;
         if (frames > 1)
         {
             try
@@ -38,9 +38,9 @@ internal static class ImageTools
                 {
                     // The frame delay tag holds one 4-byte integer per frame; a trailing partial
                     // entry is ignored.
-                    delayItem = new int[raw.Length / 4];
-                    for (int i = 0; i < delayItem.Length; i++)
-                        delayItem[i] = BitConverter.ToInt32(raw, i * 4) * 10; // GIF delays are in 1/100 s
+                    frameDelays = new int[raw.Length / 4];
+                    for (int i = 0; i < frameDelays.Length; i++)
+                        frameDelays[i] = BitConverter.ToInt32(raw, i * 4) * 10; // GIF delays are in 1/100 s
                 }
             }
             catch { /* no usable delays -> default below */ }
@@ -52,16 +52,16 @@ internal static class ImageTools
             // The active frame is copied into its own bitmap so each frame outlives the disposed
             // source image.
             bitmaps.Add(new Bitmap(img)); // clone
-            int ms2 = delayItem != null && i < delayItem.Length ? delayItem[i] : 100;
+            int delayMs = frameDelays != null && i < frameDelays.Length ? frameDelays[i] : 100;
             // Delays under 20 ms, including 0, are replaced with 100 ms, as are frames that have
             // no delay entry.
-            delays.Add(ms2 < 20 ? 100 : ms2);
+            delays.Add(delayMs < 20 ? 100 : delayMs);
         }
 
         return (bitmaps, delays);
     }
 
-    // Renders img into a width x height opaque bitmap on a black background
+    // Renders src into a width x height opaque bitmap on a black background
     public static Bitmap Prepare(Image src, int width, int height, FitMode mode, bool smooth)
     {
         Bitmap dst = new(width, height, PixelFormat.Format24bppRgb);

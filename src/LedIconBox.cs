@@ -181,7 +181,7 @@ internal sealed class LedIconBox : Control
                 // Dark frame pixels get a faint tinted background instead of pure black, so unlit
                 // LEDs stay visible.
                 return c.GetBrightness() > .05f
-                    ? _frame.GetPixel(x, y)
+                    ? c
                     : Color.FromArgb(8, 12, 16);
             }
             default: // plasma

@@ -382,8 +382,8 @@ internal sealed partial class MainForm : Form, IDisplayController
             extras.AddRange(ApplySlotPlaylist(ctx, first, slots));
         });
 
-        var group = used == 1 ? $"slot {first}" : $"slot {first} t/m {first + used - 1}";
-        info(Stamp() + $" {titles.Count} koppen in {group}; het display speelt ze zelf af" +
+        var slotRange = used == 1 ? $"slot {first}" : $"slot {first} t/m {first + used - 1}";
+        info(Stamp() + $" {titles.Count} koppen in {slotRange}; het display speelt ze zelf af" +
             (extras.Count > 0 ? ", samen met slot " + string.Join(", ", extras) : "") +
             (dropped > 0 ? $". Let op: {dropped} deel/delen pasten niet en zijn weggelaten (kies meer slots of een kleiner lettertype)" : "") +
             (failed > 0 ? $" ({failed} feed(s) mislukt)." : "."));

@@ -74,7 +74,7 @@ internal static class NativeText
             o.Color.R, o.Color.G, o.Color.B
         };
         // A flag of 1 followed by RGB sets a background colour; four zeros mean none.
-        if (o.Background is { } empty) transfer.AddRange([1, empty.R, empty.G, empty.B]);
+        if (o.Background is { } background) transfer.AddRange([1, background.R, background.G, background.B]);
         else transfer.AddRange([0, 0, 0, 0]);
         for (var index = 0; index < count; index++)
         {

@@ -38,7 +38,7 @@ internal static class ScoreboardRenderer
     public static (List<Bitmap> Frames, List<int> Delays) Render(ScoreOptions o, int w, int h)
     {
         var names = new List<NameLine>();
-        if (Names(o))
+        if (ShowsNames(o))
         {
             if (o.NamesOneLine)
             {
@@ -58,14 +58,13 @@ internal static class ScoreboardRenderer
         var separator = (o.Separator ?? "").Trim();
         if (separator.Length > 0) score.Add(new(separator, o.SeparatorColor));
         score.Add(new(o.ScoreB.ToString(), o.ColorB, true));
-        var frames = Animate(o, w, h, names, (b, top, height) => DrawScores(b, score, top, height));
-        return (frames.Frames, frames.Delays);
+        return Animate(o, w, h, names, (b, top, height) => DrawScores(b, score, top, height));
     }
 
     /// <summary>Elk team op zijn eigen scherm: score en naam, zonder scheidingsteken; evenveel beelden per team.</summary>
     public static (List<Bitmap> A, List<Bitmap> B, List<int> Delays) RenderTeams(ScoreOptions o, int w, int h)
     {
-        var show = Names(o);
+        var show = ShowsNames(o);
         var nameA = new NameLine([new(o.NameA, o.NameColorA)], 0, w, o.LongNames);
         var nameB = new NameLine([new(o.NameB, o.NameColorB)], 0, w, o.LongNames);
         // Both teams follow the longer scroll, so their frames stay in step.
@@ -75,7 +74,7 @@ internal static class ScoreboardRenderer
         return (teamA.Frames, teamB.Frames, teamA.Delays);
     }
 
-    private static bool Names(ScoreOptions o) => o.ShowNames && (o.NameA.Length > 0 || o.NameB.Length > 0);
+    private static bool ShowsNames(ScoreOptions o) => o.ShowNames && (o.NameA.Length > 0 || o.NameB.Length > 0);
 
     private static (List<Bitmap> Frames, List<int> Delays) Animate(ScoreOptions o, int w, int h, List<NameLine> names,
         Action<Bitmap, int, int> scores, int count = 0, int n = 0)

@@ -361,7 +361,7 @@ internal sealed class AppSettings
         }
         // These references get the Id of a freshly created DisplayEntry; Load fills in Ids only
         // for entries that have none, so the references stay valid.
-        var seen = new List<GroupSlotRef>();
+        var members = new List<GroupSlotRef>();
         foreach (var m in (GroupMembers ?? new()).Where(x => x.Address != 0))
         {
             var d = Displays.FirstOrDefault(x => x.Address == m.Address);
@@ -370,14 +370,14 @@ internal sealed class AppSettings
             // in Load.
             if (d == null) { d = new DisplayEntry { Address = m.Address, DeviceName = m.Name, AutoConnect = true }; Displays.Add(d); }
             if (m.UpsideDown) d.UpsideDown = true;
-            seen.Add(new GroupSlotRef { Row = m.Row, Column = m.Column, DisplayId = d.Id });
+            members.Add(new GroupSlotRef { Row = m.Row, Column = m.Column, DisplayId = d.Id });
         }
-        if (seen.Count > 0)
+        if (members.Count > 0)
         {
             Groups.Add(new GroupEntry
             {
                 Name = "Groep 1", Columns = GroupColumns, Rows = GroupRows, GapX = GroupGapX, GapY = GroupGapY,
-                Slot = GroupSlot, Mirror = GroupMirror, Members = seen,
+                Slot = GroupSlot, Mirror = GroupMirror, Members = members,
             });
         }
         // Version 2 is a middle step; Load then copies the per-display switch settings and raises
