@@ -146,11 +146,11 @@ sealed class BadgeIconForm : Form
         // symbol in [name] text.
         var taken = BadgeSamples.Names.Concat(_icons.Select(i => i.Name))
                                       .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        string baseName = wanted;
+        string name = wanted;
         int n = 2;
         // For example, "Teken" and "Teken 2" taken gives "Teken 3".
-        while (taken.Contains(baseName)) { baseName = $"{wanted} {n}"; n++; }
-        return baseName;
+        while (taken.Contains(name)) { name = $"{wanted} {n}"; n++; }
+        return name;
     }
 
     void AddIcon(string baseName, bool[,]? px)

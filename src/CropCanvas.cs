@@ -15,7 +15,7 @@ internal sealed class CropCanvas : Control
 
     private const float MinSize = 4f;
     private const int GrabDistance = 9;
-    private const int Padding8 = 8;
+    private const int ViewMargin = 8;
 
     private Bitmap? _image;
     private double _aspect = 4.0;
@@ -130,10 +130,10 @@ internal sealed class CropCanvas : Control
     {
         // Below twice the padding there is no room to draw; scale and origin keep their last
         // values instead of turning zero or negative.
-        if (Width <= Padding8 * 2 || Height <= Padding8 * 2) return;
+        if (Width <= ViewMargin * 2 || Height <= ViewMargin * 2) return;
         // One scale for both axes so source pixels stay square; the view is centred on the axis
         // with room to spare.
-        _scale = Math.Min((Width - Padding8 * 2) / _view.Width, (Height - Padding8 * 2) / _view.Height);
+        _scale = Math.Min((Width - ViewMargin * 2) / _view.Width, (Height - ViewMargin * 2) / _view.Height);
         _origin = new PointF((Width - _view.Width * _scale) / 2f, (Height - _view.Height * _scale) / 2f);
     }
 

@@ -57,7 +57,7 @@ internal sealed class DrawEditorForm : Form
         }).ToArray();
         _color.Click += (_, _) =>
         {
-            using var dlg = new ColorDialog { Color = _canvas.Pen, FullOpen = true };
+            using var dlg = new ColorDialog { Color = _canvas.PenColor, FullOpen = true };
             if (dlg.ShowDialog(this) == DialogResult.OK) SetPen(dlg.Color);
         };
         _delay.ValueChanged += (_, _) => { if (!_showing) _delays[_index] = (int)_delay.Value; };
@@ -99,9 +99,9 @@ internal sealed class DrawEditorForm : Form
 
     private void SetPen(Color c)
     {
-        _canvas.Pen = Color.FromArgb(255, c);
-        _color.BackColor = _canvas.Pen;
-        _color.ForeColor = Ui.TextOn(_canvas.Pen);
+        _canvas.PenColor = Color.FromArgb(255, c);
+        _color.BackColor = _canvas.PenColor;
+        _color.ForeColor = Ui.TextOn(_canvas.PenColor);
     }
 
     /// <summary>Toont beeld <paramref name="index"/> (begrensd tot de bestaande beelden) met zijn tijd.</summary>
@@ -144,7 +144,7 @@ internal sealed class DrawEditorForm : Form
     private sealed class PixelCanvas : Control
     {
         public Bitmap? Image;
-        public Color Pen = Color.White;
+        public Color PenColor = Color.White;
 
         public PixelCanvas()
         {
@@ -183,7 +183,7 @@ internal sealed class DrawEditorForm : Form
             var (scale, area) = Fit(Image);
             if (!area.Contains(e.Location)) return;
             int x = (e.X - area.X) / scale, y = (e.Y - area.Y) / scale;
-            var color = e.Button == MouseButtons.Left ? Pen : Color.Black;
+            var color = e.Button == MouseButtons.Left ? PenColor : Color.Black;
             if (Image.GetPixel(x, y).ToArgb() == color.ToArgb()) return;
             Image.SetPixel(x, y, color);
             Invalidate(new Rectangle(area.X + x * scale, area.Y + y * scale, scale + 1, scale + 1));

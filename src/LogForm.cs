@@ -107,20 +107,20 @@ internal sealed class LogForm : Form
             new ToolStripSeparator(), topMost, new ToolStripSeparator(),
             new ToolStripLabel("Tonen:"), _filterBox
         });
-        var close = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Dock = DockStyle.Bottom,
+        var bottomBar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Dock = DockStyle.Bottom,
             Renderer = new BarRenderer(), Padding = new Padding(4, 3, 6, 3) };
-        close.Items.Add(new ToolStripLabel("→ verstuurd naar het display      ← ontvangen van het display")
+        bottomBar.Items.Add(new ToolStripLabel("→ verstuurd naar het display      ← ontvangen van het display")
             { ForeColor = SystemColors.GrayText });
         var closeButton = new ToolStripButton("Sluiten") { DisplayStyle = ToolStripItemDisplayStyle.Text,
             Alignment = ToolStripItemAlignment.Right, Tag = "frame",
             Padding = new Padding(14, 3, 14, 3), Margin = new Padding(0, 1, 2, 2) };
         closeButton.Click += (_, _) => Close();
-        close.Items.Add(closeButton);
+        bottomBar.Items.Add(closeButton);
 
         Controls.Add(_box);
         Controls.Add(_header);
         Controls.Add(bar);
-        Controls.Add(close);
+        Controls.Add(bottomBar);
         FillFilters();
         // _loading suppresses the reload that refilling the list would otherwise trigger for each
         // change of SelectedIndex.

@@ -75,7 +75,7 @@ internal sealed class UpdateForm : Form
         {
             // A re-check only runs when the settings dialog reports a change by returning true,
             // because the beta or alpha tracks may have changed the answer.
-            if (_openSettings != null && _openSettings() == true) await CheckAsync();
+            if (_openSettings != null && _openSettings()) await CheckAsync();
         };
         // _busy blocks a second check while one is running or a download is in progress, since
         // both share _cts and the message area.
@@ -306,7 +306,7 @@ internal sealed class UpdateForm : Form
         }
         catch (UpdateException ex)
         {
-            if (!IsDisposed) ShowAnswer(new UpdateAnswer(UpdateKind.Text, "ERROR", ex.Message, null!), failed: true);
+            if (!IsDisposed) ShowAnswer(new UpdateAnswer(UpdateKind.Text, "ERROR", ex.Message, null), failed: true);
         }
         catch (OperationCanceledException) { /* form closed while checking */ }
     }
@@ -364,7 +364,7 @@ internal sealed class UpdateForm : Form
             if (start != DialogResult.Yes)
             {
                 ShowAnswer(new UpdateAnswer(UpdateKind.Text, "CHKMARK",
-                    "Het installatieprogramma is gedownload maar niet gestart. Je kunt het later zelf starten vanaf deze locatie (klik om de map te openen):", null!));
+                    "Het installatieprogramma is gedownload maar niet gestart. Je kunt het later zelf starten vanaf deze locatie (klik om de map te openen):", null));
                 // ShowAnswer reset the bar to 0 and hid the buttons according to the answer, so
                 // both are set again here to show the download as complete.
                 SetProgress(100, false);
@@ -378,7 +378,7 @@ internal sealed class UpdateForm : Form
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
             {
                 ShowAnswer(new UpdateAnswer(UpdateKind.Text, "ERROR",
-                    "Het installatieprogramma is niet gestart: " + ex.Message, null!), failed: true);
+                    "Het installatieprogramma is niet gestart: " + ex.Message, null), failed: true);
                 return;
             }
             _message.Text = Loc.T("Installatieprogramma wordt gestart...");
@@ -393,7 +393,7 @@ internal sealed class UpdateForm : Form
         {
             // If the form closed in the meantime, its controls are disposed;
             // there is nothing to update any more then.
-            if (!IsDisposed) ShowAnswer(new UpdateAnswer(UpdateKind.Text, "ERROR", ex.Message, null!), failed: true);
+            if (!IsDisposed) ShowAnswer(new UpdateAnswer(UpdateKind.Text, "ERROR", ex.Message, null), failed: true);
         }
     }
 
