@@ -47,7 +47,7 @@ internal static class BadgeSamples
         name = (name ?? "").Trim();
         foreach (var c in Custom)
             if (string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)) return c.ToPixels();
-        var n = Names.FirstOrDefault(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+        var n = Names.FirstOrDefault(x => string.Equals(x, name, StringComparison.OrdinalIgnoreCase));
         // Full-screen fields need the screen size, which this method does not have, so they give
         // null instead of a grid.
         if (n is null || FullScreen.Contains(n)) return null;

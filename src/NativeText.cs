@@ -24,7 +24,7 @@ internal static class NativeText
     public static int MaxTextWidth(int displayHeight) => MaxChunks * (displayHeight is 16 ? 8 : 16) - 4;
 
     /// <summary>
-    /// Controleert wat Windows zou weigeren: de instellingen en de breedte van elk deel, getekend
+    /// Controleert wat <see cref="Windows"/> zou weigeren: de instellingen en de breedte van elk deel, getekend
     /// zoals <see cref="Windows"/> het doet. Geeft de reden in <paramref name="error"/>.
     /// </summary>
     public static bool Validate(int height, NativeTextOptions o, List<TextOptions> parts, out string error)
